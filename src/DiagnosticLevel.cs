@@ -1,0 +1,11 @@
+namespace PrilaVia
+{
+    // Severity of one diagnostic scan row.
+    internal enum DiagnosticLevel
+    {
+        Info,
+        Ok,
+        Warning,
+        Error,
+    }
+}

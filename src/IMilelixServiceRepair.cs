@@ -1,0 +1,8 @@
+namespace PrilaVia
+{
+    /// <summary>The steps MilelixServiceRepairFlow runs to repair the client's service.</summary>
+    internal interface IMilelixServiceRepair
+    {
+        MilelixServiceState Read();
+    }
+}

@@ -1,0 +1,10 @@
+namespace PrilaVia
+{
+    /// <summary>
+    /// Optional repair step of a run: stored addresses of old servers.
+    /// </summary>
+    internal interface IUnifiedExtras360
+    {
+        ExtraOutcome FixOldServers();
+    }
+}

@@ -1,0 +1,12 @@
+namespace PrilaVia
+{
+    /// <summary>
+    /// Tone of the run's summary sentence (UnifiedSummary.Text).
+    /// </summary>
+    internal enum SummaryTone
+    {
+        Healthy,
+        Notes,
+        Problems
+    }
+}
