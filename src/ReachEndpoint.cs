@@ -1,4 +1,4 @@
-using System;
+using System.Globalization;
 
 namespace PrilaVia
 {
@@ -23,6 +23,6 @@ namespace PrilaVia
         /// <summary>
         /// "host:port".
         /// </summary>
-        internal string Text { get { throw new NotImplementedException(); } }
+        internal string Text { get { return Host + ":" + Port.ToString(CultureInfo.InvariantCulture); } }
     }
 }

@@ -34,6 +34,10 @@ namespace PrilaVia
         internal sealed class FirewallBlock
         {
             internal string Name;
+            /// <summary>
+            /// The rule's own identifier (Get-NetFirewallRule's Name), used to disable it.
+            /// </summary>
+            internal string Id;
         }
     }
 }

@@ -1,4 +1,4 @@
-using System;
+using System.Globalization;
 
 namespace PrilaVia
 {
@@ -31,11 +31,23 @@ namespace PrilaVia
         /// <summary>
         /// True when the server answered over TCP.
         /// </summary>
-        internal bool TcpAnswered { get { throw new NotImplementedException(); } }
+        // Either server message proves that the server's TCP replies reach this PC.
+        internal bool TcpAnswered { get { return KeyOffer || TestNatAnswered; } }
 
         /// <summary>
         /// One log line describing the exchange.
         /// </summary>
-        internal string Detail { get { throw new NotImplementedException(); } }
+        internal string Detail
+        {
+            get
+            {
+                var i = CultureInfo.InvariantCulture;
+                return (Endpoint == null ? "?" : Endpoint.Text) + " ip=" + (Ip ?? "-") +
+                    " tcp=" + (TcpConnected ? "connected" : "error " + TcpError.ToString(i)) + " tcp_ms=" + TcpMs.ToString(i) +
+                    " key_offer=" + (KeyOffer ? "yes" : "no") + " test_nat=" + (TestNatAnswered ? "answered" : "no") +
+                    " udp=" + UdpAnswered.ToString(i) + "/" + UdpSent.ToString(i) + (UdpError != 0 ? " udp_error=" + UdpError.ToString(i) : "") +
+                    " udp_ms=" + UdpMs.ToString(i);
+            }
+        }
     }
 }

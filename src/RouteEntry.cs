@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace PrilaVia
 {
@@ -18,11 +19,18 @@ namespace PrilaVia
         /// <summary>
         /// True when the route has no next-hop router (gateway "On-link").
         /// </summary>
-        internal bool OnLink { get { throw new NotImplementedException(); } }
+        internal bool OnLink { get { return string.Equals((Gateway ?? "").Trim(), "On-link", StringComparison.OrdinalIgnoreCase); } }
 
         /// <summary>
         /// The route as one line for the report.
         /// </summary>
-        internal string Text { get { throw new NotImplementedException(); } }
+        internal string Text
+        {
+            get
+            {
+                return Destination + " mask " + Mask + " gateway " + Gateway + (Interface == null ? "" : " interface " + Interface) +
+                    " metric " + Metric.ToString(CultureInfo.InvariantCulture) + (Persistent ? " persistent" : "");
+            }
+        }
     }
 }

@@ -1,5 +1,5 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace PrilaVia
 {
@@ -13,21 +13,21 @@ namespace PrilaVia
         /// <summary>
         /// The first hop that reported "destination unreachable", or null.
         /// </summary>
-        internal TraceHop FirstUnreachable { get { throw new NotImplementedException(); } }
+        internal TraceHop FirstUnreachable { get { return Hops.Where(h => h.Unreachable).OrderBy(h => h.Hop).FirstOrDefault(); } }
 
         /// <summary>
         /// The highest hop that answered, or null.
         /// </summary>
-        internal TraceHop LastAnswered { get { throw new NotImplementedException(); } }
+        internal TraceHop LastAnswered { get { return Hops.Where(h => h.Answered).OrderByDescending(h => h.Hop).FirstOrDefault(); } }
 
         /// <summary>
         /// True when the trace reached the target itself.
         /// </summary>
-        internal bool Reached { get { throw new NotImplementedException(); } }
+        internal bool Reached { get { return Hops.Any(h => h.Answered && h.Address == Target); } }
 
         /// <summary>
         /// True when Windows refused to send the trace packets.
         /// </summary>
-        internal bool LocalFailure { get { throw new NotImplementedException(); } }
+        internal bool LocalFailure { get { return Hops.Any(h => h.LocalFailure); } }
     }
 }
