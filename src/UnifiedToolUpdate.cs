@@ -44,11 +44,71 @@ namespace PrilaVia
             return null;
         }
 
+        /// <summary>This tool's version (the window title, header and ID-reset log carry it too).</summary>
+        internal const string Current = "3.6.8";
+
+        /// <summary>
+        /// Finds the newest published release; replaceable so a test can hand one in without the
+        /// network.
+        /// </summary>
+        internal static Func<ToolRelease> Lookup = delegate
+        {
+            return ToolUpdater.Find(new InstallerHttpTransport(8000).OpenWithoutRedirect);
+        };
+
+        /// <summary>How often a busy window is asked again before the question is shown.</summary>
+        private const int BusyPollMs = 500;
+
         internal async Task RunAsync()
         {
             if (SkipReason != null) { Log("Tool update: skipped; " + SkipReason); return; }
-            await Task.Yield();
-            throw new NotImplementedException();
+            Log("Tool update: looking for the newest release at " + ToolUpdater.Link + "; current " + Current);
+            ToolRelease release;
+            try { release = await Task.Run(Lookup); }
+            catch (Exception error)
+            {
+                // A failed lookup is only logged: the window works as it is.
+                Log("Tool update: release lookup failed: " + error.GetBaseException().Message);
+                return;
+            }
+            if (release == null) { Log("Tool update: no release published"); return; }
+            Log("Tool update: published " + release.Version + " (" + release.Url + ")");
+            if (ToolUpdater.Compare(release.Version, Current) <= 0)
+            {
+                Log("Tool update: " + release.Version + " is not newer than " + Current + "; nothing to do");
+                return;
+            }
+            // The question waits for a free, visible window and is dropped once it is closed.
+            bool waited = false;
+            while (!Gone() && Busy())
+            {
+                if (!waited) { Log("Tool update: waiting for the window to be free"); waited = true; }
+                await Task.Delay(BusyPollMs);
+            }
+            if (Gone()) { Log("Tool update: window closed before asking; gave up"); return; }
+            if (!Ask(release)) { Log("Tool update: the user declined " + release.Version); return; }
+            Log("Tool update: the user accepted " + release.Version + "; downloading");
+            string path;
+            SetBusy(true);
+            try { path = await Task.Run(() => Download(release)); }
+            catch (Exception error)
+            {
+                string reason = error.GetBaseException().Message;
+                Log("Tool update: download failed: " + reason);
+                SetBusy(false);
+                if (!Gone()) Failed(reason);
+                return;
+            }
+            // Released before the hand-over: the window refuses to close while it is busy.
+            SetBusy(false);
+            Log("Tool update: downloaded " + path + " (" + release.Length + " bytes); starting it and closing");
+            try { StartAndClose(path); }
+            catch (Exception error)
+            {
+                string reason = error.GetBaseException().Message;
+                Log("Tool update: the new copy did not start: " + reason);
+                if (!Gone()) Failed(reason);
+            }
         }
 
         /// <summary>Appends one line to the tool-update log.</summary>
@@ -64,7 +124,21 @@ namespace PrilaVia
         /// <summary>The question shown before updating from current to release.</summary>
         internal static MilelixDialogModel Question(ToolRelease release, string current)
         {
-            throw new NotImplementedException();
+            var model = new MilelixDialogModel
+            {
+                Title = "نسخهٔ جدید عیب‌یاب",
+                Tone = DialogTone.Info,
+                Confirmation = true,
+                PrimaryText = "دریافت و اجرای نسخهٔ جدید",
+                CancelText = "بعداً",
+                Summary = "نسخهٔ " + release.Version + " عیب‌یاب dalmeza منتشر شده است؛ نسخهٔ فعلی " + current + " است. نسخهٔ جدید دریافت و اجرا شود؟",
+                Notice = "امضا و نسخهٔ فایل پیش از اجرا بررسی می‌شود؛ سپس نسخهٔ جدید باز و این پنجره بسته می‌شود. با «بعداً» همین نسخه کار می‌کند.",
+                Details = release.Url
+            };
+            model.Facts.Add(new DialogFact("نسخهٔ فعلی", current, false));
+            model.Facts.Add(new DialogFact("نسخهٔ جدید", release.Version, true));
+            if (!string.IsNullOrWhiteSpace(release.FileName)) model.Facts.Add(new DialogFact("فایل", release.FileName, false));
+            return model;
         }
     }
 }
