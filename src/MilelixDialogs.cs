@@ -117,18 +117,23 @@ namespace PrilaVia
             if (!string.IsNullOrWhiteSpace(model.Details))
             {
                 // Technical text (paths, stages, log lines) reads left to right.
+                string details = model.Details.Replace("\r\n", "\n").Replace("\n", "\r\n");
+                int lines = details.Split('\n').Length;
                 layout.Controls.Add(new TextBox
                 {
                     Name = "Details",
-                    Text = model.Details.Replace("\r\n", "\n").Replace("\n", "\r\n"),
+                    Text = details,
                     Multiline = true,
                     ReadOnly = true,
+                    // Not in the tab order, so the first focus (and Enter) stays on the buttons.
+                    TabStop = false,
                     ScrollBars = ScrollBars.Vertical,
                     RightToLeft = RightToLeft.No,
                     BackColor = Color.White,
                     BorderStyle = BorderStyle.FixedSingle,
                     Font = MilelixTheme.UiFont(9f),
-                    Size = new Size(TextWidth, 110),
+                    // Up to about seven lines show at once; longer text scrolls.
+                    Size = new Size(TextWidth, Math.Min(110, 10 + 16 * lines)),
                     Margin = new Padding(3, 4, 3, 8)
                 });
             }
