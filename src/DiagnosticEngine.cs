@@ -26,7 +26,31 @@ namespace PrilaVia
         /// </summary>
         internal static CommandResult RunCommand(string file, string args, int timeoutMs)
         {
-            throw new NotImplementedException();
+            var info = new System.Diagnostics.ProcessStartInfo(file, args ?? "")
+            {
+                UseShellExecute = false, CreateNoWindow = true,
+                RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            var output = new System.Text.StringBuilder();
+            using (var process = new System.Diagnostics.Process { StartInfo = info })
+            {
+                System.Diagnostics.DataReceivedEventHandler collect = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                process.OutputDataReceived += collect;
+                process.ErrorDataReceived += collect;
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                if (!process.WaitForExit(timeoutMs))
+                {
+                    // A command that hangs is ended, so the caller's step does not hang with it.
+                    try { process.Kill(); } catch (Exception) { }
+                    process.WaitForExit(2000);
+                    lock (output) return new CommandResult { ExitCode = -1, Output = output.ToString(), TimedOut = true };
+                }
+                // The parameterless wait lets the asynchronous readers reach the end of the output.
+                process.WaitForExit();
+                lock (output) return new CommandResult { ExitCode = process.ExitCode, Output = output.ToString() };
+            }
         }
 
         /// <summary>
@@ -34,7 +58,50 @@ namespace PrilaVia
         /// </summary>
         internal static List<MilelixInstallationInfo> FindInstalledApplicationsStrict()
         {
-            throw new NotImplementedException();
+            var found = new List<MilelixInstallationInfo>();
+            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+            foreach (var hive in new[] { Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryHive.CurrentUser })
+            {
+                foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
+                {
+                    using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
+                    using (var list = root.OpenSubKey(uninstall))
+                    {
+                        if (list == null) continue;
+                        foreach (string name in list.GetSubKeyNames())
+                        {
+                            using (var entry = list.OpenSubKey(name))
+                            {
+                                string display = entry == null ? null : entry.GetValue("DisplayName") as string;
+                                // Strict: the app's own name, optionally followed by a version or an
+                                // architecture, never a name that merely contains it.
+                                if (display == null || !System.Text.RegularExpressions.Regex.IsMatch(display.Trim(),
+                                    @"\AMilelixDesk(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
+                                    System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                                string version = entry.GetValue("DisplayVersion") as string;
+                                string hiveName = hive == Microsoft.Win32.RegistryHive.LocalMachine ? "HKLM" : "HKCU";
+                                // The two views of one key (HKCU, or a 32-bit Windows) are the same entry.
+                                if (found.Exists(i => i.RegistryHive == hiveName && string.Equals(i.RegistryKeyName, name, StringComparison.OrdinalIgnoreCase))) continue;
+                                Guid code;
+                                found.Add(new MilelixInstallationInfo
+                                {
+                                    DisplayText = display.Trim() + (string.IsNullOrWhiteSpace(version) ? "" : " " + version.Trim()),
+                                    DisplayVersion = version,
+                                    ParsedVersion = MilelixInstallationInfo.ParseVersion(version),
+                                    ProductCode = Guid.TryParseExact(name, "B", out code) ? code.ToString("B").ToUpperInvariant() : null,
+                                    RegistryKeyName = name,
+                                    UninstallString = entry.GetValue("UninstallString") as string,
+                                    QuietUninstallString = entry.GetValue("QuietUninstallString") as string,
+                                    InstallLocation = entry.GetValue("InstallLocation") as string,
+                                    RegistryHive = hiveName,
+                                    RegistryView = view == Microsoft.Win32.RegistryView.Registry64 ? "64" : "32"
+                                });
+                            }
+                        }
+                    }
+                }
+            }
+            return found;
         }
 
         /// <summary>
@@ -42,7 +109,16 @@ namespace PrilaVia
         /// </summary>
         internal static MilelixUpdatePlan CreateManualReinstallPlan(bool fromSite)
         {
-            throw new NotImplementedException();
+            bool x64 = UnifiedUpdate.TargetX64 ?? Environment.Is64BitOperatingSystem;
+            bool multiUser = UnifiedUpdate.RequireServerEdition;
+            string link = UnifiedSiteUpdate.Link(x64, multiUser);
+            if (link == null) throw new InvalidOperationException("سایت درسان برای این نوع ویندوز (۳۲ بیتی، چندکاربره) فایل نصبی منتشر نکرده است.");
+            if (!fromSite) return MilelixUpdatePlan.For(link, null, false, x64);
+            // The site's link redirects to the newest release; its version becomes the floor the
+            // downloaded package is held to.
+            SiteRelease site = UnifiedSiteUpdate.Discover(new InstallerHttpTransport(15000).OpenWithoutRedirect, x64, multiUser);
+            MilelixUpdatePlan plan = MilelixUpdatePlan.For(site.Url ?? link, MilelixInstallationInfo.ParseVersion(site.Version), true, x64);
+            return plan;
         }
     }
 }

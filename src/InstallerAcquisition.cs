@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace PrilaVia
 {
@@ -7,16 +8,32 @@ namespace PrilaVia
     {
         internal bool Reused;
         internal InstallerDownloadRecord Record;
+        readonly string root;
+        // Held open, sharing reads only, until Dispose: the file checked is the file that runs,
+        // nothing can replace it in between.
+        FileStream held;
+
+        internal InstallerAcquisition(string path, string root, InstallerDownloadRecord record, bool reused)
+        {
+            this.root = root;
+            Record = record;
+            Reused = reused;
+            held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        }
 
         /// Stores the acquired file in the cache once the package has been validated.
         internal void CommitValidated(bool validated)
         {
-            throw new NotImplementedException();
+            // A reused copy is already in the cache; an unvalidated one never goes in.
+            if (!validated || Reused) return;
+            if (held == null) throw new ObjectDisposedException("InstallerAcquisition");
+            held.Position = 0;
+            InstallerCache.Store(root, held, Record);
         }
 
         public void Dispose()
         {
-            throw new NotImplementedException();
+            if (held != null) { held.Dispose(); held = null; }
         }
     }
 }

@@ -8,7 +8,10 @@ namespace PrilaVia
         /// Throws when the process does not run as administrator.
         internal static void RequireAdministrator()
         {
-            throw new NotImplementedException();
+            if (!UnifiedProgram.IsAdmin())
+            {
+                throw new UnauthorizedAccessException("این کار به دسترسی مدیر (Administrator) نیاز دارد؛ ابزار را با «Run as administrator» دوباره اجرا کنید.");
+            }
         }
     }
 }

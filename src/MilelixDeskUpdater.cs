@@ -25,7 +25,53 @@ namespace PrilaVia
         /// Reads and checks the installer's product name, version and signature.
         internal static MilelixPackageInfo InspectPackage(string path, bool exe, Version minimumVersion, bool requireAuthenticodeSignature)
         {
-            throw new NotImplementedException();
+            var package = new MilelixPackageInfo();
+            // The signature is judged before the package itself is opened for reading.
+            bool signatureChecked = false;
+            try
+            {
+                int trust = MilelixRescueNative.VerifyTrust(path);
+                signatureChecked = true;
+                package.SignatureStatus = trust == 0 ? MilelixPackageInfo.Valid
+                    : trust == unchecked((int)0x800B0100) ? "NotSigned" : "Invalid (0x" + trust.ToString("X8") + ")";
+            }
+            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
+            {
+                package.SignatureStatus = "NotChecked (wintrust.dll: " + error.GetType().Name + ")";
+            }
+            try { package.Signer = MilelixRescueNative.SignerName(path); }
+            catch (Exception) { package.Signer = null; }
+            if (requireAuthenticodeSignature && package.SignatureStatus != MilelixPackageInfo.Valid)
+            {
+                throw new InvalidOperationException(signatureChecked
+                    ? "امضای دیجیتال فایل نصب معتبر نیست (" + package.SignatureStatus + ")."
+                    : "امضای دیجیتال فایل نصب بررسی نشد: WinVerifyTrust (wintrust.dll) روی این سیستم در دسترس نیست.");
+            }
+            if (exe)
+            {
+                var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+                package.ProductName = info.ProductName;
+                package.VersionText = MilelixInstallationInfo.ParseVersion(info.ProductVersion) != null ? info.ProductVersion : info.FileVersion;
+            }
+            else
+            {
+                try
+                {
+                    package.ProductName = MilelixRescueNative.Property(path, "ProductName");
+                    package.VersionText = MilelixRescueNative.Property(path, "ProductVersion");
+                }
+                catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
+                {
+                    throw new InvalidOperationException("نسخهٔ بستهٔ MSI خوانده نشد و قدیمی‌تر نبودنش بررسی نشد: جدول Property با msi.dll خوانده می‌شود و msi.dll روی این سیستم در دسترس نیست (" + error.GetType().Name + ").");
+                }
+            }
+            package.VersionText = package.VersionText == null ? null : package.VersionText.Trim();
+            package.Version = MilelixInstallationInfo.ParseVersion(package.VersionText);
+            if (package.Version == null)
+                throw new InvalidOperationException("نسخهٔ فایل نصب خوانده نشد" + (string.IsNullOrEmpty(package.VersionText) ? "." : ": «" + package.VersionText + "»."));
+            if (minimumVersion != null && package.Version.CompareTo(MilelixInstallationInfo.ParseVersion(minimumVersion.ToString())) < 0)
+                throw new InvalidOperationException("نسخهٔ فایل نصب (" + package.VersionText + ") از نسخهٔ لازم (" + minimumVersion + ") قدیمی‌تر است؛ نسخهٔ پایین‌تر نصب نمی‌شود.");
+            return package;
         }
 
         internal static List<UninstallCommand> BuildUninstallCommands(IEnumerable<MilelixInstallationInfo> installations)
@@ -36,29 +82,85 @@ namespace PrilaVia
         /// Runs a program and waits for it, returning its exit code.
         internal static int RunElevated(string fileName, string arguments, int timeoutMs, string description, Action<string> log)
         {
-            throw new NotImplementedException();
+            var info = new System.Diagnostics.ProcessStartInfo(fileName, arguments ?? "");
+            // An administrator runs the program directly; otherwise Windows asks for elevation.
+            if (UnifiedProgram.IsAdmin()) { info.UseShellExecute = false; info.CreateNoWindow = true; }
+            else { info.UseShellExecute = true; info.Verb = "runas"; }
+            if (log != null) log("Run (" + description + "): " + fileName + " " + arguments);
+            System.Diagnostics.Process process;
+            try { process = System.Diagnostics.Process.Start(info); }
+            catch (System.ComponentModel.Win32Exception error) when (error.NativeErrorCode == 1223)
+            {
+                throw new InvalidOperationException("اجازهٔ دسترسی مدیر برای «" + description + "» داده نشد.");
+            }
+            if (process == null) throw new InvalidOperationException("«" + description + "» اجرا نشد: " + fileName);
+            using (process)
+            {
+                // An installer still running is not killed: stopping it halfway would leave the
+                // product half-installed.
+                if (!process.WaitForExit(timeoutMs))
+                    throw new TimeoutException("«" + description + "» پس از " + timeoutMs / 60000 + " دقیقه هنوز تمام نشده است.");
+                if (log != null) log("Run (" + description + ") exit=" + process.ExitCode);
+                return process.ExitCode;
+            }
         }
 
         internal static string QuoteWindowsArgument(string argument)
         {
-            throw new NotImplementedException();
+            // The rules CommandLineToArgvW reads back: quotes only when needed, backslashes doubled
+            // before a quote and at the end, embedded quotes escaped.
+            if (string.IsNullOrEmpty(argument)) return "\"\"";
+            if (argument.IndexOfAny(new[] { ' ', '\t', '\n', '\v', '"' }) < 0) return argument;
+            var quoted = new System.Text.StringBuilder("\"");
+            int slashes = 0;
+            foreach (char c in argument)
+            {
+                if (c == '\\') { slashes++; continue; }
+                quoted.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
+                slashes = 0;
+                quoted.Append(c);
+            }
+            return quoted.Append('\\', slashes * 2).Append('"').ToString();
         }
 
         internal static bool IsSuccessfulInstallerExitCode(int code, bool rebootIsFailure)
         {
-            throw new NotImplementedException();
+            // 3010 (restart needed) and 1641 (restart started) are successes that need a restart.
+            return code == 0 || (!rebootIsFailure && (code == 3010 || code == 1641));
         }
 
         /// The message for a failed installer run, naming its exit code, the installer and the log.
         internal static string InstallFailedMessage(int code, string installerPath, string logPath)
         {
-            throw new NotImplementedException();
+            string meaning = InstallerExitMeaning(code);
+            return "نصب‌کننده با کد " + code + (meaning == null ? "" : " (" + meaning + ")") + " پایان یافت."
+                + "\r\nفایل نصب: " + installerPath
+                + (string.IsNullOrEmpty(logPath) ? "" : "\r\nگزارش نصب: " + logPath);
         }
 
         /// What an installer exit code means, or null when it is not a known code.
         internal static string InstallerExitMeaning(int code)
         {
-            throw new NotImplementedException();
+            switch (code)
+            {
+                case 0: return "موفق";
+                case 1601: return "سرویس Windows Installer در دسترس نیست";
+                case 1602: return "نصب به دست کاربر لغو شد";
+                case 1603: return "خطای جدی در هنگام نصب";
+                case 1605: return "این محصول نصب نیست";
+                case 1612: return "منبع نصب در دسترس نیست";
+                case 1618: return "نصب دیگری در حال اجراست";
+                case 1619: return "فایل نصب باز نشد";
+                case 1620: return "فایل نصب معتبر نیست";
+                case 1622: return "فایل گزارش نصب باز نشد";
+                case 1625: return "سیاست سیستم این نصب را منع کرده است";
+                case 1633: return "این بسته برای این نوع ویندوز نیست";
+                case 1638: return "نسخهٔ دیگری از این محصول نصب است";
+                case 1639: return "فرمان نصب نادرست است";
+                case 1641: return "نصب شد و ویندوز در حال راه‌اندازی دوباره است";
+                case 3010: return "نصب شد؛ راه‌اندازی دوبارهٔ ویندوز لازم است";
+                default: return null;
+            }
         }
     }
 }

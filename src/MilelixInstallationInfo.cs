@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace PrilaVia
 {
@@ -15,5 +16,15 @@ namespace PrilaVia
         internal string InstallLocation;
         internal string RegistryHive;
         internal string RegistryView;
+
+        /// The leading dotted number of a version text, missing fields counted as zero (so
+        /// "1.4.2" and "1.4.2.0" compare equal); null when there is none.
+        internal static Version ParseVersion(string text)
+        {
+            Match m = Regex.Match(text ?? "", @"\A\s*v?(\d{1,9})\.(\d{1,9})(?:\.(\d{1,9}))?(?:\.(\d{1,9}))?");
+            if (!m.Success) return null;
+            Func<int, int> field = i => m.Groups[i].Success ? int.Parse(m.Groups[i].Value) : 0;
+            return new Version(field(1), field(2), field(3), field(4));
+        }
     }
 }
