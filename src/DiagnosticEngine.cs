@@ -112,13 +112,21 @@ namespace PrilaVia
             bool x64 = UnifiedUpdate.TargetX64 ?? Environment.Is64BitOperatingSystem;
             bool multiUser = UnifiedUpdate.RequireServerEdition;
             string link = UnifiedSiteUpdate.Link(x64, multiUser);
-            if (link == null) throw new InvalidOperationException("سایت درسان برای این نوع ویندوز (۳۲ بیتی، چندکاربره) فایل نصبی منتشر نکرده است.");
-            if (!fromSite) return MilelixUpdatePlan.For(link, null, false, x64);
-            // The site's link redirects to the newest release; its version becomes the floor the
-            // downloaded package is held to.
-            SiteRelease site = UnifiedSiteUpdate.Discover(new InstallerHttpTransport(15000).OpenWithoutRedirect, x64, multiUser);
-            MilelixUpdatePlan plan = MilelixUpdatePlan.For(site.Url ?? link, MilelixInstallationInfo.ParseVersion(site.Version), true, x64);
-            return plan;
+            if (link == null) throw new InvalidOperationException("سایت درسان برای ویندوز ۳۲ بیتی چندکاربره فایل نصبی منتشر نکرده است.");
+            // From the site, the link's redirect names the newest release; its version becomes the
+            // floor the downloaded package is held to. Otherwise the link's package is taken as it is.
+            SiteRelease site = fromSite ? UnifiedSiteUpdate.Discover(new InstallerHttpTransport(15000).OpenWithoutRedirect, x64, multiUser) : null;
+            string url = site != null && !string.IsNullOrWhiteSpace(site.Url) ? site.Url : link;
+            var plan = new MilelixUpdatePlan
+            {
+                InstallerUrl = url,
+                InstallerFileName = System.IO.Path.GetFileName(new Uri(url).AbsolutePath),
+                MinimumVersion = site == null ? null : MilelixInstallationInfo.ParseVersion(site.Version),
+                ArchitectureLabel = (x64 ? "x86_64" : "x86") + (multiUser ? " server" : ""),
+                RequireAuthenticodeSignature = true,
+                SiteRelease = site != null
+            };
+            return plan.AddInstalled();
         }
     }
 }

@@ -65,7 +65,8 @@ namespace PrilaVia
                     throw new InvalidOperationException("نسخهٔ بستهٔ MSI خوانده نشد و قدیمی‌تر نبودنش بررسی نشد: جدول Property با msi.dll خوانده می‌شود و msi.dll روی این سیستم در دسترس نیست (" + error.GetType().Name + ").");
                 }
             }
-            package.VersionText = package.VersionText == null ? null : package.VersionText.Trim();
+            // Build metadata after '+' is not part of the version.
+            package.VersionText = package.VersionText == null ? null : package.VersionText.Split('+')[0].Trim();
             package.Version = MilelixInstallationInfo.ParseVersion(package.VersionText);
             if (package.Version == null)
                 throw new InvalidOperationException("نسخهٔ فایل نصب خوانده نشد" + (string.IsNullOrEmpty(package.VersionText) ? "." : ": «" + package.VersionText + "»."));

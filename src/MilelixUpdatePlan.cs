@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 
 namespace PrilaVia
 {
@@ -19,33 +17,20 @@ namespace PrilaVia
         internal bool SiteRelease;
         internal bool ResetRandomId;
 
-        /// A plan for the package at url, with the installed copies found now: those with a way
-        /// to remove them (a product code or an uninstall command) are replaced, the others are
-        /// only stopped and kept in mind (unresolved). minimum is the lowest package version accepted.
-        internal static MilelixUpdatePlan For(string url, Version minimum, bool siteRelease, bool x64)
+        /// Adds the installed copies found now: those with a way to remove them (a product code
+        /// or an uninstall command) are replaced, the others are only stopped and kept in mind.
+        /// An unset DetectedVersion becomes the newest version found.
+        internal MilelixUpdatePlan AddInstalled()
         {
-            Uri uri;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) throw new InvalidDataException("نشانی فایل نصب معتبر نیست: " + url);
-            var plan = new MilelixUpdatePlan
-            {
-                InstallerUrl = url,
-                InstallerFileName = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath)),
-                MinimumVersion = minimum,
-                ArchitectureLabel = x64 ? "x86_64" : "x86",
-                RequireAuthenticodeSignature = true,
-                SiteRelease = siteRelease
-            };
-            if (string.IsNullOrWhiteSpace(plan.InstallerFileName) || plan.InstallerFileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                throw new InvalidDataException("نام فایل نصب در نشانی معتبر نیست: " + url);
+            bool detect = DetectedVersion == null;
+            Version newest = null;
             foreach (MilelixInstallationInfo found in DiagnosticEngine.FindInstalledApplicationsStrict())
             {
                 bool removable = found.ProductCode != null || !string.IsNullOrWhiteSpace(found.UninstallString) || !string.IsNullOrWhiteSpace(found.QuietUninstallString);
-                (removable ? plan.OldInstallations : plan.UnresolvedInstallations).Add(found);
+                (removable ? OldInstallations : UnresolvedInstallations).Add(found);
+                if (detect && found.ParsedVersion != null && (newest == null || found.ParsedVersion > newest)) { newest = found.ParsedVersion; DetectedVersion = found.DisplayVersion; }
             }
-            MilelixInstallationInfo newest = plan.OldInstallations.Concat(plan.UnresolvedInstallations)
-                .Where(i => i.ParsedVersion != null).OrderByDescending(i => i.ParsedVersion).FirstOrDefault();
-            plan.DetectedVersion = newest == null ? null : newest.DisplayVersion;
-            return plan;
+            return this;
         }
     }
 }
