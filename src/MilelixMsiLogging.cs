@@ -13,7 +13,7 @@ namespace PrilaVia
         {
             string folder = MilelixMsiReport.SourceFolders().First();
             Directory.CreateDirectory(folder);
-            return Path.Combine(folder, "msi-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".log");
+            return Path.Combine(folder, "msi-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".log");
         }
 
         /// Install the package with progress shown, no restart, and a verbose log.
