@@ -7,23 +7,26 @@ namespace PrilaVia
     internal sealed class NativeIncomingOps : IIncomingOps
     {
         private readonly Action<string> log;
+        // The same production operations the echo and old-server steps use, with their own backup folder name.
+        private readonly NativeEchoOps echo;
 
         internal NativeIncomingOps(Action<string> log)
         {
-            this.log = log;
+            this.log = log ?? (t => { });
+            echo = new NativeEchoOps(this.log, "IncomingLimits");
         }
 
-        public string AppVersion() { throw new NotImplementedException(); }
-        public string Executable() { throw new NotImplementedException(); }
-        public List<AppConfigLocation> Locations() { throw new NotImplementedException(); }
-        public byte[] Key() { throw new NotImplementedException(); }
-        public byte[] Read(string path) { throw new NotImplementedException(); }
-        public void Write(string path, byte[] data) { throw new NotImplementedException(); }
-        public string Backup(IList<AppConfigLocation> files) { throw new NotImplementedException(); }
-        public CommandResult RunOption(string executable, string arguments) { throw new NotImplementedException(); }
-        public CommandResult RunOptionAsSystem(string executable, string arguments) { throw new NotImplementedException(); }
-        public bool Administrator { get { throw new NotImplementedException(); } }
-        public void Wait(int milliseconds) { throw new NotImplementedException(); }
-        public void Log(string text) { throw new NotImplementedException(); }
+        public string AppVersion() { return echo.AppVersion(); }
+        public string Executable() { return echo.Executable(); }
+        public List<AppConfigLocation> Locations() { return echo.Locations(); }
+        public byte[] Key() { return echo.Key(); }
+        public byte[] Read(string path) { return echo.Read(path); }
+        public void Write(string path, byte[] data) { echo.Write(path, data); }
+        public string Backup(IList<AppConfigLocation> files) { return echo.Backup(files); }
+        public CommandResult RunOption(string executable, string arguments) { return echo.RunOption(executable, arguments); }
+        public CommandResult RunOptionAsSystem(string executable, string arguments) { return echo.RunOptionAsSystem(executable, arguments); }
+        public bool Administrator { get { return echo.Administrator; } }
+        public void Wait(int milliseconds) { echo.Wait(milliseconds); }
+        public void Log(string text) { log(text); }
     }
 }
