@@ -289,7 +289,9 @@ namespace PrilaVia
             ops.Log("Incoming limits: backup " + backup);
             Dictionary<string, string> wanted = resets(Primary(needing) ?? needing[0]);
             // Through the client first, so its running service takes the values; as SYSTEM once it asks for privileges.
-            string executable = ops.Executable();
+            string executable = null;
+            try { executable = ops.Executable(); }
+            catch (Exception e) { ops.Log("Client program not found: " + e.GetBaseException().Message); }
             if (!string.IsNullOrEmpty(executable))
             {
                 bool system = false;
@@ -306,8 +308,9 @@ namespace PrilaVia
                         + (result == null ? "-" : result.ExitCode.ToString(CultureInfo.InvariantCulture)) + "; output=" + (result == null ? "" : (result.Output ?? "").Trim()));
                 }
             }
+            // The client may write a moment after its run; without a run one read is enough.
             List<Copy> latest = copies;
-            for (int attempt = 0; attempt < 6; attempt++)
+            for (int attempt = 0; attempt < (string.IsNullOrEmpty(executable) ? 1 : 6); attempt++)
             {
                 latest = ReadCopies(ops, key);
                 if (!latest.Any(c => resets(c).Count > 0)) break;
