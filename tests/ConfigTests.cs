@@ -202,6 +202,52 @@ namespace PrilaVia.Tests
             Assert.Equal("password = 'p'\n\n[options]\nnew-key = ''\n", MilelixAppConfig.SetOption("password = 'p'\n", "new-key", "", out changed));
         }
 
+        sealed class FakeCards : ICloneMacOps
+        {
+            internal readonly List<string> Steps = new List<string>();
+            internal byte[] Mac = { 2, 0, 0, 0, 0, 9 };
+            internal bool ExportFails;
+            public List<MacCard> Cards()
+            {
+                return new List<MacCard> { new MacCard { Id = "{0}", Name = "none", Mac = new byte[6] }, new MacCard { Id = "{1}", Name = "Ethernet", Mac = Mac, MacText = MilelixCloneMac.Text(Mac) } };
+            }
+            public string ClassKey(MacCard card) { return MilelixCloneMac.ClassRoot + "\\0007"; }
+            public string Override(string classKey) { return Steps.Contains("remove") ? null : "020000000009"; }
+            public string Model() { return "Vendor Virtual Machine"; }
+            public void Export(string classKey, string file) { Steps.Add("export"); if (ExportFails) throw new IOException("denied"); File.WriteAllText(file, "REGEDIT4"); }
+            public void RemoveOverride(string classKey) { Steps.Add("remove"); }
+            public void Restart(MacCard card) { Steps.Add("restart " + card.Name); Mac = new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55 }; }
+            public void Wait(int milliseconds) { }
+            public void Log(string text) { }
+        }
+
+        [Fact]
+        public void ManualCardAddressIsRemovedOnlyAfterItsBackup()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "clonemac-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                var ops = new FakeCards { ExportFails = true };
+                var state = MilelixCloneMac.Assess(ops);
+                Assert.True(state.Applies);
+                Assert.Equal("Ethernet", state.Card.Name);
+                Assert.Equal("020000000009", state.Override);
+                Assert.Equal("Vendor Virtual Machine", state.VmModel);
+                var refused = MilelixCloneMac.Fix(ops, state, folder);
+                Assert.False(refused.Done);
+                Assert.Equal(new[] { "export" }, ops.Steps);
+                ops.ExportFails = false;
+                var done = MilelixCloneMac.Fix(ops, state, folder);
+                Assert.True(done.Done);
+                Assert.Equal(new[] { "export", "export", "remove", "restart Ethernet" }, ops.Steps);
+                Assert.True(File.Exists(done.Backup));
+                Assert.Equal("00-11-22-33-44-55", done.NewMac);
+                Assert.Equal("788229205", done.NewId);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
         [Theory]
         [InlineData("00-00-00-00-00-01", "100000001")]
         [InlineData("00-11-22-33-44-55", "788229205")]
