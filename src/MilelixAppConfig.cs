@@ -194,7 +194,9 @@ namespace PrilaVia
             if (!string.IsNullOrEmpty(windows))
             {
                 Add(list, Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming"), "سرویس (LocalService)", true);
-                Add(list, Path.Combine(windows, "System32", "config", "systemprofile", "AppData", "Roaming"), "سرویس (SYSTEM)", true);
+                // A 32-bit process sees SysWOW64 through "System32"; "Sysnative" is the real one.
+                string system32 = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
+                Add(list, Path.Combine(windows, system32, "config", "systemprofile", "AppData", "Roaming"), "سرویس (SYSTEM)", true);
                 Add(list, Path.Combine(windows, "SysWOW64", "config", "systemprofile", "AppData", "Roaming"), "سرویس (SYSTEM، ۳۲ بیتی)", true);
             }
             string user = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
