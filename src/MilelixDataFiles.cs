@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Security.AccessControl;
 using System.Security.Principal;
 
 namespace PrilaVia
@@ -28,25 +31,73 @@ namespace PrilaVia
         /// Throws when the path is not a plain file (for example a link or a reparse point).
         internal static void RequirePlainPath(string path)
         {
-            throw new NotImplementedException();
+            // The file and every folder above it are checked: a junction higher up redirects the
+            // write just as well as a link on the file itself.
+            for (string current = Path.GetFullPath(path); !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
+            {
+                if (!File.Exists(current) && !Directory.Exists(current)) continue;
+                if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0)
+                {
+                    throw new IOException("مسیر «" + current + "» پیوند یا نقطهٔ اتصال است؛ روی آن چیزی نوشته یا پاک نمی‌شود.");
+                }
+            }
+        }
+
+        /// The tool's own data folder (backups, pending markers, work folders).
+        internal static string ToolFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Milelix", "Unified"); }
         }
 
         /// The MilelixDesk data folders on this machine.
         internal static List<MilelixDataRoot> Roots()
         {
-            throw new NotImplementedException();
+            // Roaming-0 is the service's profile (where the installed service keeps its config),
+            // Roaming-1 the older system-profile location, User the account running this tool.
+            // A base folder Windows does not name gives no root rather than a relative path.
+            List<MilelixDataRoot> roots = new List<MilelixDataRoot>();
+            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string user = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            if (!string.IsNullOrEmpty(windows))
+            {
+                roots.Add(new MilelixDataRoot { Key = "Roaming-0", Path = Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming", "MilelixDesk") });
+                roots.Add(new MilelixDataRoot { Key = "Roaming-1", Path = Path.Combine(windows, "System32", "config", "systemprofile", "AppData", "Roaming", "MilelixDesk") });
+            }
+            if (!string.IsNullOrEmpty(user)) { roots.Add(new MilelixDataRoot { Key = "User", Path = Path.Combine(user, "MilelixDesk") }); }
+            return roots;
         }
 
         /// Creates a new folder only this user and administrators can open, and returns its path.
         internal static string NewPrivateFolder(string name)
         {
-            throw new NotImplementedException();
+            return NewPrivateFolder(name, null);
         }
 
         /// Same, for the user with the given SID (null: the current user).
         internal static string NewPrivateFolder(string name, string userSid)
         {
-            throw new NotImplementedException();
+            // Inheritance from the parent is cut, so only SYSTEM, Administrators and the user
+            // hold the folder; the ACL is given at creation, never added afterwards.
+            DirectorySecurity security = new DirectorySecurity();
+            security.SetAccessRuleProtection(true, false);
+            List<string> sids = new List<string> { "S-1-5-18", "S-1-5-32-544" };
+            string user = userSid;
+            // This tool runs elevated, so the current user also reaches the folder through
+            // Administrators when its own account cannot be named here.
+            if (user == null) { try { user = CurrentSid(); } catch (Exception) { } }
+            if (!string.IsNullOrWhiteSpace(user)) { sids.Add(user.Trim()); }
+            foreach (string sid in sids)
+            {
+                security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid), FileSystemRights.FullControl,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            }
+            Directory.CreateDirectory(ToolFolder);
+            string stamp = name + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
+            // A folder made earlier in the same second is never reused: the next free number is.
+            string path = Path.Combine(ToolFolder, stamp);
+            for (int n = 2; Directory.Exists(path); n++) { path = Path.Combine(ToolFolder, stamp + "-" + n); }
+            Directory.CreateDirectory(path, security);
+            return path;
         }
     }
 }

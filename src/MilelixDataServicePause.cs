@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using Microsoft.Win32;
 
 namespace PrilaVia
 {
@@ -8,6 +12,8 @@ namespace PrilaVia
     {
         readonly List<string> roots;
         readonly Action<string> log;
+        // The services this pause stopped, in order; Pause may run again and adds each once.
+        readonly List<string> stopped = new List<string>();
 
         /// When true, Dispose leaves the paused services stopped instead of starting them again.
         internal bool PreserveStopped;
@@ -22,18 +28,71 @@ namespace PrilaVia
 
         internal void Pause()
         {
-            throw new NotImplementedException();
+            // Every matching service is tried; the ones that did not stop are reported together.
+            List<string> failures = new List<string>();
+            foreach (ServiceController service in ServiceController.GetServices())
+            {
+                using (service)
+                {
+                    string name = service.ServiceName;
+                    try
+                    {
+                        string program = ProgramOf(name);
+                        if (program == null || !roots.Any(r => MilelixCleanInstall.Under(program, r))) continue;
+                        if (service.Status == ServiceControllerStatus.Stopped) continue;
+                        MilelixSelfStops.Mark("stop service " + name + " for the install");
+                        if (service.Status != ServiceControllerStatus.StopPending) { service.Stop(); }
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                        if (!stopped.Contains(name)) { stopped.Add(name); }
+                        log("Service stopped for the install: " + name + " (" + program + ")");
+                    }
+                    catch (Exception ex) { failures.Add(name + ": " + ex.GetBaseException().Message); }
+                }
+            }
+            if (failures.Count > 0) { throw new IOException("سرویس درسان‌دسک متوقف نشد: " + string.Join("؛ ", failures.ToArray())); }
         }
 
         public void Dispose()
         {
-            throw new NotImplementedException();
+            // The list is emptied either way, so a second Dispose does nothing.
+            if (PreserveStopped)
+            {
+                if (stopped.Count > 0) { log("Services left stopped: " + string.Join(", ", stopped.ToArray())); }
+                stopped.Clear();
+                return;
+            }
+            foreach (string name in stopped)
+            {
+                try
+                {
+                    using (ServiceController service = new ServiceController(name))
+                    {
+                        if (service.Status != ServiceControllerStatus.Running && service.Status != ServiceControllerStatus.StartPending) { service.Start(); }
+                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                        log("Service started again: " + name);
+                    }
+                }
+                catch (Exception ex) { RestoreFailures.Add(name + ": " + ex.GetBaseException().Message); }
+            }
+            stopped.Clear();
         }
 
         /// Throws when a MilelixDesk process is still running.
         internal static void RequireNoRunningMilelix()
         {
-            throw new NotImplementedException();
+            List<RunningMilelixProcess> running = new NativeMilelixProcessOperations(new List<MilelixInstallationInfo>(), delegate { }).Find();
+            if (running.Count > 0) { throw new InvalidOperationException("درسان‌دسک هنوز در حال اجراست: " + MilelixProcessCloser.Describe(running)); }
+        }
+
+        /// The program file a service runs, from its ImagePath; null when it has none.
+        static string ProgramOf(string service)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
+            {
+                string image = key == null ? null : key.GetValue("ImagePath") as string;
+                string arguments;
+                return image == null ? null : MilelixCleanInstall.ProgramOf(Environment.ExpandEnvironmentVariables(image), out arguments);
+            }
         }
     }
 }

@@ -1,20 +1,116 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
 
 namespace PrilaVia
 {
     /// Finds and removes registry leftovers of old MilelixDesk installations.
     internal static class MilelixRegistryCleanup
     {
+        const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+
         internal static RegistryCleanupScan Scan(IEnumerable<MilelixInstallationInfo> installations, bool includeUnrelated)
         {
-            throw new NotImplementedException();
+            RegistryCleanupScan scan = new RegistryCleanupScan();
+            List<MilelixInstallationInfo> candidates = (installations ?? Enumerable.Empty<MilelixInstallationInfo>()).Where(i => i != null).ToList();
+            // Unrelated entries: MilelixDesk Uninstall entries that none of the given installations names.
+            List<MilelixInstallationInfo> unrelated = includeUnrelated ? UninstallEntries().Where(u => !candidates.Any(c => SameKey(c, u))).ToList() : new List<MilelixInstallationInfo>();
+            foreach (MilelixInstallationInfo installation in candidates.Concat(unrelated))
+            {
+                string reason = Leftover(installation, File.Exists, MilelixMsiRegistration.FolderHasApp);
+                if (reason == null) continue;
+                RegistryCleanupScan.Entry entry = UninstallEntry(installation);
+                if (entry == null) continue;
+                entry.Description = (installation.DisplayText ?? installation.RegistryKeyName) + ": " + reason;
+                // An unrelated entry is removed on its own and leaves no installation behind it.
+                entry.Installation = candidates.Contains(installation) ? installation : null;
+                scan.Entries.Add(entry);
+                scan.Notes.Add("Registry leftover: " + entry.Hive + "\\" + entry.Key + " (" + entry.View + "); " + reason);
+            }
+            return scan;
+        }
+
+        /// Why the installation's Uninstall entry is a leftover, or null when it is not: a Windows
+        /// Installer product goes through msiexec instead; otherwise the entry is a leftover when
+        /// its uninstaller is gone and its folder no longer holds the program.
+        internal static string Leftover(MilelixInstallationInfo installation, Func<string, bool> fileExists, Func<string, bool> folderHasApp)
+        {
+            string command = installation.QuietUninstallString ?? installation.UninstallString;
+            if (MilelixUpgradeFirst.Code(installation.ProductCode) != null || (command ?? "").IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0) return null;
+            string arguments;
+            string program = MilelixCleanInstall.ProgramOf(command, out arguments);
+            // A bare program name is looked up through PATH when it runs: nothing to judge here.
+            if (program != null && (!Path.IsPathRooted(program) || fileExists(program))) return null;
+            if (!string.IsNullOrWhiteSpace(installation.InstallLocation) && folderHasApp(installation.InstallLocation.Trim().Trim('"'))) return null;
+            return program == null ? "no uninstall command" : "uninstaller missing: " + program;
         }
 
         /// Removes the entries, adding a line to notes for each; returns how many were removed.
         internal static int Execute(List<RegistryCleanupScan.Entry> entries, List<string> notes, bool dryRun)
         {
-            throw new NotImplementedException();
+            int removed = 0;
+            NativeMsiRegistrationOps ops = new NativeMsiRegistrationOps(notes.Add);
+            string backup = null;
+            foreach (RegistryCleanupScan.Entry entry in entries)
+            {
+                if (dryRun) { notes.Add("Would remove: " + entry.Hive + "\\" + entry.Key + " (" + entry.View + ")"); continue; }
+                try
+                {
+                    // Each key is saved to a .reg file before it goes; one backup folder per call.
+                    if (backup == null) { backup = MilelixDataFiles.NewPrivateFolder("RegistryCleanup"); }
+                    ops.Backup(entry, Path.Combine(backup, (removed + 1).ToString("00") + ".reg"));
+                    ops.Delete(entry);
+                    removed++;
+                }
+                catch (Exception ex) { notes.Add("Registry leftover not removed: " + entry.Hive + "\\" + entry.Key + " | " + ex.GetBaseException().Message); }
+            }
+            return removed;
+        }
+
+        /// The installation's own Uninstall key as a cleanup entry, null when it is not known.
+        internal static RegistryCleanupScan.Entry UninstallEntry(MilelixInstallationInfo installation)
+        {
+            if (installation == null || string.IsNullOrWhiteSpace(installation.RegistryKeyName)) return null;
+            string name = installation.RegistryKeyName.Trim().TrimEnd('\\').Split('\\').Last();
+            RegistryCleanupScan.Entry entry = NativeMsiRegistrationOps.Entry(installation.RegistryHive ?? "HKEY_LOCAL_MACHINE", installation.RegistryView ?? "Default", UninstallKey + "\\" + name, "Uninstall " + name);
+            entry.Installation = installation;
+            return entry;
+        }
+
+        static bool SameKey(MilelixInstallationInfo a, MilelixInstallationInfo b)
+        {
+            RegistryCleanupScan.Entry x = UninstallEntry(a), y = UninstallEntry(b);
+            return x != null && y != null && string.Equals(x.Key, y.Key, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Hive, y.Hive, StringComparison.OrdinalIgnoreCase) && string.Equals(x.View, y.View, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// Every MilelixDesk Uninstall entry of both machine views and of the current user.
+        static List<MilelixInstallationInfo> UninstallEntries()
+        {
+            List<MilelixInstallationInfo> found = new List<MilelixInstallationInfo>();
+            foreach (Tuple<RegistryHive, RegistryView> place in new[] { Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry64), Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32), Tuple.Create(RegistryHive.CurrentUser, RegistryView.Default) })
+            {
+                using (RegistryKey hive = RegistryKey.OpenBaseKey(place.Item1, place.Item2))
+                using (RegistryKey uninstall = hive.OpenSubKey(UninstallKey))
+                {
+                    foreach (string name in uninstall == null ? new string[0] : uninstall.GetSubKeyNames())
+                    {
+                        using (RegistryKey key = uninstall.OpenSubKey(name))
+                        {
+                            string display = key == null ? null : key.GetValue("DisplayName") as string;
+                            if (display == null || display.IndexOf("MilelixDesk", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                            found.Add(new MilelixInstallationInfo
+                            {
+                                DisplayText = display, DisplayVersion = key.GetValue("DisplayVersion") as string, RegistryKeyName = name,
+                                UninstallString = key.GetValue("UninstallString") as string, QuietUninstallString = key.GetValue("QuietUninstallString") as string,
+                                InstallLocation = key.GetValue("InstallLocation") as string, RegistryHive = hive.Name, RegistryView = place.Item2.ToString()
+                            });
+                        }
+                    }
+                }
+            }
+            return found;
         }
     }
 }
