@@ -76,9 +76,11 @@ namespace PrilaVia
             foreach (MilelixConfigReceipt.Entry entry in Receipt.Files)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(entry.Path));
+                // A link on the file, or on a folder above a file that is gone, would carry the
+                // write elsewhere.
+                MilelixDataFiles.RequirePlainPath(File.Exists(entry.Path) ? entry.Path : Path.GetDirectoryName(entry.Path));
                 if (File.Exists(entry.Path))
                 {
-                    MilelixDataFiles.RequirePlainPath(entry.Path);
                     if (Sha256(entry.Path) == entry.Sha256) { log("Config unchanged: " + entry.Path); continue; }
                     Directory.CreateDirectory(replaced);
                     File.WriteAllBytes(Path.Combine(replaced, Path.GetFileName(entry.Path)), Read(entry.Path));

@@ -57,7 +57,7 @@ namespace PrilaVia
             // The list is emptied either way, so a second Dispose does nothing.
             if (PreserveStopped)
             {
-                if (stopped.Count > 0) { log("Services left stopped: " + string.Join(", ", stopped.ToArray())); }
+                if (stopped.Count > 0) { log("Paused services not started again by the pause: " + string.Join(", ", stopped.ToArray())); }
                 stopped.Clear();
                 return;
             }

@@ -34,8 +34,8 @@ namespace PrilaVia
             }
             foreach (string[] file in files)
             {
-                if (File.Exists(file[1])) { MilelixDataFiles.RequirePlainPath(file[1]); }
                 Directory.CreateDirectory(Path.GetDirectoryName(file[1]));
+                MilelixDataFiles.RequirePlainPath(File.Exists(file[1]) ? file[1] : Path.GetDirectoryName(file[1]));
                 byte[] data = File.ReadAllBytes(file[0]);
                 File.WriteAllBytes(file[1], data);
                 if (!File.ReadAllBytes(file[1]).SequenceEqual(data)) { throw new IOException("شناسهٔ سرویس بازگردانده نشد: " + file[1]); }
