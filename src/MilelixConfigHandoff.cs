@@ -33,6 +33,9 @@ namespace PrilaVia
                 if (!MilelixCleanInstall.Under(file[0], backup.ConfigFolder)) { throw new InvalidDataException("پروندهٔ config در انتظار به بیرون از پوشهٔ config اشاره می‌کند: " + file[0]); }
                 backup.Receipt.Files.Add(new MilelixConfigReceipt.Entry { Path = file[0], Backup = file[1], Length = length, Sha256 = file[3] });
             }
+            // A kept backup whose copies were since damaged or removed is refused; the next Save
+            // replaces the record.
+            backup.Verify();
             return backup;
         }
 
