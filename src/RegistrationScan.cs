@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace PrilaVia
 {
@@ -82,49 +83,82 @@ namespace PrilaVia
         /// <summary>
         /// Id masked for display (RegistrationLog.MaskId); null when no id was read.
         /// </summary>
-        internal string MaskedId { get { throw new NotImplementedException(); } }
+        internal string MaskedId { get { return RegistrationLog.MaskId(Id); } }
 
         /// <summary>
         /// The latest state in the log is a rejected id.
         /// </summary>
-        internal bool Rejected { get { throw new NotImplementedException(); } }
+        internal bool Rejected
+        {
+            // A rejection (answer or conflict line) later than the last acceptance.
+            get { return LastRejection.HasValue && (!LastAccepted.HasValue || LastRejection.Value > LastAccepted.Value); }
+        }
 
         /// <summary>
         /// The latest state in the log is a registered id.
         /// </summary>
-        internal bool RegisteredNow { get { throw new NotImplementedException(); } }
+        internal bool RegisteredNow
+        {
+            // An acceptance at or after every bad state; equal stamps count as registered.
+            get { return LastAccepted.HasValue && (!LastBad.HasValue || LastAccepted.Value >= LastBad.Value); }
+        }
 
         /// <summary>
         /// Time of the latest bad registration state.
         /// </summary>
-        internal DateTime? LastBad { get { throw new NotImplementedException(); } }
+        internal DateTime? LastBad
+        {
+            // The later of the last rejection and the last "registered=false" status.
+            get
+            {
+                if (!LastRejection.HasValue) return LastStatusNotRegistered;
+                if (!LastStatusNotRegistered.HasValue) return LastRejection;
+                return LastRejection.Value > LastStatusNotRegistered.Value ? LastRejection : LastStatusNotRegistered;
+            }
+        }
 
         /// <summary>
         /// An explicit rejection (rejection answer or id-conflict line) was seen.
         /// </summary>
-        internal bool Explicit { get { throw new NotImplementedException(); } }
+        internal bool Explicit { get { return Rejections > 0 || ConflictLines > 0; } }
 
         /// <summary>
         /// The id servers' replies are being lost on the way to this PC.
         /// </summary>
-        internal bool RepliesLost { get { throw new NotImplementedException(); } }
+        internal bool RepliesLost
+        {
+            // Recent TCP registrations went unanswered and, since the trouble began, no TCP or
+            // peer registration answer came back.
+            get { return TcpNotAnswered > 0 && TcpAnswers == 0 && PeerAnswers == 0; }
+        }
 
         /// <summary>
         /// UDP registration timed out and TCP connected but no TCP registration answer came.
         /// </summary>
-        internal bool UdpBlockedTcpSilent { get { throw new NotImplementedException(); } }
+        internal bool UdpBlockedTcpSilent
+        {
+            // Counted since the last acceptance.
+            get { return UdpTimeoutsSince > 0 && TcpConnectedSince > 0 && TcpRegisteredSince == 0; }
+        }
 
         /// <summary>
         /// The update API announced a latest version older than the installed one.
         /// </summary>
-        internal bool UpdateServerOlder { get { throw new NotImplementedException(); } }
+        internal bool UpdateServerOlder
+        {
+            get
+            {
+                Version current = RegistrationLog.ParseVersion(UpdateCurrent), latest = RegistrationLog.ParseVersion(UpdateLatest);
+                return current != null && latest != null && latest < current;
+            }
+        }
 
         /// <summary>
         /// A log time as text for the findings.
         /// </summary>
         internal static string Stamp(DateTime? time)
         {
-            throw new NotImplementedException();
+            return time.HasValue ? time.Value.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "زمان نامشخص";
         }
     }
 }

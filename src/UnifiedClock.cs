@@ -13,5 +13,6 @@ namespace PrilaVia
         {
             throw new NotImplementedException();
         }
+        internal static TimeVerification Verify() { throw new NotImplementedException(); }
     }
 }
