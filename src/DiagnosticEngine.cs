@@ -283,12 +283,12 @@ namespace PrilaVia
         }
 
         // ---- reach to the servers ----
-        List<string> Options(params string[] keys)
+        // The server options of every readable copy of the app's settings; null when none was read.
+        List<string> Options(List<MilelixIncomingLimits.Copy> copies, params string[] keys)
         {
+            if (copies.Count == 0) return null;
             var values = new List<string>();
-            byte[] key = null;
-            try { key = echoOps.Key(); } catch (Exception ex) { Log("Config key: " + ex.GetBaseException().Message); }
-            foreach (var copy in MilelixIncomingLimits.ReadCopies(echoOps, key).Where(c => c.Readable))
+            foreach (var copy in copies)
                 foreach (var k in keys)
                 {
                     var value = MilelixAppConfig.GetOption(copy.Text, k);
@@ -300,13 +300,17 @@ namespace PrilaVia
         IEnumerable<DiagnosticResult> ReachRows()
         {
             List<string> rendezvous = null, relays = null;
-            var configRead = true;
             try
             {
-                rendezvous = Options("custom-rendezvous-server", "rendezvous-servers", "assigned-rendezvous-servers");
-                relays = Options("relay-server");
+                byte[] key = null;
+                try { key = echoOps.Key(); } catch (Exception ex) { Log("Config key: " + ex.GetBaseException().Message); }
+                var copies = MilelixIncomingLimits.ReadCopies(echoOps, key).Where(c => c.Readable).ToList();
+                rendezvous = Options(copies, "custom-rendezvous-server", "rendezvous-servers", "assigned-rendezvous-servers");
+                relays = Options(copies, "relay-server");
             }
-            catch (Exception ex) { configRead = false; Log("Reach: config unreadable: " + ex.GetBaseException().Message); }
+            catch (Exception ex) { Log("Reach: config unreadable: " + ex.GetBaseException().Message); }
+            // Moved addresses are told apart only when the app's settings were read.
+            var configRead = rendezvous != null;
             LiveServers live = null;
             try { live = LiveSource(); } catch (Exception ex) { Log("Reach: live list: " + ex.GetBaseException().Message); }
             var lines = logText.Split('\n');
