@@ -633,8 +633,9 @@ namespace PrilaVia
 
         IEnumerable<DiagnosticResult> EditionRows()
         {
-            var v = UnifiedEdition.Current();
-            if (!v.Is32) return new[] { Row(EditionTitle, DiagnosticLevel.Ok, v.Message, null) };
+            var facts = UnifiedEdition.Gather();
+            var v = UnifiedEdition.Decide(facts);
+            if (!v.Is32) return new[] { Row(EditionTitle, facts.Installed ? DiagnosticLevel.Ok : DiagnosticLevel.Info, v.Message, null) };
             return new[] { Row(EditionTitle, DiagnosticLevel.Info, v.Message,
                 v.Offer ? "دکمهٔ «نصب نسخهٔ ۶۴ بیتی» نسخهٔ ۶۴ بیتی را با حفظ شناسه و تنظیمات نصب می\u200Cکند." : null) };
         }
