@@ -23,10 +23,17 @@ namespace PrilaVia
         /// Content-Length, or -1 when the server sent none.
         /// </summary>
         internal long ContentLength = -1;
+        /// <summary>
+        /// The server's Date header (UTC), or null when absent; UnifiedClock compares it with the local clock.
+        /// </summary>
+        internal DateTime? Date;
 
         public void Dispose()
         {
-            throw new NotImplementedException();
+            // Closing the body stream also releases the connection of the answer behind it.
+            var body = Body;
+            Body = null;
+            if (body != null) body.Dispose();
         }
     }
 }
