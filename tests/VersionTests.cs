@@ -15,7 +15,7 @@ namespace PrilaVia.Tests
     {
         const string Cdn = "cdn.dorsandesk.ir";
 
-        /// A loopback version API: answers each request with status and body from answer, and keeps the last body it got.
+        /// A loopback version API; keeps the last request body.
         sealed class Api : IDisposable
         {
             readonly HttpListener listener = new HttpListener();
@@ -71,10 +71,10 @@ namespace PrilaVia.Tests
 
         static InstallerHttpResponse Redirect(int status, string location)
         {
-            return new InstallerHttpResponse { Status = status, Location = location, FinalAddress = "https://dorsandesk.ir/download/x" };
+            return new InstallerHttpResponse { Status = status, Location = location };
         }
 
-        /// The operations of a run on a machine with version 1.4.2 installed; Check goes to the real UnifiedUpdate.Check.
+        /// A run on a machine with 1.4.2 installed; Check goes through UnifiedUpdate.Check.
         sealed class Ops : IUnifiedOperations, IUnifiedSiteSource
         {
             internal string Installed = "1.4.2";
@@ -152,11 +152,17 @@ namespace PrilaVia.Tests
         {
             var ops = new Ops();
             UnifiedOutcome result;
-            using (new Api(() => Tuple.Create(200, Api.Json("1.5.0", false, -3600))))
+            var shift = -3600;
+            using (new Api(() => Tuple.Create(200, Api.Json("1.5.0", false, shift))))
             {
                 var skew = Assert.Throws<UnifiedClockSkewException>(() => ops.Check("1.4.2"));
                 Assert.InRange(skew.OffsetSeconds, 3500, 3700);
+                // The scan's clock check reads the offset the version check recorded.
+                Assert.Equal(TimeVerificationState.OffsetTooLarge, UnifiedClock.Verify().State);
                 result = UnifiedFlow.Run(ops, true);
+                shift = 0;
+                ops.Check("1.4.2");
+                Assert.Equal(TimeVerificationState.Verified, UnifiedClock.Verify().State);
             }
             Assert.Equal(1, ops.ClockRepairs);
             Assert.Empty(ops.Installs);
