@@ -176,6 +176,5 @@ namespace PrilaVia
                 return "فرمان w32tm اجرا نشد: " + ex.GetBaseException().Message;
             }
         }
-        internal static TimeVerification Verify() { throw new NotImplementedException(); }
     }
 }
