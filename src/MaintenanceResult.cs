@@ -19,13 +19,15 @@ namespace PrilaVia
         /// <summary>Makes a private folder named for the step and returns its path.</summary>
         internal string CreateFolder(string name)
         {
-            throw new NotImplementedException();
+            Folder = MilelixDataFiles.NewPrivateFolder(name);
+            Log("Step folder: " + Folder);
+            return Folder;
         }
 
         /// <summary>Records one log line.</summary>
         internal void Log(string text)
         {
-            throw new NotImplementedException();
+            Lines.Add(text);
         }
     }
 }

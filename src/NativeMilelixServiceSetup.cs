@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 
 namespace PrilaVia
 {
     /// <summary>Finds and checks the installed client's program file for the service setup.</summary>
     internal sealed class NativeMilelixServiceSetup
     {
+        /// <summary>The client's program file name and the name of its Windows service.</summary>
+        internal const string ProgramName = "MilelixDesk.exe";
+        internal const string ServiceName = "MilelixDesk";
+
         private readonly Action<string> log;
 
         internal NativeMilelixServiceSetup(Action<string> log)
@@ -12,16 +19,66 @@ namespace PrilaVia
             this.log = log;
         }
 
-        /// <summary>The installed client's program file, or null when none is found.</summary>
+        /// <summary>
+        /// The installed client's program file, or null when none is found: the install folders of
+        /// the Uninstall registry first, then the Program Files folders. An elevated caller skips the
+        /// per-user registrations (its HKCU may be another account's, and only a machine-wide copy
+        /// runs a service).
+        /// </summary>
         internal string FindExecutable(bool elevated)
         {
-            throw new NotImplementedException();
+            var candidates = new List<string>();
+            try
+            {
+                foreach (var app in DiagnosticEngine.FindInstalledApplicationsStrict())
+                {
+                    if (elevated && (app.RegistryHive ?? "").IndexOf("USER", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                    string folder = (app.InstallLocation ?? "").Trim().Trim('"');
+                    if (folder.Length > 0) candidates.Add(Path.Combine(folder, ProgramName));
+                }
+            }
+            catch (Exception ex) { log("Uninstall registry not read: " + ex.GetBaseException().Message); }
+            foreach (var root in new[] { Environment.GetEnvironmentVariable("ProgramW6432"),
+                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
+                if (!string.IsNullOrEmpty(root)) candidates.Add(Path.Combine(root, "MilelixDesk", ProgramName));
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var path in candidates)
+            {
+                if (!seen.Add(path)) continue;
+                if (ProductFile(path)) { log("Client program file: " + path); return path; }
+            }
+            log("Client program file not found (" + seen.Count + " places checked).");
+            return null;
         }
 
-        /// <summary>True when the path is a program file of the client.</summary>
+        /// <summary>True when the path is a program file of the client: its name and its product name.</summary>
         internal static bool ProductFile(string path)
         {
-            throw new NotImplementedException();
+            try
+            {
+                if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return false;
+                if (!string.Equals(Path.GetFileName(path), ProgramName, StringComparison.OrdinalIgnoreCase)) return false;
+                string product = (FileVersionInfo.GetVersionInfo(path).ProductName ?? "").Replace(" ", "");
+                return product.IndexOf("MilelixDesk", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch (Exception) { return false; }
+        }
+
+        /// <summary>
+        /// The program file of a command line as services and Run keys store it: a quoted path, or
+        /// an unquoted path up to ".exe". Null when there is none.
+        /// </summary>
+        internal static string ProgramOf(string command)
+        {
+            string text = Environment.ExpandEnvironmentVariables((command ?? "").Trim());
+            if (text.StartsWith("\"", StringComparison.Ordinal))
+            {
+                int end = text.IndexOf('"', 1);
+                return end > 1 ? text.Substring(1, end - 1) : null;
+            }
+            int exe = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            return exe > 0 ? text.Substring(0, exe + 4) : null;
         }
     }
 }
