@@ -12,6 +12,7 @@ namespace PrilaVia
         private const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\" + NativeMilelixServiceSetup.ServiceName;
         private readonly MaintenanceResult result;
         private string found;
+        private bool looked;
 
         internal NativeMilelixServiceRepair(MaintenanceResult result)
         {
@@ -45,7 +46,11 @@ namespace PrilaVia
                 }
             }
             if (NativeMilelixServiceSetup.ProductFile(state.ServiceProgram)) state.Executable = state.ServiceProgram;
-            else state.Executable = found ?? (found = new NativeMilelixServiceSetup(Log).FindExecutable(true));
+            else
+            {
+                if (!looked) { found = new NativeMilelixServiceSetup(Log).FindExecutable(true); looked = true; }
+                state.Executable = found;
+            }
             return state;
         }
 

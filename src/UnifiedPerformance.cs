@@ -31,7 +31,12 @@ namespace PrilaVia
                         freed += Math.Max(0, before - process.WorkingSet64);
                         trimmed++;
                     }
-                    catch (Exception ex) { refused++; if (firstError == null) firstError = ex.GetBaseException().Message; }
+                    catch (Exception ex)
+                    {
+                        refused++;
+                        if (firstError == null) firstError = ex is DllNotFoundException || ex is EntryPointNotFoundException
+                            ? "psapi.dll / EmptyWorkingSet در دسترس نیست" : ex.GetBaseException().Message;
+                    }
                 }
             foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(NativeMilelixServiceSetup.ProgramName)))
                 using (process)
