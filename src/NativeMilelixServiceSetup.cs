@@ -32,7 +32,8 @@ namespace PrilaVia
             {
                 foreach (var app in DiagnosticEngine.FindInstalledApplicationsStrict())
                 {
-                    if (elevated && (app.RegistryHive ?? "").IndexOf("USER", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                    string hive = app.RegistryHive ?? "";
+                    if (elevated && (hive.Equals("HKCU", StringComparison.OrdinalIgnoreCase) || hive.IndexOf("CurrentUser", StringComparison.OrdinalIgnoreCase) >= 0)) continue;
                     string folder = (app.InstallLocation ?? "").Trim().Trim('"');
                     if (folder.Length > 0) candidates.Add(Path.Combine(folder, ProgramName));
                 }
