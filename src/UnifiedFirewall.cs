@@ -32,6 +32,7 @@ namespace PrilaVia
             rules.Add(new[] { RulePrefix + "UDP out", "dir=out action=allow protocol=UDP remoteport=" + udp, udp });
             int added = 0;
             var failures = new List<string>();
+            string firstError = null;
             foreach (var rule in rules)
             {
                 string name = rule[0], expected = rule[2];
@@ -47,20 +48,21 @@ namespace PrilaVia
                     if (show.ExitCode == 0) log("Firewall rule " + name + " differs; rewritten: delete exit=" + DiagnosticEngine.RunCommand(netsh, "advfirewall firewall delete rule name=\"" + name + "\"", 30000).ExitCode);
                     var add = DiagnosticEngine.RunCommand(netsh, "advfirewall firewall add rule name=\"" + name + "\" " + rule[1] + " enable=yes profile=any", 30000);
                     log("Firewall rule add " + name + ": exit=" + add.ExitCode);
-                    if (add.TimedOut || add.ExitCode != 0) failures.Add(name + " (netsh exit " + add.ExitCode + ")");
+                    if (add.TimedOut || add.ExitCode != 0) { failures.Add(name); if (firstError == null) firstError = "netsh exit " + add.ExitCode; }
                     else added++;
                 }
                 catch (Exception ex)
                 {
                     log("Firewall rule " + name + " failed: " + ex.GetBaseException().Message);
-                    failures.Add(name + " (" + ex.GetBaseException().Message + ")");
+                    failures.Add(name);
+                    if (firstError == null) firstError = ex.GetBaseException().Message;
                 }
             }
             string missing = exe == null ? " فایل برنامهٔ dalmeza\u200Cدسک پیدا نشد و فقط قاعده\u200Cهای درگاه بررسی شد." : "";
             result.Success = failures.Count == 0;
             result.Changed = added > 0;
             result.Message = failures.Count > 0
-                ? "افزودن " + failures.Count + " قاعدهٔ فایروال ویندوز ممکن نشد: " + string.Join("، ", failures) + "." + missing
+                ? "افزودن " + failures.Count + " قاعدهٔ فایروال ویندوز ممکن نشد: " + string.Join("، ", failures) + " (" + firstError + ")." + missing
                 : added > 0 ? added + " قاعدهٔ اجازه در فایروال ویندوز افزوده شد (برنامهٔ dalmeza\u200Cدسک و " + MilelixServers.PortRule + ")." + missing
                 : "قاعده\u200Cهای اجازهٔ فایروال ویندوز برای dalmeza\u200Cدسک و درگاه\u200Cهای سرورها برقرار است." + missing;
             return result;
