@@ -60,10 +60,7 @@ namespace PrilaVia
         /// </summary>
         internal static void ApplyAppOption(string executable, Action<string> log, bool? direct)
         {
-            MilelixInAppService.WriteOption(executable, AppOption, (direct ?? Enabled) ? "Y" : "N", log);
+            MilelixInAppService.WriteOption(executable, MilelixWrongCard.Option, (direct ?? Enabled) ? "Y" : "N", log);
         }
-
-        /// <summary>The app's own direct-internet option (Y: its traffic ignores the Windows proxy).</summary>
-        internal const string AppOption = "direct-internet";
     }
 }
