@@ -15,12 +15,12 @@ namespace PrilaVia.Tests
         public void RunReportIsSavedNextToTheLogAndExportedAsOneRedactedFile()
         {
             string folder = Path.Combine(Path.GetTempPath(), "report-test-" + Guid.NewGuid().ToString("N"));
-            string home = Environment.GetEnvironmentVariable("HOME");
+            string desktop = Environment.GetEnvironmentVariable("XDG_DESKTOP_DIR");
             Directory.CreateDirectory(folder);
             try
             {
-                // The desktop of this test is a temporary one.
-                Environment.SetEnvironmentVariable("HOME", folder);
+                // The desktop of this test is a temporary one (Mono reads it from XDG_DESKTOP_DIR).
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(folder, "Desktop"));
                 string runLog = Path.Combine(folder, "Run-20261214-093000-abcdef.txt");
                 UnifiedRunLog.Append(runLog, "Probe 203.0.113.73:21116 ok; local 192.168.1.23");
                 var outcome = new UnifiedOutcome { CurrentVersion = "1.4.1", AvailableVersion = "1.4.2", TopNotice = "ساعت ویندوز اصلاح شد" };
@@ -54,7 +54,7 @@ namespace PrilaVia.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("HOME", home);
+                Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", desktop);
                 Directory.Delete(folder, true);
             }
         }

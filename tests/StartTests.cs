@@ -18,6 +18,10 @@ namespace PrilaVia.Tests
             int exit = -1;
             string columns = null, run = null;
             bool options = false;
+            // The start writes its tool-update log under LocalApplicationData: a temporary one here.
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string temp = Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", temp);
             var thread = new Thread(() =>
             {
                 var timer = new System.Windows.Forms.Timer { Interval = 300 };
@@ -36,7 +40,12 @@ namespace PrilaVia.Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the window did not close");
+            try { Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the window did not close"); }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+                if (Directory.Exists(temp)) Directory.Delete(temp, true);
+            }
             Assert.Equal(0, exit);
             Assert.Equal("ردیف|بخش|وضعیت|نتیجه بررسی", columns);
             Assert.Equal("اجرا", run);
