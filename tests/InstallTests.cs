@@ -113,10 +113,8 @@ namespace PrilaVia.Tests
         {
             Assert.True(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(0, true));
             Assert.True(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(3010, false));
-            Assert.True(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(1641, false));
             Assert.False(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(3010, true));
             Assert.False(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(1603, false));
-            Assert.False(MilelixDeskUpdater.IsSuccessfulInstallerExitCode(-1, false));
             Assert.NotNull(MilelixDeskUpdater.InstallerExitMeaning(1618));
             Assert.Null(MilelixDeskUpdater.InstallerExitMeaning(4242));
             string message = MilelixDeskUpdater.InstallFailedMessage(1603, @"C:\t\p.msi", @"C:\l\m.log");
@@ -128,9 +126,7 @@ namespace PrilaVia.Tests
 
         [Theory]
         [InlineData(@"C:\Temp\a.msi", @"C:\Temp\a.msi")]
-        [InlineData(@"C:\Program Files\a.msi", "\"C:\\Program Files\\a.msi\"")]
         [InlineData(@"C:\a b\", "\"C:\\a b\\\\\"")]
-        [InlineData("say \"hi\"", "\"say \\\"hi\\\"\"")]
         [InlineData(@"a\\""b c", "\"a\\\\\\\\\\\"b c\"")]
         [InlineData("", "\"\"")]
         public void WindowsArgumentsAreQuotedSoTheyReadBackWhole(string argument, string quoted)

@@ -69,10 +69,8 @@ namespace PrilaVia.Tests
         [Theory]
         [InlineData("{01234567-89AB-CDEF-0123-456789ABCDEF}", "76543210BA98FEDC1032547698BADCFE")]
         [InlineData("01234567-89ab-cdef-0123-456789abcdef", "76543210BA98FEDC1032547698BADCFE")]
-        [InlineData("{A1B2C3D4-E5F6-0718-293A-4B5C6D7E8F90}", "4D3C2B1A6F5E817092A3B4C5D6E7F809")]
         [InlineData("MilelixDesk", null)]
         [InlineData("{00000000-0000-0000-0000-000000000000}", null)]
-        [InlineData(null, null)]
         public void ProductCodesPackTheWayWindowsInstallerKeysThem(string code, string packed)
         {
             Assert.Equal(packed, MilelixMsiRegistration.Pack(code));

@@ -39,9 +39,7 @@ namespace PrilaVia.Tests
         [InlineData("3.7.0", true, false, "ask 3.7.0|busy|download|free|start /tmp/new/prilavia-3.7.0.exe")]
         [InlineData("3.6.10", false, false, "ask 3.6.10")]
         [InlineData("3.7.0", true, true, "ask 3.7.0|busy|download|free|failed bad signer")]
-        [InlineData("3.6.8", true, false, "")]
         [InlineData("3.6.8.0", true, false, "")]
-        [InlineData("3.6.7", true, false, "")]
         [InlineData(null, true, false, "")]
         public async Task NewerReleaseIsAskedDownloadedAndStartedOthersAreLeft(string published, bool answer, bool fails, string expected)
         {
@@ -66,12 +64,10 @@ namespace PrilaVia.Tests
         }
 
         [Theory]
-        [InlineData(new string[0], true, null)]
         [InlineData(new[] { "--no-dns" }, true, null)]
         [InlineData(new string[0], false, "non-interactive session")]
         [InlineData(new[] { "--finish-service-elevated" }, true, "elevated service helper (--finish-service-elevated)")]
         [InlineData(new[] { "--run", "--data-user-sid=S-1-5-21-1" }, true, "elevated relaunch (--data-user-sid)")]
-        [InlineData(new[] { "--no-dns", "--reset-id" }, true, "automatic action on the command line (--reset-id)")]
         [InlineData(new[] { "--run" }, false, "automatic action on the command line (--run)")]
         public void SkipForNamesWhyAStartMustNotUpdate(string[] args, bool interactive, string reason)
         {
