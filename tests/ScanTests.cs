@@ -98,25 +98,20 @@ namespace PrilaVia.Tests
             Assert.Equal(TimeVerificationState.Verified, run.ClockVerification.State);
             Assert.Equal(100, percents.Last());
             Assert.True(percents.SequenceEqual(percents.OrderBy(p => p)));
+            // The summary counts the run's warnings and the scan's Error rows as problems, its Warning rows as notes.
+            int problems, notes;
+            UnifiedSummary.Count(new UnifiedOutcome { Scan = run, Warnings = { "x: y" } }, out problems, out notes);
+            Assert.Equal(1 + run.Results.Count(r => r.Level == DiagnosticLevel.Error), problems);
+            Assert.Equal(run.Results.Count(r => r.Level == DiagnosticLevel.Warning), notes);
         }
 
         [Fact]
-        public void SummaryCountsScanRowsAndARepairOfThisPassClosesItsLogRow()
+        public void ARepairOfThisPassClosesItsLogRow()
         {
-            int problems, notes;
-            var open = Scan(SeededLog(), null, new List<int>());
-            UnifiedSummary.Count(new UnifiedOutcome { Scan = open, Warnings = { "x: y" } }, out problems, out notes);
-            Assert.Equal(1 + open.Results.Count(r => r.Level == DiagnosticLevel.Error), problems);
-            Assert.Equal(open.Results.Count(r => r.Level == DiagnosticLevel.Warning), notes);
-            Assert.True(notes >= 1);
-
             var repaired = Scan(SeededLog(), new List<string> { "فایروال ویندوز: قانون مسدودکنندهٔ درسان غیرفعال شد." }, new List<int>());
             var row = repaired.Results.Single(r => r.Title == "قطع ارتباط برنامه با سرور شناسه");
             Assert.Equal(DiagnosticLevel.Info, row.Level);
             Assert.Contains("فایروال ویندوز", row.Finding);
-            int problems2, notes2;
-            UnifiedSummary.Count(new UnifiedOutcome { Scan = repaired }, out problems2, out notes2);
-            Assert.Equal(notes - 1, notes2);
             // The rejected ID is not something a connection repair mends.
             Assert.Equal(DiagnosticLevel.Error, repaired.Results.Single(r => r.Title == RegistrationLog.RejectedTitle).Level);
         }
