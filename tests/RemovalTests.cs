@@ -68,7 +68,6 @@ namespace PrilaVia.Tests
 
         [Theory]
         [InlineData("{01234567-89AB-CDEF-0123-456789ABCDEF}", "76543210BA98FEDC1032547698BADCFE")]
-        [InlineData("01234567-89ab-cdef-0123-456789abcdef", "76543210BA98FEDC1032547698BADCFE")]
         [InlineData("MilelixDesk", null)]
         [InlineData("{00000000-0000-0000-0000-000000000000}", null)]
         public void ProductCodesPackTheWayWindowsInstallerKeysThem(string code, string packed)

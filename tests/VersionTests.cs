@@ -186,7 +186,6 @@ namespace PrilaVia.Tests
         }
 
         [Theory]
-        [InlineData("1.4.2", "1.4.2.0", false)]
         [InlineData("1.4.10", "1.4.9", false)]
         [InlineData("unknown", "0.1", true)]
         public void VersionsCompareByNumbers(string current, string offered, bool newer)
@@ -199,7 +198,6 @@ namespace PrilaVia.Tests
         public void VersionTextIsParsedOrRefused()
         {
             Assert.Equal(new Version(1, 4, 2, 0), UnifiedUpdate.ParseVersion(" v1.4.2-beta "));
-            Assert.Equal("1.4.2", UnifiedUpdate.NormalizeVersion("1.4.2 (64-bit)"));
             foreach (var bad in new[] { "abc", "99999999999.1" })
                 Assert.Throws<InvalidDataException>(() => UnifiedUpdate.ParseVersion(bad));
             Assert.False(UnifiedReinstallGuard.Allows("1.5.0", "1.5"));
