@@ -101,13 +101,12 @@ namespace PrilaVia
         internal static List<MilelixInstallationInfo> FindInstalledApplicationsStrict()
         {
             var found = new List<MilelixInstallationInfo>();
-            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             foreach (var hive in new[] { Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryHive.CurrentUser })
             {
                 foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
                 {
                     using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
-                    using (var list = root.OpenSubKey(uninstall))
+                    using (var list = root.OpenSubKey(UnifiedInstalled.UninstallKey))
                     {
                         if (list == null) continue;
                         foreach (string name in list.GetSubKeyNames())
@@ -118,7 +117,7 @@ namespace PrilaVia
                                 // Strict: the app's own name, optionally followed by a version or an
                                 // architecture, never a name that merely contains it.
                                 if (display == null || !System.Text.RegularExpressions.Regex.IsMatch(display.Trim(),
-                                    @"\AMilelixDesk(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
+                                    @"\A" + UnifiedInstalled.AppName + @"(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
                                     System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
                                 string version = entry.GetValue("DisplayVersion") as string;
                                 string hiveName = hive == Microsoft.Win32.RegistryHive.LocalMachine ? "HKLM" : "HKCU";
@@ -127,6 +126,7 @@ namespace PrilaVia
                                 Guid code;
                                 found.Add(new MilelixInstallationInfo
                                 {
+                                    DisplayName = display.Trim(),
                                     DisplayText = display.Trim() + (string.IsNullOrWhiteSpace(version) ? "" : " " + version.Trim()),
                                     DisplayVersion = version,
                                     ParsedVersion = MilelixInstallationInfo.ParseVersion(version),
@@ -135,6 +135,7 @@ namespace PrilaVia
                                     UninstallString = entry.GetValue("UninstallString") as string,
                                     QuietUninstallString = entry.GetValue("QuietUninstallString") as string,
                                     InstallLocation = entry.GetValue("InstallLocation") as string,
+                                    DisplayIcon = entry.GetValue("DisplayIcon") as string,
                                     RegistryHive = hiveName,
                                     RegistryView = view == Microsoft.Win32.RegistryView.Registry64 ? "64" : "32"
                                 });

@@ -6,6 +6,8 @@ namespace PrilaVia
     /// One installed MilelixDesk found in the Uninstall registry: its name, version, codes and how to remove it.
     internal sealed class MilelixInstallationInfo
     {
+        /// The entry's DisplayName as read; DisplayText adds the version to it.
+        internal string DisplayName;
         internal string DisplayText;
         internal string DisplayVersion;
         internal Version ParsedVersion;
@@ -14,6 +16,7 @@ namespace PrilaVia
         internal string UninstallString;
         internal string QuietUninstallString;
         internal string InstallLocation;
+        internal string DisplayIcon;
         internal string RegistryHive;
         internal string RegistryView;
 

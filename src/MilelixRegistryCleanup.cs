@@ -2,21 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 
 namespace PrilaVia
 {
     /// Finds and removes registry leftovers of old MilelixDesk installations.
     internal static class MilelixRegistryCleanup
     {
-        const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-
         internal static RegistryCleanupScan Scan(IEnumerable<MilelixInstallationInfo> installations, bool includeUnrelated)
         {
             RegistryCleanupScan scan = new RegistryCleanupScan();
             List<MilelixInstallationInfo> candidates = (installations ?? Enumerable.Empty<MilelixInstallationInfo>()).Where(i => i != null).ToList();
             // Unrelated entries: MilelixDesk Uninstall entries that none of the given installations names.
-            List<MilelixInstallationInfo> unrelated = includeUnrelated ? UninstallEntries().Where(u => !candidates.Any(c => SameKey(c, u))).ToList() : new List<MilelixInstallationInfo>();
+            List<MilelixInstallationInfo> unrelated = includeUnrelated ? DiagnosticEngine.FindInstalledApplicationsStrict().Where(u => !candidates.Any(c => SameKey(c, u))).ToList() : new List<MilelixInstallationInfo>();
             foreach (MilelixInstallationInfo installation in candidates.Concat(unrelated))
             {
                 string reason = Leftover(installation, File.Exists, MilelixMsiRegistration.FolderHasApp);
@@ -74,7 +71,7 @@ namespace PrilaVia
         {
             if (installation == null || string.IsNullOrWhiteSpace(installation.RegistryKeyName)) return null;
             string name = installation.RegistryKeyName.Trim().TrimEnd('\\').Split('\\').Last();
-            RegistryCleanupScan.Entry entry = NativeMsiRegistrationOps.Entry(installation.RegistryHive ?? "HKEY_LOCAL_MACHINE", installation.RegistryView ?? "Default", UninstallKey + "\\" + name, "Uninstall " + name);
+            RegistryCleanupScan.Entry entry = NativeMsiRegistrationOps.Entry(installation.RegistryHive ?? "HKEY_LOCAL_MACHINE", installation.RegistryView ?? "Default", UnifiedInstalled.UninstallKey + "\\" + name, "Uninstall " + name);
             entry.Installation = installation;
             return entry;
         }
@@ -83,34 +80,6 @@ namespace PrilaVia
         {
             RegistryCleanupScan.Entry x = UninstallEntry(a), y = UninstallEntry(b);
             return x != null && y != null && string.Equals(x.Key, y.Key, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Hive, y.Hive, StringComparison.OrdinalIgnoreCase) && string.Equals(x.View, y.View, StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// Every MilelixDesk Uninstall entry of both machine views and of the current user.
-        static List<MilelixInstallationInfo> UninstallEntries()
-        {
-            List<MilelixInstallationInfo> found = new List<MilelixInstallationInfo>();
-            foreach (Tuple<RegistryHive, RegistryView> place in new[] { Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry64), Tuple.Create(RegistryHive.LocalMachine, RegistryView.Registry32), Tuple.Create(RegistryHive.CurrentUser, RegistryView.Default) })
-            {
-                using (RegistryKey hive = RegistryKey.OpenBaseKey(place.Item1, place.Item2))
-                using (RegistryKey uninstall = hive.OpenSubKey(UninstallKey))
-                {
-                    foreach (string name in uninstall == null ? new string[0] : uninstall.GetSubKeyNames())
-                    {
-                        using (RegistryKey key = uninstall.OpenSubKey(name))
-                        {
-                            string display = key == null ? null : key.GetValue("DisplayName") as string;
-                            if (display == null || display.IndexOf("MilelixDesk", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                            found.Add(new MilelixInstallationInfo
-                            {
-                                DisplayText = display, DisplayVersion = key.GetValue("DisplayVersion") as string, RegistryKeyName = name,
-                                UninstallString = key.GetValue("UninstallString") as string, QuietUninstallString = key.GetValue("QuietUninstallString") as string,
-                                InstallLocation = key.GetValue("InstallLocation") as string, RegistryHive = hive.Name, RegistryView = place.Item2.ToString()
-                            });
-                        }
-                    }
-                }
-            }
-            return found;
         }
     }
 }

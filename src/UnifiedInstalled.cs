@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace PrilaVia
 {
@@ -11,10 +9,8 @@ namespace PrilaVia
     internal static class UnifiedInstalled
     {
         internal const string AppName = "MilelixDesk";
-        internal const string ExecutableName = "MilelixDesk.exe";
+        internal const string ExecutableName = AppName + ".exe";
         internal const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-
-        private static readonly Regex NameMatch = new Regex(@"\A" + AppName + @"(?:\s|\z)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         private sealed class Entry
         {
@@ -25,43 +21,25 @@ namespace PrilaVia
         internal static InstalledState DetectNative(Action<string> log)
         {
             var entries = new List<Entry>();
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
-                foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            // The entries the install and removal steps read, matched by the same name rule.
+            List<MilelixInstallationInfo> found;
+            try { found = DiagnosticEngine.FindInstalledApplicationsStrict(); }
+            catch (Exception ex) { log("Uninstall entries not read: " + ex.GetBaseException().Message); found = new List<MilelixInstallationInfo>(); }
+            foreach (var app in found)
+            {
+                var candidates = Candidates(app.InstallLocation, app.DisplayIcon).ToList();
+                var entry = new Entry
                 {
-                    try
-                    {
-                        using (var root = RegistryKey.OpenBaseKey(hive, view))
-                        using (var uninstall = root.OpenSubKey(UninstallKey))
-                        {
-                            if (uninstall == null) continue;
-                            foreach (var name in uninstall.GetSubKeyNames())
-                                using (var key = uninstall.OpenSubKey(name))
-                                {
-                                    var display = key == null ? null : key.GetValue("DisplayName") as string;
-                                    if (display == null || !NameMatch.IsMatch(display.Trim())) continue;
-                                    var location = key.GetValue("InstallLocation") as string;
-                                    var icon = key.GetValue("DisplayIcon") as string;
-                                    var candidates = Candidates(location, icon).ToList();
-                                    // Both registry views can show one key; the first sight counts.
-                                    var id = hive + "|" + name + "|" + string.Join("|", candidates.ToArray());
-                                    if (!seen.Add(id)) continue;
-                                    var entry = new Entry
-                                    {
-                                        Name = display.Trim(),
-                                        Version = (key.GetValue("DisplayVersion") as string ?? "").Trim(),
-                                        Source = (hive == RegistryHive.LocalMachine ? "HKLM" : "HKCU") + " " + (view == RegistryView.Registry64 ? "64" : "32") + @"-bit \" + UninstallKey + @"\" + name,
-                                        Located = candidates.Count > 0,
-                                        Executable = candidates.FirstOrDefault(File.Exists) ?? DefaultFolders().FirstOrDefault(File.Exists)
-                                    };
-                                    log("Installed entry: " + entry.Name + " " + entry.Version + " (" + entry.Source + "); program file: "
-                                        + (entry.Executable ?? (entry.Located ? "missing (" + string.Join(", ", candidates.ToArray()) + ")" : "no location recorded")));
-                                    entries.Add(entry);
-                                }
-                        }
-                    }
-                    catch (Exception ex) { log("Uninstall entries of " + hive + " " + view + " not read: " + ex.GetBaseException().Message); }
-                }
+                    Name = app.DisplayName,
+                    Version = (app.DisplayVersion ?? "").Trim(),
+                    Source = app.RegistryHive + " " + app.RegistryView + @"-bit \" + UninstallKey + @"\" + app.RegistryKeyName,
+                    Located = candidates.Count > 0,
+                    Executable = candidates.FirstOrDefault(File.Exists) ?? DefaultFolders().FirstOrDefault(File.Exists)
+                };
+                log("Installed entry: " + entry.Name + " " + entry.Version + " (" + entry.Source + "); program file: "
+                    + (entry.Executable ?? (entry.Located ? "missing (" + string.Join(", ", candidates.ToArray()) + ")" : "no location recorded")));
+                entries.Add(entry);
+            }
             var state = new InstalledState { Installed = entries.Count > 0 };
             if (entries.Count == 0) { log("Installed: none"); return state; }
             // A copy whose program file exists wins, then the one with the highest readable version.
