@@ -154,13 +154,9 @@ namespace PrilaVia
                 SiteRelease = response.FromSite
             };
             // Copies with a removal command are replaced by the install; the others are only known.
-            foreach (var installation in DiagnosticEngine.FindInstalledApplicationsStrict())
-            {
-                if (string.IsNullOrWhiteSpace(installation.UninstallString) && string.IsNullOrWhiteSpace(installation.QuietUninstallString)
-                    && string.IsNullOrWhiteSpace(installation.ProductCode))
-                    plan.UnresolvedInstallations.Add(installation);
-                else plan.OldInstallations.Add(installation);
-            }
+            // The caller's detected version stands, an unknown one too.
+            plan.AddInstalled();
+            plan.DetectedVersion = current;
             return plan;
         }
 
