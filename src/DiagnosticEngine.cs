@@ -176,9 +176,10 @@ namespace PrilaVia
 
         /// <summary>
         /// The app's log folders (the service's and the user's), each the "log" folder beside the
-        /// app's "config" folder. A plain field so a test can point the scan at other folders.
+        /// app's "config" folder, as MilelixDataFiles lists them. A plain field so a test can point
+        /// the scan at other folders.
         /// </summary>
-        internal static IList<string> LogFolders = DefaultLogFolders();
+        internal static IList<string> LogFolders = MilelixDataFiles.LogFolders(delegate(string ignored) { });
         /// <summary>Where the report package (zip) is written, next to the run reports.</summary>
         internal static string PackageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Milelix", "Unified", "Reports");
@@ -261,20 +262,6 @@ namespace PrilaVia
         void Log(string text)
         {
             lock (scanLog) scanLog.Add(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + text);
-        }
-
-        static List<string> DefaultLogFolders()
-        {
-            var folders = new List<string>();
-            // The app's config files sit in "<data>\config"; its logs in "<data>\log".
-            try
-            {
-                foreach (var location in MilelixAppConfig.SystemLocations())
-                    folders.Add(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(location.Path)), "log"));
-            }
-            catch (Exception) { }
-            folders.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "log"));
-            return folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         static DiagnosticResult Row(string title, DiagnosticLevel level, string finding, string solution)

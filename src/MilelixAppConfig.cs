@@ -14,6 +14,8 @@ namespace PrilaVia
     {
         /// <summary>The option file's name in each config folder (the main file MilelixDesk.toml sits beside it).</summary>
         internal const string OptionFile = "MilelixDesk2.toml";
+        /// <summary>The main config file's name (the one that holds the identity).</summary>
+        internal const string MainFile = "MilelixDesk.toml";
         internal const string Table = "options";
 
         // A table header line, e.g. "[options]" or "[[peers]]"; group 1 is the table name.
@@ -187,18 +189,11 @@ namespace PrilaVia
         internal static List<AppConfigLocation> SystemLocations()
         {
             List<AppConfigLocation> list = new List<AppConfigLocation>();
-            string windows = Environment.GetEnvironmentVariable("SystemRoot");
-            if (string.IsNullOrEmpty(windows)) windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             // The service runs as LocalService (its profile under ServiceProfiles) or as SYSTEM (the
             // system profile); a 32-bit copy of the system profile lives under SysWOW64.
-            if (!string.IsNullOrEmpty(windows))
-            {
-                Add(list, Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming"), "سرویس (LocalService)", true);
-                // A 32-bit process sees SysWOW64 through "System32"; "Sysnative" is the real one.
-                string system32 = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
-                Add(list, Path.Combine(windows, system32, "config", "systemprofile", "AppData", "Roaming"), "سرویس (SYSTEM)", true);
-                Add(list, Path.Combine(windows, "SysWOW64", "config", "systemprofile", "AppData", "Roaming"), "سرویس (SYSTEM، ۳۲ بیتی)", true);
-            }
+            string[] service = MilelixDataFiles.ServiceRoamingFolders();
+            string[] labels = { "سرویس (LocalService)", "سرویس (SYSTEM)", "سرویس (SYSTEM، ۳۲ بیتی)" };
+            for (int i = 0; i < service.Length; i++) Add(list, service[i], labels[i], true);
             string user = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             if (!string.IsNullOrEmpty(user)) Add(list, user, "کاربر", false);
             return list;
@@ -207,7 +202,7 @@ namespace PrilaVia
         // Only files that exist are listed; the same file seen through two paths is listed once.
         private static void Add(List<AppConfigLocation> list, string roaming, string label, bool service)
         {
-            string path = Path.Combine(roaming, "MilelixDesk", "config", OptionFile);
+            string path = Path.Combine(MilelixDataFiles.DataFolder(roaming), MilelixDataFiles.ConfigSubfolder, OptionFile);
             if (!File.Exists(path)) return;
             string full = Path.GetFullPath(path);
             if (list.Exists(l => string.Equals(Path.GetFullPath(l.Path), full, StringComparison.OrdinalIgnoreCase))) return;

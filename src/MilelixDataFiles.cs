@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
@@ -49,6 +50,33 @@ namespace PrilaVia
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Milelix", "Unified"); }
         }
 
+        /// The subfolders of a data folder that hold the app's config files and its logs.
+        internal const string ConfigSubfolder = "config", LogSubfolder = "log";
+
+        /// The app's data folder inside a roaming AppData folder.
+        internal static string DataFolder(string roaming)
+        {
+            return Path.Combine(roaming, UnifiedInstalled.AppName);
+        }
+
+        /// The roaming AppData folders of the service's profiles, none when Windows' folder is not
+        /// known: [0] LocalService's (where the installed service keeps its config), [1] the system
+        /// profile (the older location), [2] the system profile's 32-bit copy under SysWOW64.
+        internal static string[] ServiceRoamingFolders()
+        {
+            string windows = Environment.GetEnvironmentVariable("SystemRoot");
+            if (string.IsNullOrEmpty(windows)) windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (string.IsNullOrEmpty(windows)) return new string[0];
+            // A 32-bit process sees SysWOW64 through "System32"; "Sysnative" is the real one.
+            string system32 = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
+            return new[]
+            {
+                Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming"),
+                Path.Combine(windows, system32, "config", "systemprofile", "AppData", "Roaming"),
+                Path.Combine(windows, "SysWOW64", "config", "systemprofile", "AppData", "Roaming")
+            };
+        }
+
         /// The MilelixDesk data folders on this machine.
         internal static List<MilelixDataRoot> Roots()
         {
@@ -56,15 +84,24 @@ namespace PrilaVia
             // Roaming-1 the older system-profile location, User the account running this tool.
             // A base folder Windows does not name gives no root rather than a relative path.
             List<MilelixDataRoot> roots = new List<MilelixDataRoot>();
-            string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string[] service = ServiceRoamingFolders();
             string user = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            if (!string.IsNullOrEmpty(windows))
+            if (service.Length > 0)
             {
-                roots.Add(new MilelixDataRoot { Key = "Roaming-0", Path = Path.Combine(windows, "ServiceProfiles", "LocalService", "AppData", "Roaming", "MilelixDesk") });
-                roots.Add(new MilelixDataRoot { Key = "Roaming-1", Path = Path.Combine(windows, "System32", "config", "systemprofile", "AppData", "Roaming", "MilelixDesk") });
+                roots.Add(new MilelixDataRoot { Key = "Roaming-0", Path = DataFolder(service[0]) });
+                roots.Add(new MilelixDataRoot { Key = "Roaming-1", Path = DataFolder(service[1]) });
             }
-            if (!string.IsNullOrEmpty(user)) { roots.Add(new MilelixDataRoot { Key = "User", Path = Path.Combine(user, "MilelixDesk") }); }
+            if (!string.IsNullOrEmpty(user)) { roots.Add(new MilelixDataRoot { Key = "User", Path = DataFolder(user) }); }
             return roots;
+        }
+
+        /// The app's log folders: the one of each data folder, then the one beside each config file found.
+        internal static List<string> LogFolders(Action<string> log)
+        {
+            List<string> folders = Roots().Select(r => Path.Combine(r.Path, LogSubfolder)).ToList();
+            try { folders.AddRange(MilelixAppConfig.SystemLocations().Select(l => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(l.Path)), LogSubfolder))); }
+            catch (Exception ex) { log("App config folders: " + ex.GetBaseException().Message); }
+            return folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         /// Creates a new folder only this user and administrators can open, and returns its path.

@@ -175,7 +175,7 @@ namespace PrilaVia
         {
             try
             {
-                string main = Path.Combine(Path.GetDirectoryName(optionFile), "MilelixDesk.toml");
+                string main = Path.Combine(Path.GetDirectoryName(optionFile), MilelixAppConfig.MainFile);
                 bool encrypted;
                 string text = MilelixAppConfig.Decode(ops.Read(main), key, out encrypted);
                 Match header = Regex.Match(text, @"^[ \t]*\[", RegexOptions.Multiline);

@@ -249,10 +249,8 @@ namespace PrilaVia
         static List<string> AppLogLines(Action<string> log)
         {
             var folders = new List<string>();
-            try { folders.AddRange(MilelixDataFiles.Roots().Select(r => Path.Combine(r.Path, "log"))); }
+            try { folders = MilelixDataFiles.LogFolders(log); }
             catch (Exception ex) { log("App data folders: " + ex.GetBaseException().Message); }
-            try { folders.AddRange(MilelixAppConfig.SystemLocations().Select(l => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(l.Path)), "log"))); }
-            catch (Exception ex) { log("App config folders: " + ex.GetBaseException().Message); }
             var lines = new List<string>();
             try
             {

@@ -51,7 +51,7 @@ namespace PrilaVia
         {
             // The identity lives in MilelixDesk.toml of each service profile (Roaming-N).
             return MilelixDataFiles.Roots().Where(r => r.Key.StartsWith("Roaming-", StringComparison.Ordinal))
-                .Select(r => Path.Combine(r.Path, "config", "MilelixDesk.toml")).ToList();
+                .Select(r => Path.Combine(r.Path, MilelixDataFiles.ConfigSubfolder, MilelixAppConfig.MainFile)).ToList();
         }
     }
 }
