@@ -145,7 +145,7 @@ namespace PrilaVia
                 System.Text.RegularExpressions.Match inText = System.Text.RegularExpressions.Regex.Match(text, @"\{[0-9A-Fa-f-]{36}\}");
                 if (code == null && msi && inText.Success) { code = MilelixUpgradeFirst.Code(inText.Value); }
                 if (code == null && msi) { code = MilelixUpgradeFirst.Code(installation.RegistryKeyName); }
-                UninstallCommand command = new UninstallCommand { Installation = installation, Description = installation.DisplayText ?? installation.RegistryKeyName ?? "MilelixDesk" };
+                UninstallCommand command = new UninstallCommand { Installation = installation, Description = installation.DisplayText ?? installation.RegistryKeyName ?? UnifiedInstalled.AppName };
                 if (msi && code != null)
                 {
                     // Quiet, no restart: 3010 then reports a restart the caller passes on.

@@ -16,7 +16,7 @@ namespace PrilaVia
             if (product == null || (Pack(product.ProductCode) ?? Pack(product.RegistryKeyName)) == null) return false;
             string command = product.QuietUninstallString ?? product.UninstallString ?? "";
             return (command.Length == 0 || command.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0)
-                && (product.DisplayText ?? "").IndexOf("MilelixDesk", StringComparison.OrdinalIgnoreCase) >= 0;
+                && (product.DisplayText ?? "").IndexOf(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// Whether the product's program files are gone, judged folder by folder with folderHasApp.
@@ -25,17 +25,13 @@ namespace PrilaVia
             // The recorded folder and the default program folders of both architectures.
             List<string> folders = new List<string>();
             if (!string.IsNullOrWhiteSpace(product.InstallLocation)) { folders.Add(product.InstallLocation.Trim().Trim('"')); }
-            foreach (string variable in new[] { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" })
-            {
-                string root = Environment.GetEnvironmentVariable(variable);
-                if (!string.IsNullOrEmpty(root)) { folders.Add(Path.Combine(root, "MilelixDesk")); }
-            }
+            folders.AddRange(UnifiedInstalled.DefaultFolders());
             return !folders.Any(folderHasApp);
         }
 
         internal static bool FolderHasApp(string folder)
         {
-            return Directory.Exists(folder) && File.Exists(Path.Combine(folder, "MilelixDesk.exe"));
+            return Directory.Exists(folder) && File.Exists(Path.Combine(folder, UnifiedInstalled.ExecutableName));
         }
 
         /// The packed (registry) form of a product code GUID, or null when it is not a GUID.

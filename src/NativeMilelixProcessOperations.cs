@@ -33,7 +33,7 @@ namespace PrilaVia
                     {
                         if (process.Id == self) continue;
                         string path = ImagePath(process.Id);
-                        bool named = process.ProcessName.StartsWith("MilelixDesk", StringComparison.OrdinalIgnoreCase);
+                        bool named = process.ProcessName.StartsWith(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase);
                         if (named || (path != null && roots.Exists(r => MilelixCleanInstall.Under(path, r))))
                         {
                             found.Add(new RunningMilelixProcess { Id = process.Id, Name = process.ProcessName, Path = path });

@@ -8,8 +8,7 @@ namespace PrilaVia
     /// <summary>Finds and checks the installed client's program file for the service setup.</summary>
     internal sealed class NativeMilelixServiceSetup
     {
-        /// <summary>The client's program file name and the name of its Windows service.</summary>
-        internal const string ProgramName = "MilelixDesk.exe";
+        /// <summary>The name of the client's Windows service.</summary>
         internal const string ServiceName = "MilelixDesk";
 
         private readonly Action<string> log;
@@ -35,14 +34,11 @@ namespace PrilaVia
                     string hive = app.RegistryHive ?? "";
                     if (elevated && (hive.Equals("HKCU", StringComparison.OrdinalIgnoreCase) || hive.IndexOf("CurrentUser", StringComparison.OrdinalIgnoreCase) >= 0)) continue;
                     string folder = (app.InstallLocation ?? "").Trim().Trim('"');
-                    if (folder.Length > 0) candidates.Add(Path.Combine(folder, ProgramName));
+                    if (folder.Length > 0) candidates.Add(Path.Combine(folder, UnifiedInstalled.ExecutableName));
                 }
             }
             catch (Exception ex) { log("Uninstall registry not read: " + ex.GetBaseException().Message); }
-            foreach (var root in new[] { Environment.GetEnvironmentVariable("ProgramW6432"),
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
-                if (!string.IsNullOrEmpty(root)) candidates.Add(Path.Combine(root, "MilelixDesk", ProgramName));
+            foreach (var folder in UnifiedInstalled.DefaultFolders()) candidates.Add(Path.Combine(folder, UnifiedInstalled.ExecutableName));
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var path in candidates)
             {
@@ -59,9 +55,9 @@ namespace PrilaVia
             try
             {
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return false;
-                if (!string.Equals(Path.GetFileName(path), ProgramName, StringComparison.OrdinalIgnoreCase)) return false;
+                if (!string.Equals(Path.GetFileName(path), UnifiedInstalled.ExecutableName, StringComparison.OrdinalIgnoreCase)) return false;
                 string product = (FileVersionInfo.GetVersionInfo(path).ProductName ?? "").Replace(" ", "");
-                return product.IndexOf("MilelixDesk", StringComparison.OrdinalIgnoreCase) >= 0;
+                return product.IndexOf(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase) >= 0;
             }
             catch (Exception) { return false; }
         }

@@ -49,7 +49,7 @@ namespace PrilaVia
         public List<MilelixWrongCard.Link> ServiceLinks()
         {
             var pids = new HashSet<int>();
-            foreach (var p in Process.GetProcessesByName("MilelixDesk")) using (p) pids.Add(p.Id);
+            foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(UnifiedInstalled.ExecutableName))) using (p) pids.Add(p.Id);
             var links = new List<MilelixWrongCard.Link>();
             if (pids.Count == 0) { log("No MilelixDesk process runs"); return links; }
             var netstat = DiagnosticEngine.RunCommand(NativeServerReach.System32("netstat.exe"), "-ano -p TCP", 15000);

@@ -34,7 +34,7 @@ namespace PrilaVia
                     Version = (app.DisplayVersion ?? "").Trim(),
                     Source = app.RegistryHive + " " + app.RegistryView + @"-bit \" + UninstallKey + @"\" + app.RegistryKeyName,
                     Located = candidates.Count > 0,
-                    Executable = candidates.FirstOrDefault(File.Exists) ?? DefaultFolders().FirstOrDefault(File.Exists)
+                    Executable = candidates.FirstOrDefault(File.Exists) ?? DefaultFolders().Select(f => Path.Combine(f, ExecutableName)).FirstOrDefault(File.Exists)
                 };
                 log("Installed entry: " + entry.Name + " " + entry.Version + " (" + entry.Source + "); program file: "
                     + (entry.Executable ?? (entry.Located ? "missing (" + string.Join(", ", candidates.ToArray()) + ")" : "no location recorded")));
@@ -72,13 +72,13 @@ namespace PrilaVia
             }
         }
 
-        /// <summary>The default install folders, for entries that record no location.</summary>
-        private static IEnumerable<string> DefaultFolders()
+        /// <summary>The app's default install folders under the Program Files folders of both architectures.</summary>
+        internal static IEnumerable<string> DefaultFolders()
         {
             foreach (var variable in new[] { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" })
             {
                 var folder = Environment.GetEnvironmentVariable(variable);
-                if (!string.IsNullOrWhiteSpace(folder)) yield return Path.Combine(folder, AppName, ExecutableName);
+                if (!string.IsNullOrWhiteSpace(folder)) yield return Path.Combine(folder, AppName);
             }
         }
 

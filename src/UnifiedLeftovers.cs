@@ -84,7 +84,7 @@ namespace PrilaVia
             if (program == null) return false;
             string name;
             try { name = Path.GetFileName(program); } catch (ArgumentException) { return false; }
-            return name.StartsWith("MilelixDesk", StringComparison.OrdinalIgnoreCase) && !File.Exists(program);
+            return name.StartsWith(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase) && !File.Exists(program);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace PrilaVia
                             ? "psapi.dll / EmptyWorkingSet در دسترس نیست" : ex.GetBaseException().Message;
                     }
                 }
-            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(NativeMilelixServiceSetup.ProgramName)))
+            foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(UnifiedInstalled.ExecutableName)))
                 using (process)
                 {
                     try { process.PriorityClass = ProcessPriorityClass.AboveNormal; raised++; }
