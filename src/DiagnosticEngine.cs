@@ -181,8 +181,7 @@ namespace PrilaVia
         /// </summary>
         internal static IList<string> LogFolders = MilelixDataFiles.LogFolders(delegate(string ignored) { });
         /// <summary>Where the report package (zip) is written, next to the run reports.</summary>
-        internal static string PackageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Milelix", "Unified", "Reports");
+        internal static string PackageFolder = MilelixDataFiles.ReportsFolder;
         // The network-facing sources of the scan; replaceable like MilelixOldServers.Reach.
         internal static Func<TimeVerification> ClockCheck = () => UnifiedClock.Verify();
         internal static Func<LiveServers> LiveSource = () => MilelixServers.FetchLive(4000);

@@ -77,6 +77,12 @@ namespace PrilaVia
             };
         }
 
+        /// Where this tool's run reports, report packages and tool-update log go.
+        internal static string ReportsFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Milelix", "Unified", "Reports"); }
+        }
+
         /// The MilelixDesk data folders on this machine.
         internal static List<MilelixDataRoot> Roots()
         {

@@ -13,9 +13,7 @@ namespace PrilaVia
     internal static class MilelixDnsRepair
     {
         /// <summary>Where the DNS step keeps the previous settings (a field, so tests can move it).</summary>
-        internal static string BackupPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "Milelix", "Unified", "DnsBackup.txt");
+        internal static string BackupPath = Path.Combine(MilelixDataFiles.ToolFolder, "DnsBackup.txt");
 
         /// <summary>True when a DNS backup file exists, so a restore can be offered.</summary>
         internal static bool HasBackup

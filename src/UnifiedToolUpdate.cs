@@ -115,8 +115,7 @@ namespace PrilaVia
         internal static void AppendLog(string text)
         {
             // Next to the run reports, so one folder holds everything support may ask for.
-            string folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Milelix", "Unified", "Reports");
+            string folder = MilelixDataFiles.ReportsFolder;
             try { System.IO.Directory.CreateDirectory(folder); } catch (Exception) { return; }
             UnifiedRunLog.Append(System.IO.Path.Combine(folder, "ToolUpdate.txt"), text);
         }
