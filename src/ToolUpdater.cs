@@ -44,12 +44,7 @@ namespace PrilaVia
         /// <summary>Versions compared with missing parts as 0, so 3.6.8 equals 3.6.8.0.</summary>
         internal static int Compare(string a, string b)
         {
-            return Full(Version.Parse(a)).CompareTo(Full(Version.Parse(b)));
-        }
-
-        private static Version Full(Version v)
-        {
-            return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
+            return UnifiedUpdate.ParseVersion(a).CompareTo(UnifiedUpdate.ParseVersion(b));
         }
 
         /// <summary>

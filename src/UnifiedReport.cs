@@ -41,7 +41,7 @@ namespace PrilaVia
             string folder = Path.Combine(Path.GetDirectoryName(runLog), Path.GetFileNameWithoutExtension(runLog) + "-Report");
             Directory.CreateDirectory(folder);
             var lines = new List<string>();
-            lines.Add("dalmeza | گزارش نتیجه — ابزار 3.6.8");
+            lines.Add("dalmeza | گزارش نتیجه — ابزار " + UnifiedToolUpdate.Current);
             lines.Add("Saved: " + DateTimeOffset.Now.ToString("o", CultureInfo.InvariantCulture));
             lines.Add("Run log: " + Path.GetFileName(runLog));
             lines.Add("Windows: " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? " (64-bit)" : " (32-bit)"));
