@@ -32,8 +32,8 @@ namespace PrilaVia
                     throw new IOException("the site answered " + response.Status + " instead of a redirect to the release");
                 if (!MilelixDownloadPolicy.RedirectAllowed(Link, response.Status, response.Location))
                     throw new InvalidOperationException("redirect refused by the download policy: " + response.Location);
-                Uri target = new Uri(new Uri(Link), response.Location.Trim());
-                string file = Uri.UnescapeDataString(target.Segments[target.Segments.Length - 1]);
+                Uri target;
+                string file = UnifiedSiteUpdate.ReleaseFile(Link, response.Location, out target);
                 Match match = FileName.Match(file);
                 if (!match.Success)
                     throw new InvalidDataException("the release file name carries no version: " + file);

@@ -48,11 +48,18 @@ namespace PrilaVia
                 || !MilelixDownloadPolicy.RedirectAllowed(link, status, location))
                 throw new InvalidDataException("پیوند دانلود سایت آوند به میزبان دانلود پذیرفته\u200Cشده نرسید (HTTP " + status
                     + (string.IsNullOrWhiteSpace(location) ? "" : " → " + location.Trim()) + ").");
-            var target = new Uri(new Uri(link), location.Trim());
-            var name = Uri.UnescapeDataString(target.Segments[target.Segments.Length - 1]);
+            Uri target;
+            var name = ReleaseFile(link, location, out target);
             var match = name.StartsWith(FilePrefix, StringComparison.OrdinalIgnoreCase) ? FileVersion.Match(name, FilePrefix.Length) : Match.Empty;
             if (!match.Success) throw new InvalidDataException("شمارهٔ نسخه از نام فایل دانلود سایت («" + name + "») خوانده نشد.");
             return new SiteRelease { Version = match.Groups[1].Value, Url = target.AbsoluteUri };
+        }
+
+        /// <summary>The file name a redirect from link leads to (unescaped), and the full target.</summary>
+        internal static string ReleaseFile(string link, string location, out Uri target)
+        {
+            target = new Uri(new Uri(link), location.Trim());
+            return Uri.UnescapeDataString(target.Segments[target.Segments.Length - 1]);
         }
 
         /// <summary>
