@@ -149,7 +149,7 @@ namespace PrilaVia
                 if (msi && code != null)
                 {
                     // Quiet, no restart: 3010 then reports a restart the caller passes on.
-                    command.FileName = System.IO.Path.Combine(Environment.SystemDirectory, "msiexec.exe");
+                    command.FileName = NativeServerReach.System32("msiexec.exe");
                     command.Arguments = "/x " + code + " /qn /norestart REBOOT=ReallySuppress";
                     command.Description += " " + code;
                 }

@@ -177,7 +177,7 @@ namespace PrilaVia
             string arguments = attempt.LogPath != null ? MilelixMsiLogging.InstallArguments(path, attempt.LogPath) : "/i " + MilelixDeskUpdater.QuoteWindowsArgument(path) + " /passive /norestart";
             try
             {
-                attempt.Code = MilelixDeskUpdater.RunElevated(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), arguments, 900000,
+                attempt.Code = MilelixDeskUpdater.RunElevated(NativeServerReach.System32("msiexec.exe"), arguments, 900000,
                     step == RescueStep.OtherArchitecture ? "نصب نسخهٔ ۳۲ بیتی" : "نصب دوبارهٔ نسخهٔ قبلی", log);
                 attempt.Ran = true;
                 attempt.Success = MilelixDeskUpdater.IsSuccessfulInstallerExitCode(attempt.Code, false);
