@@ -68,14 +68,10 @@ namespace PrilaVia
         /// </summary>
         internal static string ProgramOf(string command)
         {
+            string arguments;
             string text = Environment.ExpandEnvironmentVariables((command ?? "").Trim());
-            if (text.StartsWith("\"", StringComparison.Ordinal))
-            {
-                int end = text.IndexOf('"', 1);
-                return end > 1 ? text.Substring(1, end - 1) : null;
-            }
-            int exe = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            return exe > 0 ? text.Substring(0, exe + 4) : null;
+            string program = MilelixCleanInstall.ProgramOf(text, out arguments);
+            return program != null && (text.StartsWith("\"", StringComparison.Ordinal) || program.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ? program : null;
         }
     }
 }
