@@ -87,7 +87,7 @@ namespace PrilaVia
         /// The program file a service runs, from its ImagePath; null when it has none.
         static string ProgramOf(string service)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(NativeMilelixServiceSetup.ServicesKey + @"\" + service))
             {
                 string image = key == null ? null : key.GetValue("ImagePath") as string;
                 string arguments;

@@ -9,7 +9,7 @@ namespace PrilaVia
     /// <summary>The production service-repair steps, recording what they do in a MaintenanceResult.</summary>
     internal sealed class NativeMilelixServiceRepair : IMilelixServiceRepair
     {
-        private const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\" + NativeMilelixServiceSetup.ServiceName;
+        private const string ServiceKey = NativeMilelixServiceSetup.ServicesKey + @"\" + NativeMilelixServiceSetup.ServiceName;
         private readonly MaintenanceResult result;
         private string found;
         private bool looked;

@@ -10,6 +10,8 @@ namespace PrilaVia
     {
         /// <summary>The name of the client's Windows service.</summary>
         internal const string ServiceName = "MilelixDesk";
+        /// <summary>Where Windows registers its services (each under its name).</summary>
+        internal const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 
         private readonly Action<string> log;
 

@@ -43,7 +43,7 @@ namespace PrilaVia
                 }
             try
             {
-                using (var all = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))
+                using (var all = Registry.LocalMachine.OpenSubKey(NativeMilelixServiceSetup.ServicesKey))
                     foreach (var name in all == null ? new string[0] : all.GetSubKeyNames())
                     {
                         string command;
