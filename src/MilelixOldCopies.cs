@@ -43,7 +43,7 @@ namespace PrilaVia
                 {
                     int code = ops.Run(command);
                     ops.Log("Uninstall " + command.Description + ": exit=" + code);
-                    if (code != 0 && code != 3010 && code != 1641) notes.Add(command.Description + " (کد " + code + ")");
+                    if (!MilelixDeskUpdater.IsSuccessfulInstallerExitCode(code, false)) notes.Add(command.Description + " (کد " + code + ")");
                 }
             }
             catch (Exception e) { notes.Add(e.GetBaseException().Message); }
