@@ -114,11 +114,7 @@ namespace PrilaVia
                             using (var entry = list.OpenSubKey(name))
                             {
                                 string display = entry == null ? null : entry.GetValue("DisplayName") as string;
-                                // Strict: the app's own name, optionally followed by a version or an
-                                // architecture, never a name that merely contains it.
-                                if (display == null || !System.Text.RegularExpressions.Regex.IsMatch(display.Trim(),
-                                    @"\A" + UnifiedInstalled.AppName + @"(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
-                                    System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                                if (display == null || !UnifiedInstalled.IsAppName(display)) continue;
                                 string version = entry.GetValue("DisplayVersion") as string;
                                 string hiveName = hive == Microsoft.Win32.RegistryHive.LocalMachine ? "HKLM" : "HKCU";
                                 // The two views of one key (HKCU, or a 32-bit Windows) are the same entry.

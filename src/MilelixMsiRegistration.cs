@@ -16,7 +16,7 @@ namespace PrilaVia
             if (product == null || (Pack(product.ProductCode) ?? Pack(product.RegistryKeyName)) == null) return false;
             string command = product.QuietUninstallString ?? product.UninstallString ?? "";
             return (command.Length == 0 || command.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0)
-                && (product.DisplayText ?? "").IndexOf(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase) >= 0;
+                && UnifiedInstalled.IsAppName(product.DisplayName ?? product.DisplayText);
         }
 
         /// Whether the product's program files are gone, judged folder by folder with folderHasApp.

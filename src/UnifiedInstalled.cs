@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace PrilaVia
 {
@@ -11,6 +12,17 @@ namespace PrilaVia
         internal const string AppName = "MilelixDesk";
         internal const string ExecutableName = AppName + ".exe";
         internal const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+
+        // Strict: the app's own name, optionally followed by a version or an architecture, never
+        // a name that merely contains it.
+        private static readonly Regex NameRule = new Regex(@"\A" + AppName + @"(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
+            RegexOptions.IgnoreCase);
+
+        /// <summary>Whether an Uninstall entry's DisplayName names the app.</summary>
+        internal static bool IsAppName(string displayName)
+        {
+            return displayName != null && NameRule.IsMatch(displayName.Trim());
+        }
 
         private sealed class Entry
         {
