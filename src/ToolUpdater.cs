@@ -13,7 +13,7 @@ namespace PrilaVia
     internal static class ToolUpdater
     {
         /// <summary>The site link that redirects to the newest tool release (see notes/CONTRACT.md).</summary>
-        internal const string Link = "https://dorsandesk.ir/download/prilavia-windows.exe";
+        internal const string Link = "https://" + MilelixDownloadPolicy.Host + "/download/prilavia-windows.exe";
 
         /// <summary>The release file name on the download host: prilavia-&lt;version&gt;.exe.</summary>
         private static readonly Regex FileName = new Regex(@"\Aprilavia-(\d+(?:\.\d+){1,3})\.exe\z",
