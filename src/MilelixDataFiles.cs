@@ -104,7 +104,9 @@ namespace PrilaVia
         /// The app's log folders: the one of each data folder, then the one beside each config file found.
         internal static List<string> LogFolders(Action<string> log)
         {
-            List<string> folders = Roots().Select(r => Path.Combine(r.Path, LogSubfolder)).ToList();
+            List<string> folders = new List<string>();
+            try { folders.AddRange(Roots().Select(r => Path.Combine(r.Path, LogSubfolder))); }
+            catch (Exception ex) { log("App data folders: " + ex.GetBaseException().Message); }
             try { folders.AddRange(MilelixAppConfig.SystemLocations().Select(l => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(l.Path)), LogSubfolder))); }
             catch (Exception ex) { log("App config folders: " + ex.GetBaseException().Message); }
             return folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();

@@ -248,9 +248,7 @@ namespace PrilaVia
         // The last lines of the app's newest log files, from its data folders and beside its config files.
         static List<string> AppLogLines(Action<string> log)
         {
-            var folders = new List<string>();
-            try { folders = MilelixDataFiles.LogFolders(log); }
-            catch (Exception ex) { log("App data folders: " + ex.GetBaseException().Message); }
+            var folders = MilelixDataFiles.LogFolders(log);
             var lines = new List<string>();
             try
             {
