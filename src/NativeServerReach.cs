@@ -9,7 +9,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
@@ -108,35 +107,12 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// Runs a command and keeps the output read so far when it times out.
+        /// Runs a command and keeps the output read so far when it times out (DiagnosticEngine.RunCommand
+        /// with a negative budget counted as none).
         /// </summary>
         internal static CommandResult RunPartial(string file, string arguments, int timeoutMs)
         {
-            var output = new StringBuilder();
-            var info = new ProcessStartInfo(file, arguments)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using (var process = new Process { StartInfo = info })
-            {
-                DataReceivedEventHandler take = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
-                process.OutputDataReceived += take;
-                process.ErrorDataReceived += take;
-                process.Start();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                if (!process.WaitForExit(Math.Max(0, timeoutMs)))
-                {
-                    try { process.Kill(); } catch (Exception) { }
-                    lock (output) return new CommandResult { ExitCode = -1, TimedOut = true, Output = output.ToString() };
-                }
-                // The parameterless wait lets the asynchronous readers deliver the last lines.
-                process.WaitForExit();
-                lock (output) return new CommandResult { ExitCode = process.ExitCode, Output = output.ToString() };
-            }
+            return DiagnosticEngine.RunCommand(file, arguments, Math.Max(0, timeoutMs));
         }
 
         /// <summary>
