@@ -16,7 +16,7 @@ namespace PrilaVia
         /// The folder that holds cached installers.
         internal static string DefaultRoot
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MilelixDesk-Diagnostic", "InstallerCache"); }
+            get { return Path.Combine(MilelixDataFiles.DiagnosticFolder, "InstallerCache"); }
         }
 
         /// Puts the installer at destination, from the cache under root or downloaded from url.

@@ -77,6 +77,12 @@ namespace PrilaVia
             };
         }
 
+        /// The user's folder of install work kept between runs (installer cache, previous packages, update logs).
+        internal static string DiagnosticFolder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MilelixDesk-Diagnostic"); }
+        }
+
         /// Where this tool's run reports, report packages and tool-update log go.
         internal static string ReportsFolder
         {

@@ -109,7 +109,7 @@ namespace PrilaVia
                     }
                     // Copied out, since the removal of the old version takes the Windows Installer
                     // copy with it and the cache may be pruned.
-                    string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MilelixDesk-Diagnostic", "Previous-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                    string folder = Path.Combine(MilelixDataFiles.DiagnosticFolder, "Previous-" + Guid.NewGuid().ToString("N").Substring(0, 8));
                     Directory.CreateDirectory(folder);
                     string copy = Path.Combine(folder, "MilelixDesk-" + version + ".msi");
                     File.Copy(candidate.Key, copy, true);
