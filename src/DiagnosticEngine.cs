@@ -101,13 +101,12 @@ namespace PrilaVia
         internal static List<MilelixInstallationInfo> FindInstalledApplicationsStrict()
         {
             var found = new List<MilelixInstallationInfo>();
-            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             foreach (var hive in new[] { Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryHive.CurrentUser })
             {
                 foreach (var view in new[] { Microsoft.Win32.RegistryView.Registry64, Microsoft.Win32.RegistryView.Registry32 })
                 {
                     using (var root = Microsoft.Win32.RegistryKey.OpenBaseKey(hive, view))
-                    using (var list = root.OpenSubKey(uninstall))
+                    using (var list = root.OpenSubKey(UnifiedInstalled.UninstallKey))
                     {
                         if (list == null) continue;
                         foreach (string name in list.GetSubKeyNames())
@@ -115,11 +114,7 @@ namespace PrilaVia
                             using (var entry = list.OpenSubKey(name))
                             {
                                 string display = entry == null ? null : entry.GetValue("DisplayName") as string;
-                                // Strict: the app's own name, optionally followed by a version or an
-                                // architecture, never a name that merely contains it.
-                                if (display == null || !System.Text.RegularExpressions.Regex.IsMatch(display.Trim(),
-                                    @"\AMilelixDesk(?:\s+v?\d+(?:\.\d+){0,3})?(?:\s*\((?:x64|x86|64-bit|32-bit)\))?\z",
-                                    System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                                if (display == null || !UnifiedInstalled.IsAppName(display)) continue;
                                 string version = entry.GetValue("DisplayVersion") as string;
                                 string hiveName = hive == Microsoft.Win32.RegistryHive.LocalMachine ? "HKLM" : "HKCU";
                                 // The two views of one key (HKCU, or a 32-bit Windows) are the same entry.
@@ -127,6 +122,7 @@ namespace PrilaVia
                                 Guid code;
                                 found.Add(new MilelixInstallationInfo
                                 {
+                                    DisplayName = display.Trim(),
                                     DisplayText = display.Trim() + (string.IsNullOrWhiteSpace(version) ? "" : " " + version.Trim()),
                                     DisplayVersion = version,
                                     ParsedVersion = MilelixInstallationInfo.ParseVersion(version),
@@ -135,6 +131,7 @@ namespace PrilaVia
                                     UninstallString = entry.GetValue("UninstallString") as string,
                                     QuietUninstallString = entry.GetValue("QuietUninstallString") as string,
                                     InstallLocation = entry.GetValue("InstallLocation") as string,
+                                    DisplayIcon = entry.GetValue("DisplayIcon") as string,
                                     RegistryHive = hiveName,
                                     RegistryView = view == Microsoft.Win32.RegistryView.Registry64 ? "64" : "32"
                                 });
@@ -175,12 +172,12 @@ namespace PrilaVia
 
         /// <summary>
         /// The app's log folders (the service's and the user's), each the "log" folder beside the
-        /// app's "config" folder. A plain field so a test can point the scan at other folders.
+        /// app's "config" folder, as MilelixDataFiles lists them. A plain field so a test can point
+        /// the scan at other folders.
         /// </summary>
-        internal static IList<string> LogFolders = DefaultLogFolders();
+        internal static IList<string> LogFolders = MilelixDataFiles.LogFolders(delegate(string ignored) { });
         /// <summary>Where the report package (zip) is written, next to the run reports.</summary>
-        internal static string PackageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Milelix", "Unified", "Reports");
+        internal static string PackageFolder = MilelixDataFiles.ReportsFolder;
         // The network-facing sources of the scan; replaceable like MilelixOldServers.Reach.
         internal static Func<TimeVerification> ClockCheck = () => UnifiedClock.Verify();
         internal static Func<LiveServers> LiveSource = () => MilelixServers.FetchLive(4000);
@@ -260,20 +257,6 @@ namespace PrilaVia
         void Log(string text)
         {
             lock (scanLog) scanLog.Add(DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + text);
-        }
-
-        static List<string> DefaultLogFolders()
-        {
-            var folders = new List<string>();
-            // The app's config files sit in "<data>\config"; its logs in "<data>\log".
-            try
-            {
-                foreach (var location in MilelixAppConfig.SystemLocations())
-                    folders.Add(Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(location.Path)), "log"));
-            }
-            catch (Exception) { }
-            folders.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MilelixDesk", "log"));
-            return folders.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         static DiagnosticResult Row(string title, DiagnosticLevel level, string finding, string solution)

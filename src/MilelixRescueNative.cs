@@ -109,7 +109,7 @@ namespace PrilaVia
                     }
                     // Copied out, since the removal of the old version takes the Windows Installer
                     // copy with it and the cache may be pruned.
-                    string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MilelixDesk-Diagnostic", "Previous-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                    string folder = Path.Combine(MilelixDataFiles.DiagnosticFolder, "Previous-" + Guid.NewGuid().ToString("N").Substring(0, 8));
                     Directory.CreateDirectory(folder);
                     string copy = Path.Combine(folder, "MilelixDesk-" + version + ".msi");
                     File.Copy(candidate.Key, copy, true);
@@ -177,7 +177,7 @@ namespace PrilaVia
             string arguments = attempt.LogPath != null ? MilelixMsiLogging.InstallArguments(path, attempt.LogPath) : "/i " + MilelixDeskUpdater.QuoteWindowsArgument(path) + " /passive /norestart";
             try
             {
-                attempt.Code = MilelixDeskUpdater.RunElevated(Path.Combine(Environment.SystemDirectory, "msiexec.exe"), arguments, 900000,
+                attempt.Code = MilelixDeskUpdater.RunElevated(NativeServerReach.System32("msiexec.exe"), arguments, 900000,
                     step == RescueStep.OtherArchitecture ? "نصب نسخهٔ ۳۲ بیتی" : "نصب دوبارهٔ نسخهٔ قبلی", log);
                 attempt.Ran = true;
                 attempt.Success = MilelixDeskUpdater.IsSuccessfulInstallerExitCode(attempt.Code, false);

@@ -248,11 +248,7 @@ namespace PrilaVia
         // The last lines of the app's newest log files, from its data folders and beside its config files.
         static List<string> AppLogLines(Action<string> log)
         {
-            var folders = new List<string>();
-            try { folders.AddRange(MilelixDataFiles.Roots().Select(r => Path.Combine(r.Path, "log"))); }
-            catch (Exception ex) { log("App data folders: " + ex.GetBaseException().Message); }
-            try { folders.AddRange(MilelixAppConfig.SystemLocations().Select(l => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(l.Path)), "log"))); }
-            catch (Exception ex) { log("App config folders: " + ex.GetBaseException().Message); }
+            var folders = MilelixDataFiles.LogFolders(log);
             var lines = new List<string>();
             try
             {

@@ -13,7 +13,7 @@ namespace PrilaVia
     internal static class ToolUpdater
     {
         /// <summary>The site link that redirects to the newest tool release (see notes/CONTRACT.md).</summary>
-        internal const string Link = "https://dorsandesk.ir/download/prilavia-windows.exe";
+        internal const string Link = "https://" + MilelixDownloadPolicy.Host + "/download/prilavia-windows.exe";
 
         /// <summary>The release file name on the download host: prilavia-&lt;version&gt;.exe.</summary>
         private static readonly Regex FileName = new Regex(@"\Aprilavia-(\d+(?:\.\d+){1,3})\.exe\z",
@@ -32,8 +32,8 @@ namespace PrilaVia
                     throw new IOException("the site answered " + response.Status + " instead of a redirect to the release");
                 if (!MilelixDownloadPolicy.RedirectAllowed(Link, response.Status, response.Location))
                     throw new InvalidOperationException("redirect refused by the download policy: " + response.Location);
-                Uri target = new Uri(new Uri(Link), response.Location.Trim());
-                string file = Uri.UnescapeDataString(target.Segments[target.Segments.Length - 1]);
+                Uri target;
+                string file = UnifiedSiteUpdate.ReleaseFile(Link, response.Location, out target);
                 Match match = FileName.Match(file);
                 if (!match.Success)
                     throw new InvalidDataException("the release file name carries no version: " + file);
@@ -44,12 +44,7 @@ namespace PrilaVia
         /// <summary>Versions compared with missing parts as 0, so 3.6.8 equals 3.6.8.0.</summary>
         internal static int Compare(string a, string b)
         {
-            return Full(Version.Parse(a)).CompareTo(Full(Version.Parse(b)));
-        }
-
-        private static Version Full(Version v)
-        {
-            return new Version(v.Major, v.Minor, Math.Max(0, v.Build), Math.Max(0, v.Revision));
+            return UnifiedUpdate.ParseVersion(a).CompareTo(UnifiedUpdate.ParseVersion(b));
         }
 
         /// <summary>

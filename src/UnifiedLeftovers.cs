@@ -43,7 +43,7 @@ namespace PrilaVia
                 }
             try
             {
-                using (var all = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services"))
+                using (var all = Registry.LocalMachine.OpenSubKey(NativeMilelixServiceSetup.ServicesKey))
                     foreach (var name in all == null ? new string[0] : all.GetSubKeyNames())
                     {
                         string command;
@@ -84,7 +84,7 @@ namespace PrilaVia
             if (program == null) return false;
             string name;
             try { name = Path.GetFileName(program); } catch (ArgumentException) { return false; }
-            return name.StartsWith("MilelixDesk", StringComparison.OrdinalIgnoreCase) && !File.Exists(program);
+            return name.StartsWith(UnifiedInstalled.AppName, StringComparison.OrdinalIgnoreCase) && !File.Exists(program);
         }
     }
 }
