@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 
 namespace PrilaVia
 {
@@ -406,7 +405,10 @@ namespace PrilaVia
             if (dns.Count > 0) summary += " نام این سرورها پیدا نشد: " + string.Join("، ", dns.ToArray()) + ".";
             rows.Add(Row(MilelixServerReach.HealthyStage, blocked.Count == 0 ? DiagnosticLevel.Ok : DiagnosticLevel.Info, summary, null));
             foreach (var ip in moved) rows.Add(Row(MilelixServerReach.MovedStage(ip), DiagnosticLevel.Info, MilelixServerReach.MovedFinding(ip), null));
-            foreach (var f in Gather(blocked.Take(MaxFactAddresses).ToList()))
+            // The same evidence the reach repair gathers (routes, traces, firewall rules, VPN, security products).
+            var gathered = blocked.Take(MaxFactAddresses).ToList();
+            var evidence = gathered.Count == 0 ? null : MilelixServerReachFix.Gather(gathered, probes, t => Log("Reach: " + t));
+            foreach (var f in gathered.Select(ip => evidence.Facts[ip]))
             {
                 var v = MilelixServerReach.Decide(f);
                 Log("Reach verdict " + f.Ip + ": " + v.Place);
@@ -417,70 +419,6 @@ namespace PrilaVia
                 rows.Add(Row(MilelixServerReach.Stage(ip), DiagnosticLevel.Warning, "اتصال TCP این رایانه به " + ip + " برقرار نمی\u200Cشود ("
                     + MilelixServerReach.ProbeText(probes.Where(p => p.Ip == ip)) + ")؛ محل مسدودی این نشانی بررسی نشد.", null));
             return rows;
-        }
-
-        // The facts Decide reads, gathered for all addresses at once within EvidenceBudgetMs.
-        List<ReachFacts> Gather(List<string> ips)
-        {
-            if (ips.Count == 0) return new List<ReachFacts>();
-            var watch = Stopwatch.StartNew();
-            int budget = MilelixServerReach.EvidenceBudgetMs;
-            var routes = Task.Factory.StartNew(() => MilelixServerReach.ParseRoutes(
-                NativeServerReach.RunPartial(NativeServerReach.System32("route.exe"), "print -4", 10000).Output), TaskCreationOptions.LongRunning);
-            var security = Task.Factory.StartNew(() => NativeServerReach.SecurityProducts(Log), TaskCreationOptions.LongRunning);
-            var reference = Task.Factory.StartNew(() => Trace(MilelixServerReach.Reference, budget - 2000), TaskCreationOptions.LongRunning);
-            var traces = ips.Select(ip => Task.Factory.StartNew(() => Trace(ip, budget - 2000), TaskCreationOptions.LongRunning)).ToList();
-            var own = new List<string>();
-            try
-            {
-                foreach (var card in NetworkInterface.GetAllNetworkInterfaces())
-                    foreach (var a in card.GetIPProperties().UnicastAddresses)
-                        if (a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) own.Add(a.Address.ToString());
-            }
-            catch (Exception ex) { Log("Reach: own addresses: " + ex.GetBaseException().Message); }
-            var routeList = Result(routes, watch, budget, "routes");
-            var products = Result(security, watch, budget, "security products") ?? new List<string>();
-            var referenceTrace = Result(reference, watch, budget, "reference trace");
-            var list = new List<ReachFacts>();
-            for (int i = 0; i < ips.Count; i++)
-            {
-                var f = new ReachFacts { Ip = ips[i], Reference = referenceTrace, SecurityProducts = products, OwnAddresses = own };
-                f.Probes = probes.Where(p => p.Ip == ips[i]).ToList();
-                f.WorkingEndpoints = probes.Count(p => p.Ok);
-                f.Trace = Result(traces[i], watch, budget, "trace " + ips[i]);
-                if (routeList != null)
-                {
-                    f.CoveringRoutes = MilelixServerReach.CoveringRoutes(routeList, ips[i]);
-                    f.DefaultGateways = MilelixServerReach.DefaultGateways(routeList);
-                }
-                try
-                {
-                    bool valid; string error;
-                    f.Vpn = NativeServerReach.VpnAdapters(ips[i], out valid, out error) ?? new List<string>();
-                    f.DefaultRouteViaVpn = valid && f.Vpn.Count > 0;
-                    if (!valid) Log("Reach: VPN route of " + ips[i] + ": " + error);
-                }
-                catch (Exception ex) { Log("Reach: VPN adapters: " + ex.GetBaseException().Message); }
-                list.Add(f);
-            }
-            return list;
-        }
-
-        TraceResult Trace(string ip, int ms)
-        {
-            var output = NativeServerReach.RunPartial(NativeServerReach.System32("tracert.exe"), "-d -h 15 -w 700 " + ip, Math.Max(1000, ms)).Output;
-            return MilelixServerReach.ParseTrace(ip, output);
-        }
-
-        T Result<T>(Task<T> task, Stopwatch watch, int budget, string what) where T : class
-        {
-            try
-            {
-                if (task.Wait(Math.Max(0, budget - (int)watch.ElapsedMilliseconds))) return task.Result;
-                Log("Reach: " + what + " not finished within the budget");
-            }
-            catch (Exception ex) { Log("Reach: " + what + ": " + ex.GetBaseException().Message); }
-            return null;
         }
 
         // ---- id-server reply probe ----
