@@ -117,6 +117,22 @@ namespace PrilaVia.Tests
             Assert.True(fromHelper.NeedsAttention);
         }
 
+        [Fact]
+        public void ElevatedHelperArgumentRunsTheServiceRepairAndLogsIt()
+        {
+            // Main hands --finish-service-elevated to the helper before any window; with no program
+            // file on this machine it ends with code 2 and says why in the log it was given.
+            var log = Path.Combine(Path.GetTempPath(), "finish-" + Guid.NewGuid().ToString("N") + ".txt");
+            var main = typeof(UnifiedForm).Assembly.GetType("PrilaVia.UnifiedProgram")
+                .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            try
+            {
+                Assert.Equal(2, main.Invoke(null, new object[] { new[] { MilelixFinishStep.HelperFlag, MilelixFinishStep.LogFlag + log } }));
+                Assert.Contains(File.ReadAllLines(log), l => l.Contains("program file was not found"));
+            }
+            finally { File.Delete(log); }
+        }
+
         [Theory]
         [InlineData(false, false, false, false, true, "install,auto,start")]
         [InlineData(true, false, true, true, true, "install")]

@@ -92,7 +92,7 @@ namespace PrilaVia.Tests
             public string UnconfirmedInstall() { return null; }
             public void RememberUnconfirmedInstall(string version) { }
             public UnifiedVersionResponse Check(string version) { return UnifiedUpdate.Check(UnifiedUpdate.Request(version, "10.0.19045", true)); }
-            public UnifiedVersionResponse Check64(string version) { throw new InvalidOperationException(); }
+            public UnifiedVersionResponse Check64(string version) { return UnifiedUpdate.Check(UnifiedUpdate.Request(version, "10.0.19045", true)); }
             public void WaitRetry() { }
             public MaintenanceResult RepairTime() { ClockRepairs++; return Fine(); }
             public MilelixUpdateResult Install(string current, UnifiedVersionResponse response)
@@ -101,8 +101,13 @@ namespace PrilaVia.Tests
                 Installed = response.version;
                 return new MilelixUpdateResult { Success = true, InstallStarted = true };
             }
-            public MilelixUpdateResult Install64(string current, UnifiedVersionResponse response) { throw new InvalidOperationException(); }
-            public EditionVerdict Edition() { return new EditionVerdict(); }
+            public MilelixUpdateResult Install64(string current, UnifiedVersionResponse response) { return Install(current, response); }
+            public EditionVerdict Edition()
+            {
+                // 32-bit on 64-bit Windows until something is installed.
+                var before = Installs.Count == 0;
+                return new EditionVerdict { Is32 = before, Offer = before, Message = before ? "32-bit" : "64-bit now" };
+            }
             public bool ServerOs() { return false; }
             public MaintenanceResult FixFirewall() { return Fine(); }
             public MaintenanceResult CleanLeftovers() { return Fine(); }
@@ -145,6 +150,23 @@ namespace PrilaVia.Tests
                 Assert.Null(result.Error);
             }
             finally { MilelixDownloadPolicy.ResetCdn(null); }
+        }
+
+        [Fact]
+        public void SwitchTo64AsksForThe64BitPackageInstallsItAndConfirmsTheEdition()
+        {
+            var ops = new Ops();
+            UnifiedOutcome result;
+            using (var api = new Api(() => Tuple.Create(200, Api.Json("1.4.2", false))))
+            {
+                result = UnifiedFlow.SwitchTo64(ops);
+                Assert.Contains("\"version\":\"0.0.0\"", api.Received);
+                Assert.Contains("\"arch\":\"x86_64\"", api.Received);
+            }
+            Assert.Null(result.Error);
+            Assert.True(result.Completed);
+            Assert.Equal("https://dorsandesk.ir/download/dorsandesk-windows-x86_64.msi", ops.Installs.Single().url);
+            Assert.Contains(result.Repairs, r => r.Contains("64-bit now"));
         }
 
         [Fact]
