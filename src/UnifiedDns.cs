@@ -66,11 +66,17 @@ namespace PrilaVia
                 result.Log("Card " + card.Name + " " + card.Id + " DNS before: " + (before.Dhcp ? "dhcp" : string.Join(",", before.Servers)));
                 bool fresh = MilelixDnsRepair.Save(before);
                 result.Log(fresh ? "DNS backup written: " + MilelixDnsRepair.BackupPath : "DNS backup kept from an earlier change: " + MilelixDnsRepair.BackupPath);
-                string failure = MilelixDnsRepair.SetServers(card.Name, false, chosen, result.Log);
+                string failure;
+                // netsh that cannot be started throws before any change, like a refused command.
+                try { failure = MilelixDnsRepair.SetServers(card.Name, false, chosen, result.Log); }
+                catch (Exception ex) { failure = ex.GetBaseException().Message; }
                 if (failure != null)
                 {
-                    // Nothing was changed, so a backup made just now would offer a false restore.
-                    if (fresh) File.Delete(MilelixDnsRepair.BackupPath);
+                    // A backup made just now would offer a false restore while the card keeps its old setting;
+                    // after a partial change (the first server set, a later one refused) it is kept.
+                    bool unchanged;
+                    try { unchanged = Current(card).Text == before.Text; } catch (Exception) { unchanged = false; }
+                    if (fresh && unchanged) File.Delete(MilelixDnsRepair.BackupPath);
                     result.Message = names + "؛ تغییر DNS کارت «" + card.Name + "» انجام نشد: " + failure;
                     return result;
                 }
