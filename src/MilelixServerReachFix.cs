@@ -86,7 +86,9 @@ namespace PrilaVia
                 string repair = null, failure = null;
                 try { repair = Repair(facts, verdict, evidence, log, backupFolder, ref failure); }
                 catch (Exception ex) { failure = ex.GetBaseException().Message; }
-                if (repair != null && NativeServerReach.ProbeAll(mine.Select(p => p.Endpoint).ToList()).Where(p => p.Ip == ip).All(p => p.Ok))
+                // The repair counts only when probes of this very address were made again and all connected.
+                var again = repair == null ? null : NativeServerReach.ProbeAll(mine.Select(p => p.Endpoint).ToList()).Where(p => p.Ip == ip).ToList();
+                if (again != null && again.Count > 0 && again.All(p => p.Ok))
                 {
                     repairs.Add(repair + " اتصال به " + ip + " اکنون برقرار است.");
                     continue;
