@@ -10,10 +10,6 @@ namespace PrilaVia
     /// <summary>Finds the incoming-connection limits stored in the client's settings and resets them to their defaults.</summary>
     internal static class MilelixIncomingLimits
     {
-        /// <summary>The scan's row titles (UnifiedFlow.IncomingNotes reads them).</summary>
-        internal const string Stage = "محدودیت\u200Cهای اتصال ورودی";
-        internal const string RowPrefix = "محدودیت اتصال ورودی: ";
-
         /// <summary>The permissions of the incoming session; "N" turns one off, absent or empty means on.</summary>
         internal static readonly IncomingPermission[] Permissions =
         {
@@ -188,47 +184,6 @@ namespace PrilaVia
                 ops.Log("Permanent password not determined: " + error.GetBaseException().Message);
                 return null;
             }
-        }
-
-        /// <summary>
-        /// The scan's rows: one "محدودیت اتصال ورودی: Title" row per limit (its Level, the fix for the
-        /// installed client's interface), or one Stage row when none is found or the settings are unreadable.
-        /// </summary>
-        internal static List<DiagnosticResult> Rows(IIncomingOps ops)
-        {
-            List<DiagnosticResult> rows = new List<DiagnosticResult>();
-            IncomingDetection found = Detect(ops);
-            if (found.From == null)
-            {
-                rows.Add(new DiagnosticResult { Title = Stage, Level = DiagnosticLevel.Info, Status = "اطلاع",
-                    Finding = "تنظیمات درسان\u200Cدسک خوانده نشد؛ محدودیت\u200Cهای اتصال ورودی بررسی نشد." });
-                return rows;
-            }
-            if (found.Limits.Count == 0)
-            {
-                rows.Add(new DiagnosticResult { Title = Stage, Level = DiagnosticLevel.Ok, Status = "سالم",
-                    Finding = "محدودیتی برای اتصال ورودی در تنظیمات نیست." });
-                return rows;
-            }
-            IncomingUi ui = IncomingUi.Unknown;
-            try
-            {
-                bool? x64 = UnifiedUpdate.ExecutableIs64(ops.Executable());
-                ui = x64 == null ? IncomingUi.Unknown : x64.Value ? IncomingUi.Flutter64 : IncomingUi.Sciter32;
-            }
-            catch (Exception error) { ops.Log("Client interface unknown: " + error.GetBaseException().Message); }
-            foreach (IncomingLimit limit in found.Limits)
-            {
-                rows.Add(new DiagnosticResult
-                {
-                    Title = RowPrefix + limit.Title,
-                    Level = limit.Level,
-                    Status = limit.Level == DiagnosticLevel.Info ? "اطلاع" : "نیازمند بررسی",
-                    Finding = limit.Finding,
-                    Solution = limit.Fix(ui)
-                });
-            }
-            return rows;
         }
 
         /// <summary>The confirmation asked before the given limits are reset.</summary>

@@ -54,8 +54,6 @@ namespace PrilaVia.Tests
             Assert.False(found.From.PermanentPassword);
             Assert.Equal(new[] { "approve-mode", "verification-method", "enable-keyboard" }, found.Limits.Select(l => l.Id));
             Assert.Equal(DiagnosticLevel.Warning, found.Limits.Single(l => l.Id == "verification-method").Level);
-            var rows = MilelixIncomingLimits.Rows(ops);
-            Assert.All(rows, r => Assert.StartsWith("محدودیت اتصال ورودی: ", r.Title));
             var question = MilelixIncomingLimits.Question(found.Limits);
             Assert.True(question.Confirmation);
             Assert.Equal(3, question.Facts.Count);
