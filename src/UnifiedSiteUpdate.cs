@@ -149,8 +149,8 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// For a site release, a Persian refusal when the package's signer is not the expected
-        /// one; null when the package is acceptable.
+        /// For a site release, a Persian refusal when the package's Authenticode signature is not
+        /// valid or its signer is not the expected one; null when the package is acceptable.
         /// </summary>
         internal static string SignerProblem(MilelixPackageInfo package, bool siteRelease)
         {
@@ -158,7 +158,10 @@ namespace PrilaVia
             var signer = package == null ? null : package.Signer;
             var name = signer == null ? null : Regex.Match(signer, @"(?:^|,)\s*CN=(""[^""]*""|[^,]*)").Groups[1].Value.Trim('"', ' ');
             if (string.IsNullOrEmpty(name) && signer != null) name = signer.Trim();
-            if (string.Equals(name, Signer, StringComparison.OrdinalIgnoreCase)) return null;
+            var valid = package != null && package.SignatureStatus == MilelixPackageInfo.Valid;
+            if (valid && string.Equals(name, Signer, StringComparison.OrdinalIgnoreCase)) return null;
+            if (!valid && !string.IsNullOrWhiteSpace(signer))
+                return "امضای دیجیتال فایل نصب دریافت\u200Cشده از سایت («" + signer.Trim() + "») معتبر نیست (" + package.SignatureStatus + ")؛ برای امنیت نصب نشد.";
             return "فایل نصب دریافت\u200Cشده از سایت " + (string.IsNullOrWhiteSpace(signer) ? "امضای دیجیتال ندارد" : "را «" + signer.Trim() + "» امضا کرده است")
                 + "، نه «" + Signer + "»؛ برای امنیت نصب نشد.";
         }
