@@ -222,7 +222,9 @@ namespace PrilaVia
                     case WebExceptionStatus.SecureChannelFailure: return "اتصال امن (TLS) به سرور برقرار نشد؛ ساعت ویندوز و نرم\u200Cافزارهای بررسی ترافیک را بررسی کنید.";
                     case WebExceptionStatus.ProtocolError:
                         var http = web.Response as HttpWebResponse;
-                        return "سرور خطای HTTP " + (http == null ? "" : ((int)http.StatusCode).ToString(CultureInfo.InvariantCulture)) + " برگرداند.";
+                        // A status judged by the tool itself (e.g. the installer download) has no response but says it in its text.
+                        if (http == null) return web.Message;
+                        return "سرور خطای HTTP " + ((int)http.StatusCode).ToString(CultureInfo.InvariantCulture) + " برگرداند.";
                 }
                 return "ارتباط با سرور قطع شد: " + web.GetBaseException().Message;
             }
