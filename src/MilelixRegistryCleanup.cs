@@ -50,14 +50,16 @@ namespace PrilaVia
             int removed = 0;
             NativeMsiRegistrationOps ops = new NativeMsiRegistrationOps(notes.Add);
             string backup = null;
+            int number = 0;
             foreach (RegistryCleanupScan.Entry entry in entries)
             {
+                number++;
                 if (dryRun) { notes.Add("Would remove: " + entry.Hive + "\\" + entry.Key + " (" + entry.View + ")"); continue; }
                 try
                 {
                     // Each key is saved to a .reg file before it goes; one backup folder per call.
                     if (backup == null) { backup = MilelixDataFiles.NewPrivateFolder("RegistryCleanup"); }
-                    ops.Backup(entry, Path.Combine(backup, (removed + 1).ToString("00") + ".reg"));
+                    ops.Backup(entry, Path.Combine(backup, number.ToString("00") + ".reg"));
                     ops.Delete(entry);
                     removed++;
                 }
