@@ -146,6 +146,8 @@ namespace PrilaVia
             {
                 var transport = new InstallerHttpTransport(45000);
                 SiteRelease site = UnifiedSiteUpdate.Discover(transport.OpenWithoutRedirect, false, false);
+                // Discover gives null when the site has no 32-bit package (404).
+                if (site == null) return new RescueAttempt { Step = RescueStep.OtherArchitecture, Reason = "سایت درسان بستهٔ ۳۲ بیتی منتشرشده‌ای ندارد" };
                 Version siteVersion = MilelixInstallationInfo.ParseVersion(site.Version);
                 var removed = plan.OldInstallations.Concat(plan.UnresolvedInstallations).Select(i => i.ParsedVersion).ToList();
                 if (!MilelixInstallRescue.OtherArchitectureVersionOk(siteVersion, removed))
