@@ -24,12 +24,12 @@ namespace PrilaVia
             Action<string> log = delegate (string text) { lock (lines) { lines.Add(DateTime.Now.ToString("o") + " | " + text); } };
             stage = stage ?? delegate { };
             // Each new step text of the install is a stage; the download's running percentages
-            // (between the download at 5 and the package check at 48) are not.
+            // (InstallerCache's "... N٪" lines) are not.
             HashSet<string> seen = new HashSet<string>();
             Action<int, string> report = delegate (int percent, string text)
             {
                 if (progress != null) { progress(percent, text); }
-                if ((percent <= 5 || percent >= 48) && text != null && seen.Add(text)) { stage(text); }
+                if (text != null && !text.EndsWith("٪") && seen.Add(text)) { stage(text); }
             };
             MilelixUpdateResult result;
             // One scope over the whole reinstall: the marks of each stop inside it are extended to
