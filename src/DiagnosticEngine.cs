@@ -116,8 +116,12 @@ namespace PrilaVia
                                 if (display == null || !UnifiedInstalled.IsAppName(display)) continue;
                                 string version = entry.GetValue("DisplayVersion") as string;
                                 string hiveName = hive == Microsoft.Win32.RegistryHive.LocalMachine ? "HKLM" : "HKCU";
-                                // The two views of one key (HKCU, or a 32-bit Windows) are the same entry.
-                                if (found.Exists(i => i.RegistryHive == hiveName && string.Equals(i.RegistryKeyName, name, StringComparison.OrdinalIgnoreCase))) continue;
+                                string location = entry.GetValue("InstallLocation") as string, command = entry.GetValue("UninstallString") as string;
+                                // The two views of one key (HKCU, or a 32-bit Windows) are the same entry: same
+                                // name and values. A same-named key of the other view with other values is
+                                // another copy (e.g. the 32-bit one beside the 64-bit one) and is kept.
+                                if (found.Exists(i => i.RegistryHive == hiveName && string.Equals(i.RegistryKeyName, name, StringComparison.OrdinalIgnoreCase)
+                                    && i.DisplayVersion == version && i.InstallLocation == location && i.UninstallString == command)) continue;
                                 Guid code;
                                 found.Add(new MilelixInstallationInfo
                                 {
@@ -127,9 +131,9 @@ namespace PrilaVia
                                     ParsedVersion = MilelixInstallationInfo.ParseVersion(version),
                                     ProductCode = Guid.TryParseExact(name, "B", out code) ? code.ToString("B").ToUpperInvariant() : null,
                                     RegistryKeyName = name,
-                                    UninstallString = entry.GetValue("UninstallString") as string,
+                                    UninstallString = command,
                                     QuietUninstallString = entry.GetValue("QuietUninstallString") as string,
-                                    InstallLocation = entry.GetValue("InstallLocation") as string,
+                                    InstallLocation = location,
                                     DisplayIcon = entry.GetValue("DisplayIcon") as string,
                                     RegistryHive = hiveName,
                                     RegistryView = view == Microsoft.Win32.RegistryView.Registry64 ? "64" : "32"
