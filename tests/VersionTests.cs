@@ -248,6 +248,10 @@ namespace PrilaVia.Tests
                     Redirect(302, "https://" + Cdn + "/storage/uploads/dorsandesk-latest-x86_64.msi"),
                     Redirect(200, null) })
                     Assert.Throws<InvalidDataException>(() => UnifiedSiteUpdate.Discover(open(refused), true, false));
+                // A site package installs only with a valid signature of the expected signer.
+                Assert.Null(UnifiedSiteUpdate.SignerProblem(new MilelixPackageInfo { SignatureStatus = MilelixPackageInfo.Valid, Signer = UnifiedSiteUpdate.Signer }, true));
+                Assert.NotNull(UnifiedSiteUpdate.SignerProblem(new MilelixPackageInfo { SignatureStatus = "Invalid (0x80096010)", Signer = UnifiedSiteUpdate.Signer }, true));
+                Assert.NotNull(UnifiedSiteUpdate.SignerProblem(new MilelixPackageInfo { SignatureStatus = MilelixPackageInfo.Valid, Signer = "Someone Else" }, true));
             }
             finally { MilelixDownloadPolicy.ResetCdn(null); }
         }
