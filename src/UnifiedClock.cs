@@ -158,12 +158,14 @@ namespace PrilaVia
         /// </summary>
         private static string Resync(MaintenanceResult result)
         {
+            var step = "net start w32time";
             try
             {
                 var w32tm = NativeServerReach.System32("w32tm.exe");
                 var start = DiagnosticEngine.RunCommand(NativeServerReach.System32("net.exe"), "start w32time", 30000);
                 // Exit 2 means the service was already running.
                 result.Log("net start w32time: exit=" + start.ExitCode + " " + (start.Output ?? "").Trim());
+                step = "w32tm /resync /force";
                 var resync = DiagnosticEngine.RunCommand(w32tm, "/resync /force", 30000);
                 result.Log("w32tm /resync /force: exit=" + resync.ExitCode + (resync.TimedOut ? " (timed out)" : "") + " " + (resync.Output ?? "").Trim());
                 if (resync.TimedOut) return "فرمان w32tm در مهلت پاسخ نداد.";
@@ -172,8 +174,8 @@ namespace PrilaVia
             }
             catch (Exception ex)
             {
-                result.Log("Time resync failed: " + ex.GetBaseException().Message);
-                return "فرمان w32tm اجرا نشد: " + ex.GetBaseException().Message;
+                result.Log("Time resync failed (" + step + "): " + ex.GetBaseException().Message);
+                return "فرمان " + step + " اجرا نشد: " + ex.GetBaseException().Message;
             }
         }
     }
