@@ -104,6 +104,7 @@ namespace PrilaVia
                     case RegistryValueKind.QWord: Hex(text, "hex(b):", BitConverter.GetBytes((long)data)); break;
                     case RegistryValueKind.ExpandString: Hex(text, "hex(2):", Encoding.Unicode.GetBytes((string)data + "\0")); break;
                     case RegistryValueKind.MultiString: Hex(text, "hex(7):", Encoding.Unicode.GetBytes(string.Concat(((string[])data).Select(s => s + "\0").ToArray()) + "\0")); break;
+                    case RegistryValueKind.None: Hex(text, "hex(0):", data as byte[] ?? new byte[0]); break;
                     default: Hex(text, "hex:", data as byte[] ?? new byte[0]); break;
                 }
                 text.Append("\r\n");
