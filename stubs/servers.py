@@ -43,7 +43,7 @@ LINKS = {
 SITE_LINK = {'x86_64': 'dorsandesk-windows-x86_64.msi', 'x86': 'dorsandesk-windows-x86.msi',
              'x86_64-server': 'dorsandesk-windows-x86_64-server.msi'}
 
-# Top-level fields of RustDesk's RendezvousMessage used by the reply probe.
+# Top-level fields of the app's rendezvous message used by the reply probe.
 F_REGISTER_PK, F_REGISTER_PK_RESPONSE, F_TEST_NAT_REQUEST, F_TEST_NAT_RESPONSE, F_KEY_EXCHANGE = 15, 16, 20, 21, 25
 # Port families of MilelixServers.AdminPorts: x115 NAT test, x116 id (TCP+UDP), x117 relay, x118/x119 web.
 FAMILIES = (11, 12, 21, 22, 23, 31, 32, 41)
@@ -209,7 +209,7 @@ class TLSServer(ThreadingHTTPServer):
         return self.context.wrap_socket(sock, server_side=True, do_handshake_on_connect=False), addr
 
 
-# ---- id server: RustDesk framing and messages, mirroring MilelixReplyProbe ----
+# ---- id server: the app's framing and messages, mirroring MilelixReplyProbe ----
 
 def varint(n):
     out = bytearray()
