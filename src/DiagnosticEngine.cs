@@ -245,6 +245,7 @@ namespace PrilaVia
         List<MilelixSelfStops.Span> spans = new List<MilelixSelfStops.Span>();
         NativeEchoOps echoOps;
         readonly List<string> scanLog = new List<string>();
+        // Rows read from the app's log, with the repair stages that also close them (null: by title only).
         readonly Dictionary<DiagnosticResult, string[]> repairKeys = new Dictionary<DiagnosticResult, string[]>();
         // The app log files read, oldest first: label in the package and path.
         readonly List<KeyValuePair<string, string>> logFiles = new List<KeyValuePair<string, string>>();
@@ -292,10 +293,11 @@ namespace PrilaVia
         void Add(DiagnosticResult row, int percent)
         {
             if (row == null) return;
-            if (row.Level == DiagnosticLevel.Warning || row.Level == DiagnosticLevel.Error)
+            // Only rows read from the app's log (history) are closed by a repair of this pass; a
+            // live check that still finds the fault reports it as it is now.
+            string[] keys;
+            if ((row.Level == DiagnosticLevel.Warning || row.Level == DiagnosticLevel.Error) && repairKeys.TryGetValue(row, out keys))
             {
-                string[] keys;
-                repairKeys.TryGetValue(row, out keys);
                 var done = repairs.FirstOrDefault(r => Mentions(r, row.Title, keys));
                 if (done != null)
                 {
@@ -324,7 +326,7 @@ namespace PrilaVia
         DiagnosticResult LogRow(string title, DiagnosticLevel level, string finding, string solution, bool connection)
         {
             var row = Row(title, level, finding, solution);
-            if (connection) repairKeys[row] = ConnectionRepairs;
+            repairKeys[row] = connection ? ConnectionRepairs : null;
             return row;
         }
 
@@ -654,17 +656,15 @@ namespace PrilaVia
             Directory.CreateDirectory(folder);
             try
             {
-                var folders = new List<string> { folder };
                 foreach (var file in logFiles)
                 {
                     var target = Path.Combine(folder, "logs", file.Key);
                     Directory.CreateDirectory(target);
-                    if (!folders.Contains(target)) folders.Add(target);
                     File.WriteAllText(Path.Combine(target, Path.GetFileName(file.Value)), ReadTail(file.Value), new UTF8Encoding(false));
                 }
                 File.WriteAllText(Path.Combine(folder, "scan.txt"), ScanText(), new UTF8Encoding(false));
                 // Nothing leaves unredacted: a redaction failure stops the package.
-                foreach (var f in folders) SupportRedactor.RedactFolder(f, MilelixServers.KeepInReports());
+                SupportRedactor.RedactFolder(folder, MilelixServers.KeepInReports());
                 // The last week's setup logs; CopyTo redacts what it copies.
                 MilelixMsiReport.CopyTo(folder, null, DateTime.Now.AddDays(-7));
                 var zip = folder + ".zip";
