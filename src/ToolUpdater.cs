@@ -22,12 +22,14 @@ namespace PrilaVia
         /// <summary>
         /// The newest release as the site names it: the Link is opened without following (open
         /// is one hop), and only a redirect MilelixDownloadPolicy accepts, to a file named
-        /// prilavia-&lt;version&gt;.exe, counts. Throws when the site answers anything else.
+        /// prilavia-&lt;version&gt;.exe, counts. Null when the site has no release (404 or 410, as
+        /// UnifiedSiteUpdate.Discover reads it); throws when the site answers anything else.
         /// </summary>
         internal static ToolRelease Find(Func<string, InstallerHttpResponse> open)
         {
             using (InstallerHttpResponse response = open(Link))
             {
+                if (response.Status == 404 || response.Status == 410) return null;
                 if (response.Status < 300 || response.Status >= 400)
                     throw new IOException("the site answered " + response.Status + " instead of a redirect to the release");
                 if (!MilelixDownloadPolicy.RedirectAllowed(Link, response.Status, response.Location))

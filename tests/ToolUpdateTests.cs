@@ -63,6 +63,13 @@ namespace PrilaVia.Tests
             finally { UnifiedToolUpdate.Lookup = saved; }
         }
 
+        [Fact]
+        public void SiteWithoutAToolReleaseGivesNoneAndAnyOtherNonRedirectThrows()
+        {
+            Assert.Null(ToolUpdater.Find(link => new InstallerHttpResponse { Status = 404 }));
+            Assert.Throws<System.IO.IOException>(() => ToolUpdater.Find(link => new InstallerHttpResponse { Status = 200 }));
+        }
+
         [Theory]
         [InlineData(new[] { "--no-dns" }, true, null)]
         [InlineData(new string[0], false, "non-interactive session")]
