@@ -239,7 +239,7 @@ namespace PrilaVia
                         : "dalmeza‌دسک " + plan.DetectedVersion, false));
             foreach (MilelixInstallationInfo old in plan.OldInstallations)
                 model.Facts.Add(new DialogFact("حذف می‌شود",
-                    ((old.DisplayText ?? "dalmeza‌دسک") + " " + (old.DisplayVersion ?? "")).Trim(), false));
+                    (old.DisplayText ?? ("dalmeza‌دسک " + old.DisplayVersion)).Trim(), false));
             return model;
         }
     }

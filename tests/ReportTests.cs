@@ -89,7 +89,7 @@ namespace PrilaVia.Tests
         {
             var plan = new MilelixUpdatePlan { InstallerUrl = "https://dorsandesk.ir/download/dorsandesk-windows-x86_64.msi",
                 InstallerFileName = "dorsandesk-windows-x86_64.msi", DetectedVersion = "1.4.1", MinimumVersion = new Version(1, 4, 2), ArchitectureLabel = "64-bit" };
-            plan.OldInstallations.Add(new MilelixInstallationInfo { DisplayText = "DeskApp", DisplayVersion = "1.4.1" });
+            plan.OldInstallations.Add(new MilelixInstallationInfo { DisplayText = "DeskApp 1.4.1", DisplayVersion = "1.4.1" });
             MilelixDialogModel confirm = MilelixDialogs.Reinstall(plan, true);
             using (Form form = MilelixDialogs.Create(confirm))
             {
@@ -103,6 +103,7 @@ namespace PrilaVia.Tests
                 Assert.Contains("64-bit", facts);
                 Assert.Contains(plan.InstallerUrl, facts);
                 Assert.Contains("DeskApp 1.4.1", facts);
+                Assert.DoesNotContain("1.4.1 1.4.1", facts);
                 Assert.NotEmpty(form.Controls.Find("Notice", true));
             }
             using (Form form = MilelixDialogs.Create(new MilelixDialogModel { Title = "t", Summary = "s", Tone = DialogTone.Error }))
