@@ -51,9 +51,9 @@ namespace PrilaVia
 
         /// <summary>
         /// Downloads the release, reporting 0..100 through progress, and returns the local path of
-        /// the new executable. The file is handed back only when it is signed (by this copy's own
-        /// signer when this copy is signed) and its file version is the release's; otherwise it
-        /// is deleted and the refusal thrown.
+        /// the new executable. The file is handed back only when its Authenticode signature is
+        /// valid (and by this copy's own signer when this copy is signed) and its file version is
+        /// the release's; otherwise it is deleted and the refusal thrown.
         /// </summary>
         internal static string Download(ToolRelease release, Action<int> progress)
         {
@@ -102,11 +102,19 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// Refuses a file without an Authenticode signature, or signed by someone other than the
-        /// signer of this running copy (when it is signed).
+        /// Refuses a file whose Authenticode signature WinVerifyTrust does not accept (or cannot
+        /// check), or signed by someone other than the signer of this running copy (when it is signed).
         /// </summary>
         private static void CheckSigner(string path)
         {
+            int trust;
+            try { trust = MilelixRescueNative.VerifyTrust(path); }
+            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
+            {
+                throw new InvalidDataException("امضای دیجیتال فایل دریافت‌شده بررسی نشد: WinVerifyTrust (wintrust.dll) روی این سیستم در دسترس نیست.");
+            }
+            if (trust != 0)
+                throw new InvalidDataException("امضای دیجیتال فایل دریافت‌شده معتبر نیست (0x" + trust.ToString("X8") + ").");
             X509Certificate signer;
             try { signer = X509Certificate.CreateFromSignedFile(path); }
             catch (Exception error)
