@@ -102,19 +102,13 @@ namespace PrilaVia
         }
 
         /// <summary>
-        /// Refuses a file whose Authenticode signature WinVerifyTrust does not accept (or cannot
-        /// check), or signed by someone other than the signer of this running copy (when it is signed).
+        /// Refuses a file whose Authenticode signature is not valid or cannot be checked (as a site
+        /// package is checked, by InspectPackage), or signed by someone other than the signer of
+        /// this running copy (when it is signed).
         /// </summary>
         private static void CheckSigner(string path)
         {
-            int trust;
-            try { trust = MilelixRescueNative.VerifyTrust(path); }
-            catch (Exception error) when (error is DllNotFoundException || error is EntryPointNotFoundException)
-            {
-                throw new InvalidDataException("امضای دیجیتال فایل دریافت‌شده بررسی نشد: WinVerifyTrust (wintrust.dll) روی این سیستم در دسترس نیست.");
-            }
-            if (trust != 0)
-                throw new InvalidDataException("امضای دیجیتال فایل دریافت‌شده معتبر نیست (0x" + trust.ToString("X8") + ").");
+            MilelixDeskUpdater.InspectPackage(path, true, null, true);
             X509Certificate signer;
             try { signer = X509Certificate.CreateFromSignedFile(path); }
             catch (Exception error)
