@@ -125,8 +125,9 @@ namespace PrilaVia {
                             // The old copy is back on its place, so its settings go back with
                             // it and its own service is what must run afterwards.
                             Optional(result, log, StageRestore, steps.RestoreConfig);
-                            if (!rescued.RestartRequired) Optional(result, log, StageService, steps.EnsureService);
-                            result.RestartRequired = rescued.RestartRequired;
+                            // A restart the removal asked for stays pending too.
+                            if (!rescued.RestartRequired && !result.RestartRequired) Optional(result, log, StageService, steps.EnsureService);
+                            result.RestartRequired |= rescued.RestartRequired;
                             // The previous version is back, but the new one still failed, so the
                             // run is reported as a failure. The rescue text comes first, then the
                             // original installer error.

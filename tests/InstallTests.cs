@@ -46,6 +46,50 @@ namespace PrilaVia.Tests
             }
         }
 
+        // The removal asks for a restart, the new version fails, and the previous one is put back without asking for one.
+        sealed class RestartSteps : IInstallSteps, IInstallRescue
+        {
+            internal int ServiceStarts;
+            public bool HadPreviousInstall { get { return true; } }
+            public bool RemoveBeforeInstall { get { return true; } }
+            public string InstallerPath { get { return "new.msi"; } }
+            public string LogPath { get { return null; } }
+            public void Log(string text) { }
+            public void Progress(int percent, string text) { }
+            public void Pause(int milliseconds) { }
+            public void Prepare() { }
+            public void Acquire() { }
+            public MilelixPackageInfo Inspect() { return new MilelixPackageInfo { VersionText = "1.5.0" }; }
+            public void SaveCache() { }
+            public void StopRunning() { }
+            public void BackupConfig() { }
+            public bool Uninstall() { return true; }
+            public int RunInstaller(int attempt) { return 1603; }
+            public void RestoreConfig() { }
+            public void EnsureService() { ServiceStarts++; }
+            public void Cleanup(bool installStarted, bool succeeded) { }
+            public UpgradeChoice ChooseUpgradeFirst(MilelixPackageInfo package) { return null; }
+            public void CapturePrevious() { }
+            public bool PreviousAvailable { get { return true; } }
+            public string PreviousVersion { get { return "1.4.1"; } }
+            public bool OtherArchitectureValid { get { return false; } }
+            public bool OldStillInstalled() { return false; }
+            public string ReadLog(string path) { return ""; }
+            public RescueAttempt TryOtherArchitecture() { return null; }
+            public RescueAttempt TryPrevious() { return new RescueAttempt { Ran = true, Success = true, Code = 0, Version = "1.4.1" }; }
+        }
+
+        [Fact]
+        public void RestartAskedByTheRemovalStaysPendingWhenThePreviousVersionIsPutBack()
+        {
+            var steps = new RestartSteps();
+            MilelixUpdateResult result = UnifiedInstall.Run(steps);
+            Assert.False(result.Success);
+            Assert.Equal("نصب نسخه جدید", result.FailureStage);
+            Assert.True(result.RestartRequired);
+            Assert.Equal(0, steps.ServiceStarts);
+        }
+
         static InstallerHttpResponse Answer(string address, int status, string location, byte[] body, long length)
         {
             return new InstallerHttpResponse { Status = status, Location = location, FinalAddress = address, Body = body == null ? null : new MemoryStream(body), ContentLength = length };
