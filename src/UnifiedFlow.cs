@@ -285,7 +285,8 @@ namespace PrilaVia
                     // This is at most one more time repair and one rescan, even if the skew
                     // persists.
                     RunRepair(result, ops, "clock", "ساعت ویندوز", ops.RepairTime);
-                    try { result.Scan = ScanWithRepairs(result, ops); } catch (Exception ex) { Warn(result, ops, "بررسی نهایی", ex.GetBaseException().Message); }
+                    // A rescan that gives no scan keeps the first one.
+                    try { result.Scan = ScanWithRepairs(result, ops) ?? result.Scan; } catch (Exception ex) { Warn(result, ops, "بررسی نهایی", ex.GetBaseException().Message); }
                 }
                 if (result.Scan.ClockVerification != null && result.Scan.ClockVerification.State == TimeVerificationState.Verified)
                     result.RepairWarnings.Remove("clock");
@@ -360,10 +361,10 @@ namespace PrilaVia
             // restart.
             if (string.IsNullOrEmpty(result.Error) && !result.RestartRequired)
             {
-                EditionVerdict now;
-                try { now = ops.Edition(); } catch (Exception ex) { now = new EditionVerdict { Message = ex.GetBaseException().Message }; }
-                if (now.Is32) Warn(result, ops, "نسخهٔ ۶۴ بیتی", "نصب\u200Cکننده پایان یافت، ولی برنامهٔ نصب\u200Cشده هنوز ۳۲ بیتی است: " + now.Message);
-                else { result.Repairs.Add("نسخهٔ ۶۴ بیتی: نسخهٔ ۶۴ بیتی نصب شد. " + now.Message); ops.Report("نسخهٔ ۶۴ بیتی", "انجام شد", now.Message); }
+                EditionVerdict now = null;
+                try { now = ops.Edition(); } catch (Exception ex) { Warn(result, ops, "نسخهٔ ۶۴ بیتی", "نصب\u200Cکننده پایان یافت، ولی ۶۴ بیتی بودن برنامهٔ نصب\u200Cشده بررسی نشد: " + ex.GetBaseException().Message); }
+                if (now != null && now.Is32) Warn(result, ops, "نسخهٔ ۶۴ بیتی", "نصب\u200Cکننده پایان یافت، ولی برنامهٔ نصب\u200Cشده هنوز ۳۲ بیتی است: " + now.Message);
+                else if (now != null) { result.Repairs.Add("نسخهٔ ۶۴ بیتی: نسخهٔ ۶۴ بیتی نصب شد. " + now.Message); ops.Report("نسخهٔ ۶۴ بیتی", "انجام شد", now.Message); }
                 try { var state = ops.Installed(); if (state != null && state.Version != null) result.CurrentVersion = state.Version; } catch (Exception) { }
             }
             if (!string.IsNullOrEmpty(result.Error)) ops.Report("نسخهٔ ۶۴ بیتی", "ناموفق", result.Error);
