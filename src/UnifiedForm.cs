@@ -679,7 +679,7 @@ namespace PrilaVia
             try {
                 var current = await Task.Run(delegate {
                     return UnifiedEdition.Current(); });
-                Switch64Button.Visible = current.Offer;
+                EditionOffered = Switch64Button.Visible = current != null && current.Offer;
             } catch (Exception) { }
         }
 
@@ -820,6 +820,7 @@ namespace PrilaVia
                 Status.ForeColor = done.State == ExtraState.Attention
                     ? Color.DarkOrange : Color.DarkGreen;
             } catch (Exception error) {
+                showLog();
                 Status.Text = "بازگرداندن محدودیت‌ها کامل نشد: " +
                     error.GetBaseException().Message;
             } finally {
