@@ -126,7 +126,8 @@ namespace PrilaVia
                 {
                     // Bounds a slow WMI query.
                     searcher.Options.Timeout = TimeSpan.FromSeconds(8);
-                    foreach (ManagementObject item in searcher.Get())
+                    using (var running = searcher.Get())
+                    foreach (ManagementObject item in running)
                         using (item)
                         {
                             // Convert.ToString turns a missing value into an empty string, so the
