@@ -126,8 +126,8 @@ namespace PrilaVia {
                             // it and its own service is what must run afterwards.
                             Optional(result, log, StageRestore, steps.RestoreConfig);
                             // A restart the removal asked for stays pending too.
-                            if (!rescued.RestartRequired && !result.RestartRequired) Optional(result, log, StageService, steps.EnsureService);
                             result.RestartRequired |= rescued.RestartRequired;
+                            if (!result.RestartRequired) Optional(result, log, StageService, steps.EnsureService);
                             // The previous version is back, but the new one still failed, so the
                             // run is reported as a failure. The rescue text comes first, then the
                             // original installer error.
