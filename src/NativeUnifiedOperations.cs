@@ -12,7 +12,7 @@ namespace PrilaVia {
     /// Windows-side implementation of the update and repair steps. Each step sets a percent and a
     /// Persian status line through progress, and writes its details to the run log file.
     /// </summary>
-    internal sealed class NativeUnifiedOperations : IUnifiedOperations, IUnifiedSiteSource, IUnifiedExtras, IUnifiedExtras360 {
+    internal sealed class NativeUnifiedOperations : IUnifiedOperations, IUnifiedSiteSource, IUnifiedExtras, IUnifiedOldServers {
         public ExtraOutcome FixOldServers() {
             progress(51, "بررسی نشانی سرورهای ذخیره\u200Cشده");
             return MilelixOldServers.Fix(new NativeEchoOps(t => Log("Old servers | " + t), "OldServers"));

@@ -262,13 +262,13 @@ namespace PrilaVia
                 }
 
                 // The old-copies, server-reach and echo steps run only when ops also implements
-                // IUnifiedExtras. The old-servers step needs IUnifiedExtras360.
+                // IUnifiedExtras. The old-servers step needs IUnifiedOldServers.
                 var extras = ops as IUnifiedExtras;
                 if (extras != null) RunExtra(result, ops, "old-copies", "دو نسخهٔ آوند\u200Cدسک روی یک رایانه", extras.FixOldCopies);
                 RunRepair(result, ops, "leftovers", "نسخه\u200Cهای قدیمی", ops.CleanLeftovers);
                 RunRepair(result, ops, "firewall", "فایروال ویندوز", ops.FixFirewall);
-                var extrasA = ops as IUnifiedExtras360;
-                if (extrasA != null) RunExtra(result, ops, "old-servers", "سرورهای ذخیره\u200Cشده قدیمی", extrasA.FixOldServers);
+                var oldServers = ops as IUnifiedOldServers;
+                if (oldServers != null) RunExtra(result, ops, "old-servers", "سرورهای ذخیره\u200Cشده قدیمی", oldServers.FixOldServers);
                 if (extras != null) RunExtra(result, ops, "server-reach", "دسترسی به سرورهای آوند\u200Cدسک", extras.FixServerReach);
                 RunWrongCard(result, ops);
                 try { var fin = ops.Finish(); ops.Report("سرویس و اجرا", fin.Installed && !fin.NeedsAttention ? "انجام شد" : "نیازمند بررسی", fin.Summary);

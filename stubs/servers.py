@@ -8,9 +8,9 @@ Stands in for the servers the program names in its code, none of which may be re
   - the download host, serving the files of a release folder under /storage/uploads/;
   - the relay-config API (MilelixServers.ApiDefault + /api/relay-config, POST {});
   - the id (rendezvous) and relay servers (MilelixServers.IdServers, IdNames, Relays, the legacy lists),
-    answering the reply probe of src/Program.cs (MilelixReplyProbe / NativeReplyProbe).
+    answering the reply probe of src/MilelixReplyProbe.cs (MilelixReplyProbe / NativeReplyProbe).
 Everything answered comes from the release folder, the version and flags given on the command line, the
-lists in src/master_11.cs and the real clock. Meant to run inside the sandbox, where 203.0.113.0/24 is local
+lists in src/MilelixServers.cs and the real clock. Meant to run inside the sandbox, where 203.0.113.0/24 is local
 on lo and the host names map there. What it serves (one https server, dispatched by Host):
   version API host, any path (and /api/version on any host): GET query or POST JSON {version, os, os_version,
     arch: x86_64|x86} -> {version, url: https://<site>/download/dorsandesk-windows-<arch>.msi, is_force,
@@ -88,7 +88,7 @@ def relay_lists(source):
     """The configured rendezvous and relay lists, as the relay-config API's JSON objects.
 
     Default: MilelixServers.PublicRendezvous/PublicRelays ("public") and ProRendezvous/ProRelays ("pro")
-    read from src/master_11.cs, so the stand-in and the code stay in step. A .json file is served as is."""
+    read from src/MilelixServers.cs, so the stand-in and the code stay in step. A .json file is served as is."""
     text = open(source, encoding='utf-8').read()
     if source.endswith('.json'):
         return json.loads(text)
@@ -341,8 +341,8 @@ def main():
     p.add_argument('--api-host', action='append', default=None,
                    help='host name of the version API (repeatable; default api.desk-vendor.example)')
     p.add_argument('--relay-host', default='api.relay-service.example')
-    p.add_argument('--relay-config', default=os.path.join(HERE, '..', 'src', 'master_11.cs'),
-                   help='src/master_11.cs to read the lists from, or a .json file served as is')
+    p.add_argument('--relay-config', default=os.path.join(HERE, '..', 'src', 'MilelixServers.cs'),
+                   help='src/MilelixServers.cs to read the lists from, or a .json file served as is')
     p.add_argument('--no-id', action='store_true', help='do not start the id/relay stand-in')
     c = p.parse_args()
     c.api_hosts = [h.lower() for h in (c.api_host or ['api.desk-vendor.example'])]

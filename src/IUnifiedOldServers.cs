@@ -3,7 +3,7 @@ namespace PrilaVia
     /// <summary>
     /// Optional repair step of a run: stored addresses of old servers.
     /// </summary>
-    internal interface IUnifiedExtras360
+    internal interface IUnifiedOldServers
     {
         ExtraOutcome FixOldServers();
     }
