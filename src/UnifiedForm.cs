@@ -18,7 +18,7 @@ namespace PrilaVia
         internal readonly FlowLayoutPanel Options;
         private readonly ProgressBar progress;
         private readonly TextBox detail;
-        private readonly Button reportButton, detailsButton, restoreDnsButton;
+        private readonly Button reportButton, detailsButton, toolsButton;
         private readonly TableLayoutPanel root;
         internal bool AutoRestoreDns, AutoSwitch64,
                       AutoResetIncoming, AutoResetId;
@@ -131,10 +131,10 @@ namespace PrilaVia
                 Checked = noDns, Cursor = Cursors.Hand,
                 ForeColor = MilelixTheme.Ink, Text = "DNS تغییر نکند",
                 Margin = new Padding(0) };
-            var options = new ToolTip { AutoPopDelay = 20000 };
-            options.SetToolTip(DirectBox,
+            var toolTip = new ToolTip { AutoPopDelay = 20000 };
+            toolTip.SetToolTip(DirectBox,
                 "با این تیک، ارتباط خودِ ابزار (بررسی سرورها، دریافت نسخه و فایل نصب، ساعت) پروکسی ویندوز را نادیده می‌گیرد و از کارت شبکهٔ کابلی یا وای‌فای می‌رود.\r\nاگر این شبکه فقط با پروکسی یا VPN به اینترنت می‌رسد، تیک را بردارید.");
-            options.SetToolTip(NoDnsBox,
+            toolTip.SetToolTip(NoDnsBox,
                 "با این تیک، ابزار سراغ بررسی، تغییر یا بازگردانی DNS نمی‌رود.");
             Options.Controls.Add(DirectBox);
             Options.Controls.Add(NoDnsBox);
@@ -192,7 +192,7 @@ namespace PrilaVia
             reportButton.Click += delegate { SaveReport(); };
             detailsButton = Button("جزئیات", 95, false);
             detailsButton.Click += delegate { ToggleDetails(); };
-            restoreDnsButton = Button("ابزارها", 100, false);
+            toolsButton = Button("ابزارها", 100, false);
             var tools = new ContextMenuStrip {
                 RightToLeft = RightToLeft.Yes,
                 Font = MilelixTheme.UiFont(10) };
@@ -213,10 +213,10 @@ namespace PrilaVia
             reset.Click += async delegate { await ResetIdAsync(); };
             tools.Items.Add(reset);
             ToolsMenu = tools;
-            restoreDnsButton.Click += delegate {
+            toolsButton.Click += delegate {
                 dnsRestore.Enabled = CanRestoreDns();
                 // A negative Y of the menu's own height opens it above the button.
-                tools.Show(restoreDnsButton,
+                tools.Show(toolsButton,
                     new Point(0, -tools.PreferredSize.Height));
             };
             Switch64Button = Button("نصب نسخهٔ ۶۴ بیتی", 165, false);
@@ -227,7 +227,7 @@ namespace PrilaVia
             Switch64Button.Click += async delegate { await RunAsync(true); };
             buttons.Controls.AddRange(new Control[] {
                 RunButton, reportButton, detailsButton,
-                restoreDnsButton, Switch64Button });
+                toolsButton, Switch64Button });
             root.Controls.Add(buttons, 0, 7);
             root.Controls.Add(new Label {
                 Dock = DockStyle.Fill,
@@ -329,7 +329,7 @@ namespace PrilaVia
             // every other operation's early return also wait for it.
             running = busy;
             RunButton.Enabled = !busy;
-            restoreDnsButton.Enabled = !busy;
+            toolsButton.Enabled = !busy;
             Switch64Button.Enabled = !busy;
             if (busy) {
                 progress.Value = 0;
@@ -473,9 +473,9 @@ namespace PrilaVia
             int checkedStep = 0;
             foreach (string item in result.Healthy.Distinct())
                 AddResult("بررسی " + (++checkedStep), "سالم", item);
-            int note = 0;
+            int attention = 0;
             foreach (string item in result.Attention)
-                AddResult("پیگیری " + (++note), "نیازمند بررسی", item);
+                AddResult("پیگیری " + (++attention), "نیازمند بررسی", item);
             int information = 0;
             foreach (string item in result.Notes.Distinct())
                 AddResult("اطلاع " + (++information), "اطلاع", item);
@@ -586,7 +586,7 @@ namespace PrilaVia
             running = true;
             RunButton.Enabled = false;
             reportButton.Enabled = false;
-            restoreDnsButton.Enabled = false;
+            toolsButton.Enabled = false;
             Results.Rows.Clear();
             rows.Clear();
             progress.Value = 0;
@@ -623,11 +623,11 @@ namespace PrilaVia
                     Status.Text = "نصب انجام شد؛ برای تکمیل، ویندوز را در زمان مناسب راه‌اندازی مجدد کنید.";
                     Status.ForeColor = Color.DarkOrange;
                 } else {
-                    int fixed_, unresolved;
-                    UnifiedSummary.Count(outcome, out fixed_, out unresolved);
+                    int problems, notes;
+                    UnifiedSummary.Count(outcome, out problems, out notes);
                     SummaryTone tone;
                     Status.Text = UnifiedSummary.Text(
-                        outcome.Repairs.Count, fixed_, unresolved, out tone);
+                        outcome.Repairs.Count, problems, notes, out tone);
                     Status.ForeColor = tone == SummaryTone.Problems
                         ? Color.DarkOrange : Color.DarkGreen;
                 }
@@ -668,7 +668,7 @@ namespace PrilaVia
                 // The report button depends on the log file actually existing, not on whether the
                 // run succeeded.
                 reportButton.Enabled = runLog != null && File.Exists(runLog);
-                restoreDnsButton.Enabled = true;
+                toolsButton.Enabled = true;
                 NoDnsBox.Enabled = true;
                 DirectBox.Enabled = true;
                 dnsRestore.Enabled = CanRestoreDns();
@@ -741,7 +741,7 @@ namespace PrilaVia
             if (running) return;
             running = true;
             RunButton.Enabled = false;
-            restoreDnsButton.Enabled = false;
+            toolsButton.Enabled = false;
             try {
                 string line = await Task.Run(delegate {
                     return UnifiedFlow.Exclusive(delegate {
@@ -754,7 +754,7 @@ namespace PrilaVia
             } finally {
                 running = false;
                 RunButton.Enabled = true;
-                restoreDnsButton.Enabled = true;
+                toolsButton.Enabled = true;
             }
         }
 
@@ -766,7 +766,7 @@ namespace PrilaVia
             if (Elevate(RelaunchArguments("--reset-incoming"))) return;
             running = true;
             RunButton.Enabled = false;
-            restoreDnsButton.Enabled = false;
+            toolsButton.Enabled = false;
             // Background steps only enqueue their log lines. showLog drains the queue on the UI
             // thread after each await, because RecordOperation touches reportButton.
             var lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -826,7 +826,7 @@ namespace PrilaVia
             } finally {
                 running = false;
                 RunButton.Enabled = true;
-                restoreDnsButton.Enabled = true;
+                toolsButton.Enabled = true;
             }
         }
 
@@ -836,7 +836,7 @@ namespace PrilaVia
             if (Elevate(RelaunchArguments("--reset-id"))) return;
             running = true;
             RunButton.Enabled = false;
-            restoreDnsButton.Enabled = false;
+            toolsButton.Enabled = false;
             Status.ForeColor = MilelixTheme.Ink;
             var lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
             Action showLog = delegate {
@@ -881,20 +881,20 @@ namespace PrilaVia
                     }
                     var macLog = new System.Collections.Generic.List<string>();
                     string macFolder = MilelixDataFiles.NewPrivateFolder("CloneMac");
-                    CloneMacFix fixed_ = await Task.Run(
+                    CloneMacFix macFix = await Task.Run(
                         delegate { return MilelixCloneMac.Fix(
                             new NativeCloneMacOps(new Action<string>(
                                 delegate (string t) { lock (macLog) { macLog.Add(t); }
                                     log(t); })), mac, macFolder); });
                     showLog();
-                    if (!fixed_.Done) {
+                    if (!macFix.Done) {
                         MilelixDialogs.Show(this,
-                            MilelixIdReset.MacFixFailed(fixed_, macLog));
-                        Status.Text = fixed_.Error ??
+                            MilelixIdReset.MacFixFailed(macFix, macLog));
+                        Status.Text = macFix.Error ??
                             "برداشتن آدرس دستی کامل نشد.";
                         Status.ForeColor = Color.Firebrick; return;
                     }
-                    MilelixDialogs.Show(this, MilelixIdReset.MacFixDone(fixed_));
+                    MilelixDialogs.Show(this, MilelixIdReset.MacFixDone(macFix));
                 }
                 else if (mac.Applies && mac.VmModel != null
                     && MilelixDialogs.Show(this,
@@ -963,8 +963,7 @@ namespace PrilaVia
                         delegate { return MilelixStoredId.Read(log); }, oldId,
                         TimeSpan.FromSeconds(90),
                         delegate (int ms) { System.Threading.Thread.Sleep(ms); }); });
-                string line2 = "Old ID " + (oldId ?? "-") + "; new ID " + (newId ?? "-");
-                log(line2); showLog();
+                log("Old ID " + (oldId ?? "-") + "; new ID " + (newId ?? "-")); showLog();
                 string summary = MilelixIdReset.Result(oldId, newId);
                 // The reset counts as done only when a non-empty new ID differs from the old one.
                 // Anything else is shown as needing attention.
@@ -985,7 +984,7 @@ namespace PrilaVia
                 Status.ForeColor = Color.Firebrick;
                 RecordOperation("ID reset | " + error);
             } finally {
-                running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true;
+                running = false; RunButton.Enabled = true; toolsButton.Enabled = true;
             }
         }
 
@@ -1002,21 +1001,21 @@ namespace PrilaVia
             catch (Exception error) {
                 log("Installed version not read: " + error.GetBaseException().Message);
             }
-            MilelixUpdatePlan p;
+            MilelixUpdatePlan plan;
             try {
                 UnifiedVersionResponse response = ops.Check("0.0.0");
-                p = UnifiedUpdate.CreatePlan(state == null ? null : state.Version, response);
+                plan = UnifiedUpdate.CreatePlan(state == null ? null : state.Version, response);
                 log("Package from the version server: " + response.version);
             } catch (Exception error) {
                 log("Version server not reachable: " + error.GetBaseException().Message);
                 if (UnifiedUpdate.RequireServerEdition) throw new InvalidOperationException(
                     "نشانی نسخهٔ چندکاربرهٔ dalmeza‌دسک از سرور dalmeza دریافت نشد: " +
                     UnifiedUpdate.DescribeFailure(error));
-                p = DiagnosticEngine.CreateManualReinstallPlan(true);
-                log("Package from the site: " + p.InstallerUrl);
+                plan = DiagnosticEngine.CreateManualReinstallPlan(true);
+                log("Package from the site: " + plan.InstallerUrl);
             }
-            p.ResetRandomId = true;
-            return p;
+            plan.ResetRandomId = true;
+            return plan;
         }
 
         private async Task RestoreDnsAsync()
@@ -1025,7 +1024,7 @@ namespace PrilaVia
             // item is somehow enabled.
             if (running || NoDnsBox.Checked) return;
             if (Elevate(RelaunchArguments("--restore-dns"))) return;
-            running = true; RunButton.Enabled = false; restoreDnsButton.Enabled = false;
+            running = true; RunButton.Enabled = false; toolsButton.Enabled = false;
             NoDnsBox.Enabled = false; DirectBox.Enabled = false;
             try {
                 MaintenanceResult restored = await Task.Run(delegate {
@@ -1035,7 +1034,7 @@ namespace PrilaVia
                 RecordOperation(restored.Message); Status.Text = restored.Message;
             } catch (Exception error) { Status.Text = "بازگردانی کامل نشد: " + error.Message; }
             finally {
-                running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true;
+                running = false; RunButton.Enabled = true; toolsButton.Enabled = true;
                 NoDnsBox.Enabled = true; DirectBox.Enabled = true;
                 dnsRestore.Enabled = CanRestoreDns();
             }

@@ -20,21 +20,21 @@ namespace PrilaVia {
             var directTransport = UnifiedDirect.FromArguments(args);
             UnifiedDirect.Set(directTransport);
             UnifiedEdition.ReportInScan = true;
-            string evidenceEndpoint = null;
+            string endpointError = null;
             // A bad endpoint argument is kept and reported later, so the elevated helper below
             // still runs.
             try {
                 var explicitEndpoint = UnifiedUpdate.EndpointFromArguments(args);
                 if (explicitEndpoint != null) UnifiedUpdate.Endpoint = explicitEndpoint;
             } catch (System.IO.InvalidDataException ex) {
-                evidenceEndpoint = ex.Message;
+                endpointError = ex.Message;
             }
             // The elevated helper returns before the endpoint warning, the DNS policy switch and
             // the user check.
             if (args.Contains("--finish-service-elevated"))
                 return MilelixFinishStep.RunElevatedHelper(args);
-            if (evidenceEndpoint != null) {
-                MessageBox.Show(evidenceEndpoint, "dalmeza", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            if (endpointError != null) {
+                MessageBox.Show(endpointError, "dalmeza", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 1;
             }
             UnifiedDns.PolicyEnabled = true;
