@@ -82,21 +82,21 @@ namespace PrilaVia
                     // Picks the earliest own span starting no earlier than Lead before the scope
                     // began. A Mark made at or after that moment qualifies. With none found, the
                     // scope records nothing.
-                    var own = Own.Where(s => s.Start >= began - Lead)
+                    var firstSpan = Own.Where(s => s.Start >= began - Lead)
                         .OrderBy(s => s.Start).FirstOrDefault();
-                    if (own == null) return;
+                    if (firstSpan == null) return;
                     // The end is the earlier of now plus Grace and the first span's start plus
                     // MaxSpan. With a first span from 11:59:55 and dispose at 12:30:00, the end is
                     // 12:19:55.
-                    var grace = Clock() + Grace;
-                    var end = grace < own.Start + MaxSpan
-                        ? grace : own.Start + MaxSpan;
+                    var graceEnd = Clock() + Grace;
+                    var end = graceEnd < firstSpan.Start + MaxSpan
+                        ? graceEnd : firstSpan.Start + MaxSpan;
                     // A new span with a new id keeps the first span's start; the first span stays
                     // in the list as well.
                     Own.Add(new Span
                     {
                         Id = NewId(),
-                        Start = own.Start,
+                        Start = firstSpan.Start,
                         End = end,
                         Reason = reason,
                     });

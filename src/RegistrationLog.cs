@@ -122,7 +122,7 @@ namespace PrilaVia
             List<DateTime> failures = new List<DateTime>();
             List<DateTime> udpTimeouts = new List<DateTime>();
             List<DateTime> tcpConnected = new List<DateTime>();
-            List<DateTime> tcpMatching = new List<DateTime>();
+            List<DateTime> tcpRegistrations = new List<DateTime>();
             List<Tuple<DateTime, string>> tcpNotAnswered = new List<Tuple<DateTime, string>>();
             List<DateTime> tcpAnswers = new List<DateTime>();
             List<DateTime> peerAnswers = new List<DateTime>();
@@ -151,13 +151,13 @@ namespace PrilaVia
                     if (result == "OK")
                     {
                         scan.Accepted++;
-                        scan.LastAccepted = Max(scan.LastAccepted, (DateTime?)t);
+                        scan.LastAccepted = Max(scan.LastAccepted, t);
                     }
                     else if (result == "UUID_MISMATCH" || result == "ID_EXISTS")
                     {
                         scan.RejectionCodes.Add(result);
                         scan.Rejections++;
-                        scan.LastRejection = Max(scan.LastRejection, (DateTime?)t);
+                        scan.LastRejection = Max(scan.LastRejection, t);
                         if (!scan.FirstRejection.HasValue || t < scan.FirstRejection.Value)
                             scan.FirstRejection = t;
                         // Trailing colons are cut so that a server from the "server=" form and one
@@ -167,13 +167,13 @@ namespace PrilaVia
                     else if (result == "TOO_FREQUENT")
                     {
                         scan.TooFrequent++;
-                        scan.LastTooFrequent = Max(scan.LastTooFrequent, (DateTime?)t);
+                        scan.LastTooFrequent = Max(scan.LastTooFrequent, t);
                     }
                 }
                 else if (PeerResponse.IsMatch(line) || ConflictResolved.IsMatch(line))
                 {
                     scan.Accepted++;
-                    scan.LastAccepted = Max(scan.LastAccepted, (DateTime?)t);
+                    scan.LastAccepted = Max(scan.LastAccepted, t);
                 }
                 // Conflict skips "[id-conflict] resolved" lines. Conflict lines widen the
                 // first/last rejection span and add to ConflictLines, but not to Rejections.
@@ -181,18 +181,18 @@ namespace PrilaVia
                 if (Conflict.IsMatch(line))
                 {
                     scan.ConflictLines++;
-                    scan.LastRejection = Max(scan.LastRejection, (DateTime?)t);
+                    scan.LastRejection = Max(scan.LastRejection, t);
                     if (!scan.FirstRejection.HasValue || t < scan.FirstRejection.Value)
                         scan.FirstRejection = t;
-                    Match cs = ConflictServer.Match(line);
-                    if (cs.Success)
-                        scan.RejectingServers.Add(cs.Groups[1].Value);
-                    Match iv = IdValue.Match(line);
+                    Match serverMatch = ConflictServer.Match(line);
+                    if (serverMatch.Success)
+                        scan.RejectingServers.Add(serverMatch.Groups[1].Value);
+                    Match idMatch = IdValue.Match(line);
                     // Every conflict line overwrites Id, so the last one in text order wins. It
                     // also overrides an id taken from a "Generated id" line, which fills Id only
                     // while it is still null.
-                    if (iv.Success)
-                        scan.Id = iv.Groups[1].Value;
+                    if (idMatch.Success)
+                        scan.Id = idMatch.Groups[1].Value;
                 }
                 if ((m = GeneratedId.Match(line)).Success)
                 {
@@ -206,7 +206,7 @@ namespace PrilaVia
                     }
                 }
                 if (GeneratedKey.IsMatch(line))
-                    scan.KeyGenerated = Max(scan.KeyGenerated, (DateTime?)t);
+                    scan.KeyGenerated = Max(scan.KeyGenerated, t);
                 if ((m = Status.Match(line)).Success)
                 {
                     bool registered = m.Groups[1].Value == "true";
@@ -215,12 +215,12 @@ namespace PrilaVia
                         scan.StatusRegistered++;
                         // A registered=true status moves LastAccepted but does not add to
                         // Accepted.
-                        scan.LastAccepted = Max(scan.LastAccepted, (DateTime?)t);
+                        scan.LastAccepted = Max(scan.LastAccepted, t);
                     }
                     else
                     {
                         scan.StatusNotRegistered++;
-                        scan.LastStatusNotRegistered = Max(scan.LastStatusNotRegistered, (DateTime?)t);
+                        scan.LastStatusNotRegistered = Max(scan.LastStatusNotRegistered, t);
                     }
                     // The >= makes the later of two lines with equal stamps decide
                     // LastStatusRegistered.
@@ -237,7 +237,7 @@ namespace PrilaVia
                     && line.IndexOf("[rendezvous-health]", StringComparison.Ordinal) >= 0)
                 {
                     scan.HandshakeFailures++;
-                    scan.LastHandshakeFailure = Max(scan.LastHandshakeFailure, (DateTime?)t);
+                    scan.LastHandshakeFailure = Max(scan.LastHandshakeFailure, t);
                     long ms;
                     if (m.Groups[1].Success && long.TryParse(m.Groups[1].Value, out ms))
                         scan.HandshakeElapsedMs = Math.Max(scan.HandshakeElapsedMs, ms);
@@ -261,7 +261,7 @@ namespace PrilaVia
                     tcpConnected.Add(t);
                 if (TcpRegistration.IsMatch(line))
                 {
-                    tcpMatching.Add(t);
+                    tcpRegistrations.Add(t);
                     tcpAnswers.Add(t);
                 }
                 if ((m = TcpNotAnsweredLine.Match(line)).Success)
@@ -299,7 +299,7 @@ namespace PrilaVia
             DateTime since = scan.LastAccepted ?? DateTime.MinValue;
             scan.UdpTimeoutsSince = udpTimeouts.Count(x => x > since);
             scan.TcpConnectedSince = tcpConnected.Count(x => x > since);
-            scan.TcpRegisteredSince = tcpMatching.Count(x => x > since);
+            scan.TcpRegisteredSince = tcpRegistrations.Count(x => x > since);
             // With no stamped line, subtracting three hours from DateTime.MinValue would throw, so
             // the window then starts at MinValue and covers everything. Otherwise the window is
             // measured from the newest log stamp, not the clock: a last line at 14:30 makes
@@ -340,19 +340,19 @@ namespace PrilaVia
             // OrderBy is stable, so entries with equal stamps keep their log order.
             List<Tuple<DateTime, string, bool>> ordered = addresses.OrderBy(a => a.Item1).ToList();
             // Item3 marks entries read from "local_addr=" lines. The run of the newest local_addr
-            // value is traced back to where it began (cf). From there on only local_addr entries
-            // are kept, while "local=" entries before cf stay in. For example, local_addr A at
+            // value is traced back to where it began (runStart). From there on only local_addr entries
+            // are kept, while "local=" entries before runStart stay in. For example, local_addr A at
             // 10:00, B at 11:00 and 12:00, plus local=A at 11:30, gives one change from A to B at
             // 11:00, not a flip back to A.
             List<Tuple<DateTime, string, bool>> active = ordered.Where(a => a.Item3).ToList();
             if (active.Count > 0)
             {
-                string ct = active[active.Count - 1].Item2;
-                int ci = active.Count - 1;
-                while (ci > 0 && active[ci - 1].Item2 == ct)
-                    ci--;
-                DateTime cf = active[ci].Item1;
-                ordered = ordered.Where(a => a.Item3 || a.Item1 < cf).ToList();
+                string newestAddress = active[active.Count - 1].Item2;
+                int runIndex = active.Count - 1;
+                while (runIndex > 0 && active[runIndex - 1].Item2 == newestAddress)
+                    runIndex--;
+                DateTime runStart = active[runIndex].Item1;
+                ordered = ordered.Where(a => a.Item3 || a.Item1 < runStart).ToList();
             }
             // Walks back from the newest entry and reports only the latest adjacent pair whose
             // addresses differ. With fewer than two entries, or one address throughout,
@@ -434,10 +434,10 @@ namespace PrilaVia
         {
             // Same rule as RejectedSolution: a null version, or one older than FixedInVersion,
             // means the fix is not installed.
-            bool fixedNotOut = installed == null || installed < ParseVersion(FixedInVersion);
+            bool fixNotInstalled = installed == null || installed < ParseVersion(FixedInVersion);
             if (scan.UdpBlockedTcpSilent)
             {
-                if (!fixedNotOut)
+                if (!fixNotInstalled)
                     return "این شبکه بستهٔ UDP را نمی‌رساند و ثبت از راه TCP هم انجام نمی‌شود؛ "
                         + "بستهٔ گزارش همین بررسی را برای پشتیبانی درسان بفرستید. "
                         + "تا آن زمان، شبکه‌ای که UDP را برساند (مثلاً اینترنت ثابت به‌جای هات‌اسپات گوشی) کار می‌کند. "
