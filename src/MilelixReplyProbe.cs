@@ -163,8 +163,8 @@ namespace PrilaVia
             // as empty.
             var connected = (exchanges ?? new ReplyExchange[0]).Where(x => x.TcpConnected).ToList();
             if (connected.Count == 0) return ReplyVerdict.NotTested;
-            int replied = connected.Count(x => x.TcpAnswered), silent = connected.Count;
-            bool anySilent = replied < silent;
+            int replied = connected.Count(x => x.TcpAnswered), total = connected.Count;
+            bool anySilent = replied < total;
             // TCP outcomes are checked first, so UDP is only judged when every connected server
             // answered over TCP.
             if (replied == 0) return ReplyVerdict.TcpLost;
@@ -198,27 +198,27 @@ namespace PrilaVia
             }
         }
 
-        internal static string Finding(ReplyVerdict v, IList<ReplyExchange> x)
+        internal static string Finding(ReplyVerdict v, IList<ReplyExchange> exchanges)
         {
-            // x must not be null. The server list shows only endpoints where TCP connected.
-            var with = x.Where(e => e.TcpConnected).ToList();
-            string all = string.Join("، ", with.Select(e => e.Endpoint.Text).ToArray());
+            // exchanges must not be null. The server list shows only endpoints where TCP connected.
+            var connected = exchanges.Where(e => e.TcpConnected).ToList();
+            string all = string.Join("، ", connected.Select(e => e.Endpoint.Text).ToArray());
             switch (v)
             {
                 case ReplyVerdict.TcpLost:
-                    return "اتصال TCP به " + with.Count + " سرور شناسه (" + all + ") برقرار شد، ولی هیچ پاسخی از آن‌ها به این رایانه نرسید (آزمون پروتکل درسان‌دسک: درخواست آزمون NAT بی‌پاسخ ماند" +
-                        (x.Any(e => e.UdpSent > 0) ? "؛ UDP: " + string.Join("، ", x.Where(e => e.UdpSent > 0).Select(e => e.UdpAnswered + " از " + e.UdpSent).ToArray()) + " پاسخ" : "") +
+                    return "اتصال TCP به " + connected.Count + " سرور شناسه (" + all + ") برقرار شد، ولی هیچ پاسخی از آن‌ها به این رایانه نرسید (آزمون پروتکل درسان‌دسک: درخواست آزمون NAT بی‌پاسخ ماند" +
+                        (exchanges.Any(e => e.UdpSent > 0) ? "؛ UDP: " + string.Join("، ", exchanges.Where(e => e.UdpSent > 0).Select(e => e.UdpAnswered + " از " + e.UdpSent).ToArray()) + " پاسخ" : "") +
                         "). پاسخ سرورهای درسان‌دسک به این رایانه نمی‌رسد؛ فایروال، مودم، VPN یا فیلتری روی این شبکه یا این رایانه جلوی آن را گرفته است.";
                 case ReplyVerdict.TcpPartial:
-                    return "از این سرورهای شناسه پاسخی نرسید: " + string.Join("، ", with.Where(e => !e.TcpAnswered).Select(e => e.Endpoint.Text).ToArray()) + "؛ از " + with.Count(e => e.TcpAnswered) + " سرور دیگر پاسخ رسید. اتصال TCP به همه برقرار بود.";
+                    return "از این سرورهای شناسه پاسخی نرسید: " + string.Join("، ", connected.Where(e => !e.TcpAnswered).Select(e => e.Endpoint.Text).ToArray()) + "؛ از " + connected.Count(e => e.TcpAnswered) + " سرور دیگر پاسخ رسید. اتصال TCP به همه برقرار بود.";
                 case ReplyVerdict.UdpFirstOnly:
-                    return "پاسخ TCP همهٔ " + with.Count + " سرور شناسه رسید، ولی از راه UDP فقط پاسخ اول هر اتصال رسید (" +
-                        string.Join("، ", x.Where(e => e.UdpSent > 0).Select(e => e.Endpoint.Text + ": " + e.UdpAnswered + " از " + e.UdpSent).ToArray()) +
+                    return "پاسخ TCP همهٔ " + connected.Count + " سرور شناسه رسید، ولی از راه UDP فقط پاسخ اول هر اتصال رسید (" +
+                        string.Join("، ", exchanges.Where(e => e.UdpSent > 0).Select(e => e.Endpoint.Text + ": " + e.UdpAnswered + " از " + e.UdpSent).ToArray()) +
                         "). شبکه یا فیلتری پاسخ‌های بعدی UDP را می‌گیرد؛ برنامه به TCP می‌رود ولی آماده‌شدن شناسه و اتصال کندتر می‌شود.";
                 case ReplyVerdict.UdpLost:
-                    return "پاسخ TCP همهٔ " + with.Count + " سرور شناسه رسید، ولی هیچ پاسخ UDP نرسید. برنامه از راه TCP کار می‌کند، ولی آماده‌شدن شناسه و اتصال کندتر است.";
+                    return "پاسخ TCP همهٔ " + connected.Count + " سرور شناسه رسید، ولی هیچ پاسخ UDP نرسید. برنامه از راه TCP کار می‌کند، ولی آماده‌شدن شناسه و اتصال کندتر است.";
                 case ReplyVerdict.Ok:
-                    return "سرورهای شناسه به درخواست آزمون پروتکل درسان‌دسک پاسخ دادند (" + with.Count + " سرور: " + all + "؛ TCP و UDP).";
+                    return "سرورهای شناسه به درخواست آزمون پروتکل درسان‌دسک پاسخ دادند (" + connected.Count + " سرور: " + all + "؛ TCP و UDP).";
                 default:
                     return "آزمون پروتکل با سرورهای شناسه انجام نشد (اتصال TCP به هیچ سرور شناسه‌ای برقرار نشد).";
             }
@@ -262,9 +262,9 @@ namespace PrilaVia
                 // TCP runs on its own thread so the UDP tries (up to 3 × 800 ms) overlap it. TCP
                 // can take up to 3000 + 1200 + 2500 = 6700 ms per target. The two sides write
                 // separate fields of x.
-                var tcplog = Task.Factory.StartNew(() => Tcp(x), TaskCreationOptions.LongRunning);
+                var tcpTask = Task.Factory.StartNew(() => Tcp(x), TaskCreationOptions.LongRunning);
                 Udp(x);
-                tcplog.Wait();
+                tcpTask.Wait();
                 // Results are stored by index, so they keep the order of targets whatever order
                 // the workers finish in.
                 results[i] = x;
@@ -362,10 +362,10 @@ namespace PrilaVia
                         // A failed send ends all remaining tries and records UdpError, so UdpSent
                         // stays below UdpTries.
                         socket.Send(request); x.UdpSent++;
-                        var w = Stopwatch.StartNew();
-                        while (w.ElapsedMilliseconds < NativeReplyProbe.UdpWaitMs)
+                        var wait = Stopwatch.StartNew();
+                        while (wait.ElapsedMilliseconds < NativeReplyProbe.UdpWaitMs)
                         {
-                            int left = (int)(NativeReplyProbe.UdpWaitMs - w.ElapsedMilliseconds);
+                            int left = (int)(NativeReplyProbe.UdpWaitMs - wait.ElapsedMilliseconds);
                             if (!socket.Poll(Math.Max(1, left) * 1000, SelectMode.SelectRead)) break;
                             int got;
                             // A receive error only ends this try's wait; the next attempt still

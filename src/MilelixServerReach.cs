@@ -119,8 +119,8 @@ namespace PrilaVia {
                 if (hop < 1 || hop > 64) continue;
                 var rest = m.Groups[2].Value;
                 var hopInfo = new TraceHop { Hop = hop };
-                var ms = Ipv4.Matches(rest);
-                var last = ms.Cast<Match>().LastOrDefault();
+                var addresses = Ipv4.Matches(rest);
+                var last = addresses.Cast<Match>().LastOrDefault();
                 if (last != null) {
                     hopInfo.Address = last.Value;
                     // The address is removed and the rest of the line is examined. Unreachable
@@ -326,10 +326,10 @@ namespace PrilaVia {
             // The target's trace stops at hop N while the reference trace answers past N. That
             // puts the break just after the last answered hop.
             if (last != null && f.Reference != null && f.Reference.Hops.Any(h => h.Answered && h.Hop > last.Hop)) {
-                var loc = PrivateAddress(last.Address) || f.DefaultGateways.Contains(last.Address);
-                v.Place = loc ? BlockPlace.LocalRouter : BlockPlace.Beyond;
-                v.Where = (loc ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس‌دهندهٔ اینترنت)") + ": مسیر " + ip + " پس از گام " + last.Hop.ToString(CultureInfo.InvariantCulture) + " (" + last.Address + ") قطع می‌شود، در حالی که مسیر 203.0.113.14 از آن عبور می‌کند.";
-                v.Steps = loc ? homeText : outsideText;
+                var local = PrivateAddress(last.Address) || f.DefaultGateways.Contains(last.Address);
+                v.Place = local ? BlockPlace.LocalRouter : BlockPlace.Beyond;
+                v.Where = (local ? "مسدودی در مودم/روتر یا شبکهٔ محل است" : "مسدودی بیرون از شبکهٔ محل است (سرویس‌دهندهٔ اینترنت)") + ": مسیر " + ip + " پس از گام " + last.Hop.ToString(CultureInfo.InvariantCulture) + " (" + last.Address + ") قطع می‌شود، در حالی که مسیر 203.0.113.14 از آن عبور می‌کند.";
+                v.Steps = local ? homeText : outsideText;
                 return v;
             }
             var early = f.Probes.FirstOrDefault(p => p.Error == 10065 || p.Error == 10051);

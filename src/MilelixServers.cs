@@ -148,7 +148,7 @@ namespace PrilaVia
                 int slash = cidr.IndexOf('/');
                 uint network = MilelixServerReach.ToUInt(cidr.Substring(0, slash));
                 int bits = int.Parse(cidr.Substring(slash + 1), System.Globalization.CultureInfo.InvariantCulture);
-                uint mask = bits == 0 ? 0u : unchecked((uint)(0xFFFFFFFF << (32 - bits)));
+                uint mask = bits == 0 ? 0u : unchecked(0xFFFFFFFF << (32 - bits));
                 return (MilelixServerReach.ToUInt(ip) & mask) == (network & mask);
             }
             catch (Exception) { return false; }
@@ -261,17 +261,17 @@ namespace PrilaVia
                     return MilelixWrongCard.TryParseServer(e, out h, out p) && !IsLegacy(h) && !IsKnownFiltered(h);
                 });
             };
-            var live2 = live == null ? new List<string>() : wellFormed(live.Profile(pro ? "pro" : "public", relay)).ToList();
+            var liveForProfile = live == null ? new List<string>() : wellFormed(live.Profile(pro ? "pro" : "public", relay)).ToList();
             // The colon in the suffix anchors the match to the whole port, so ":1116" never
             // matches "x:21116". Step order: a live entry on the same port for this profile, then
             // the Moves table by exact host:port, then the first live entry, then the static
             // lists.
-            string portMatch = live2.FirstOrDefault(e => e.EndsWith(":" + port.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal));
+            string portMatch = liveForProfile.FirstOrDefault(e => e.EndsWith(":" + port.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal));
             if (portMatch != null) return portMatch;
             string key = host + ":" + port.ToString(CultureInfo.InvariantCulture);
             foreach (var pair in Moves)
                 if (pair.Key == key) return pair.Value;
-            if (live2.Count > 0) return live2[0];
+            if (liveForProfile.Count > 0) return liveForProfile[0];
             var fallback = wellFormed(relay ? (pro ? ProRelays : PublicRelays) : (pro ? ProRendezvous : PublicRendezvous));
             // First throws if every static entry for this kind and profile is legacy or filtered.
             // Each of those four lists must keep at least one usable entry.
@@ -287,11 +287,11 @@ namespace PrilaVia
             if (key == "api-server")
             {
                 if (!HasOld(value)) return value;
-                string h; int p;
-                ApiEndpoint(value, out h, out p);
+                string apiHost; int apiPort;
+                ApiEndpoint(value, out apiHost, out apiPort);
                 // A null moveIt means every stale endpoint is moved. Otherwise it vetoes each host
                 // and port one at a time.
-                if (moveIt != null && !moveIt(h, p)) return value;
+                if (moveIt != null && !moveIt(apiHost, apiPort)) return value;
                 return ApiDefault;
             }
             bool relay = key == "relay-server";
@@ -319,8 +319,8 @@ namespace PrilaVia
             {
                 // Only the first old address in an API value is reported, matching how MoveValue
                 // treats that key as one endpoint.
-                string h0; int p0; ApiEndpoint(value, out h0, out p0);
-                found.Add(new KeyValuePair<string, int>(h0, p0));
+                string apiHost; int apiPort; ApiEndpoint(value, out apiHost, out apiPort);
+                found.Add(new KeyValuePair<string, int>(apiHost, apiPort));
                 return found;
             }
             int defaultPort = key == "relay-server" ? 21117 : 21116;
@@ -432,8 +432,8 @@ namespace PrilaVia
                     foreach (System.Text.RegularExpressions.Match q in Quoted.Matches(f.Groups[2].Value))
                     {
                         string ep = q.Groups[1].Value.Trim();
-                        string eh; int ep2;
-                        if (!MilelixWrongCard.TryParseServer(ep, out eh, out ep2)) continue;
+                        string host; int port;
+                        if (!MilelixWrongCard.TryParseServer(ep, out host, out port)) continue;
                         // Duplicates are dropped without regard to case, both in the combined
                         // lists and in each profile.
                         if (!whole.Contains(ep, StringComparer.OrdinalIgnoreCase)) whole.Add(ep);

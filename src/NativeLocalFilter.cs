@@ -60,19 +60,19 @@ namespace PrilaVia
             // waits get only what is left; once it is spent, Wait(0) only checks whether the task
             // has finished. A faulted task makes Wait throw, which counts as not done. Tasks that
             // miss the budget are not stopped.
-            Func<Task, bool> wciWait = delegate(Task workerTask)
+            Func<Task, bool> waitWithinBudget = delegate(Task workerTask)
             {
                 var remaining = Math.Max(0, 18000 - (int)watch.ElapsedMilliseconds);
                 try { return workerTask.Wait(remaining); } catch (Exception) { return false; }
             };
-            if (wciWait(securityTask) && securityTask.Status == TaskStatus.RanToCompletion)
+            if (waitWithinBudget(securityTask) && securityTask.Status == TaskStatus.RanToCompletion)
                 result.SecurityProducts = securityTask.Result;
 
-            if (wciWait(probeTask) && probeTask.Status == TaskStatus.RanToCompletion)
+            if (waitWithinBudget(probeTask) && probeTask.Status == TaskStatus.RanToCompletion)
                 result.Https = probeTask.Result;
 
             // A WFP task that faulted or missed the budget is also reported as "timed out".
-            if (wciWait(wfpTask) && wfpTask.Status == TaskStatus.RanToCompletion)
+            if (waitWithinBudget(wfpTask) && wfpTask.Status == TaskStatus.RanToCompletion)
             {
                 result.WfpRead = wfpTask.Result.WfpRead;
                 result.WfpProviders = wfpTask.Result.WfpProviders;
