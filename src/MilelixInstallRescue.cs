@@ -123,21 +123,21 @@ namespace PrilaVia
                 + "همین فایل گزارش را برای پشتیبانی بفرستید.";
         }
 
-        internal static string AttemptLine(RescueAttempt a)
+        internal static string AttemptLine(RescueAttempt attempt)
         {
             // Every step other than OtherArchitecture is reported as reinstalling the previous
             // version.
-            string what = a.Step == RescueStep.OtherArchitecture ? "نصب نسخهٔ ۳۲ بیتی"
+            string what = attempt.Step == RescueStep.OtherArchitecture ? "نصب نسخهٔ ۳۲ بیتی"
                 : "نصب دوبارهٔ نسخهٔ قبلی";
-            if (!a.Ran)
+            if (!attempt.Ran)
             {
                 // A step that did not run reports its reason, or the unknown text when no reason
                 // was set.
-                return what + " انجام نشد: " + (a.Reason ?? "نامشخص");
+                return what + " انجام نشد: " + (attempt.Reason ?? "نامشخص");
             }
-            return what + (a.Version == null ? "" : " (" + a.Version + ")")
-                + " هم ناموفق بود: کد خروج msiexec " + a.Code
-                + (a.LogPath == null ? "" : "؛ گزارش: " + a.LogPath);
+            return what + (attempt.Version == null ? "" : " (" + attempt.Version + ")")
+                + " هم ناموفق بود: کد خروج msiexec " + attempt.Code
+                + (attempt.LogPath == null ? "" : "؛ گزارش: " + attempt.LogPath);
         }
     }
 }

@@ -34,45 +34,45 @@ namespace PrilaVia
 
         internal static MsiLogFacts Analyze(string text)
         {
-            MsiLogFacts f = new MsiLogFacts();
+            MsiLogFacts facts = new MsiLogFacts();
             if (string.IsNullOrEmpty(text))
             {
                 // Null or empty text leaves Read false and every count at zero.
-                return f;
+                return facts;
             }
-            f.Read = true;
+            facts.Read = true;
             // Helper counts use only the outer text, so nested product installs do not add to
             // them. Error 1723, the failed action and the first error are searched in the whole
             // text.
             string outer = WithoutNested(text);
-            f.DllActions = Invoked.Matches(outer).Count;
-            f.Dll1157 = Code1157.Matches(outer).Count;
-            Match m = Failed1723.Match(text);
+            facts.DllActions = Invoked.Matches(outer).Count;
+            facts.Dll1157 = Code1157.Matches(outer).Count;
+            Match error1723 = Failed1723.Match(text);
             // Contains still sets the flag when the 1723 line has no Action name the regex
             // accepts.
-            f.Error1723 = m.Success || text.Contains("Error 1723.");
+            facts.Error1723 = error1723.Success || text.Contains("Error 1723.");
             // The action named in Error 1723 wins over the first CustomAction that returned an
             // error code.
-            if (m.Success)
+            if (error1723.Success)
             {
-                f.FailedAction = m.Groups["a"].Value;
+                facts.FailedAction = error1723.Groups["a"].Value;
             }
             else
             {
-                Match c = FailedCa.Match(text);
-                if (c.Success)
+                Match failedCustomAction = FailedCa.Match(text);
+                if (failedCustomAction.Success)
                 {
-                    f.FailedAction = c.Groups["a"].Value;
+                    facts.FailedAction = failedCustomAction.Groups["a"].Value;
                 }
             }
-            Match e = AnyError.Match(text);
-            if (e.Success)
+            Match firstError = AnyError.Match(text);
+            if (firstError.Success)
             {
                 // The group holds exactly four digits, so the parse cannot fail or overflow.
-                f.FirstError = int.Parse(
-                    e.Groups["n"].Value, CultureInfo.InvariantCulture);
+                facts.FirstError = int.Parse(
+                    firstError.Groups["n"].Value, CultureInfo.InvariantCulture);
             }
-            return f;
+            return facts;
         }
 
         // متن لاگ بدون بلوک‌های تودرتوی *** Product … *** که با خطوط Property(N) پایان می‌یابند؛
@@ -152,53 +152,53 @@ namespace PrilaVia
 
         // مسدود شدن فایل کمکی: همهٔ اقدام‌های اجراشده کد 1157 گرفته‌اند، یا بدون هیچ اقدام
         // ثبت‌شده کد 1157 همراه با Error 1723 آمده است.
-        internal static bool HelperBlocked(MsiLogFacts f)
+        internal static bool HelperBlocked(MsiLogFacts facts)
         {
-            if (f == null || f.Dll1157 == 0)
+            if (facts == null || facts.Dll1157 == 0)
             {
                 return false;
             }
             // When no invocation is recorded in the outer text, only Error 1723 decides.
-            if (f.DllActions <= 0)
+            if (facts.DllActions <= 0)
             {
-                return f.Error1723;
+                return facts.Error1723;
             }
             // Uses >= because 1157 lines can outnumber invocations. Example: 3 invoked with 3
             // codes 1157 counts as blocked, while 3 invoked with 2 codes does not.
-            return f.Dll1157 >= f.DllActions;
+            return facts.Dll1157 >= facts.DllActions;
         }
 
-        internal static string HelperBlockedHint(MsiLogFacts f)
+        internal static string HelperBlockedHint(MsiLogFacts facts)
         {
-            // Max covers a DllActions of zero or below Dll1157. f must not be null.
+            // Max covers a DllActions of zero or below Dll1157. facts must not be null.
             return "علت احتمالی: آنتی‌ویروس یا خرابی Windows Installer جلوی اجرای فایل کمکی نصب‌کنندهٔ درسان‌دسک را گرفته است (هیچ‌کدام از "
-                + Math.Max(f.DllActions, f.Dll1157) + " اقدام کمکی نصب‌کننده اجرا نشد؛ کد 1157"
-                + (f.Error1723 ? "، خطای 1723" : "") + "). راه حل: آنتی‌ویروس را موقتاً خاموش کنید و همین ابزار را دوباره اجرا کنید؛ پس از پایان نصب، آنتی‌ویروس را دوباره روشن کنید.";
+                + Math.Max(facts.DllActions, facts.Dll1157) + " اقدام کمکی نصب‌کننده اجرا نشد؛ کد 1157"
+                + (facts.Error1723 ? "، خطای 1723" : "") + "). راه حل: آنتی‌ویروس را موقتاً خاموش کنید و همین ابزار را دوباره اجرا کنید؛ پس از پایان نصب، آنتی‌ویروس را دوباره روشن کنید.";
         }
 
         // متن خطای نصب: کد خروج msiexec با معنای آن و، در صورت وجود، خطای 1723 یا اولین خطا
         // همراه با اقدام شکست‌خورده.
-        internal static string ErrorName(int code, MsiLogFacts f)
+        internal static string ErrorName(int code, MsiLogFacts facts)
         {
             // A null meaning leaves only the numeric code.
             string named = MilelixDeskUpdater.InstallerExitMeaning(code);
             StringBuilder sb = new StringBuilder(
                 "کد خروج msiexec " + code + (named == null ? "" : " (" + named + ")"));
             // Error 1723 takes precedence over the first error number.
-            if (f != null && f.Error1723)
+            if (facts != null && facts.Error1723)
             {
                 sb.Append("؛ خطای 1723 (فایل کمکی نصب‌کننده اجرا نشد"
-                    + (string.IsNullOrEmpty(f.FailedAction) ? "" : "، اقدام " + f.FailedAction)
+                    + (string.IsNullOrEmpty(facts.FailedAction) ? "" : "، اقدام " + facts.FailedAction)
                     + ")");
             }
-            else if (f != null && f.FirstError.HasValue)
+            else if (facts != null && facts.FirstError.HasValue)
             {
-                sb.Append("؛ خطای " + f.FirstError.Value
-                    + (string.IsNullOrEmpty(f.FailedAction) ? "" : " (اقدام " + f.FailedAction + ")"));
+                sb.Append("؛ خطای " + facts.FirstError.Value
+                    + (string.IsNullOrEmpty(facts.FailedAction) ? "" : " (اقدام " + facts.FailedAction + ")"));
             }
-            if (f != null && f.Dll1157 > 0)
+            if (facts != null && facts.Dll1157 > 0)
             {
-                sb.Append("؛ کد 1157 در " + f.Dll1157 + " اقدام کمکی");
+                sb.Append("؛ کد 1157 در " + facts.Dll1157 + " اقدام کمکی");
             }
             return sb.ToString();
         }
@@ -226,14 +226,14 @@ namespace PrilaVia
                     int off = 0;
                     while (off < data.Length)
                     {
-                        int r = fs.Read(data, off, data.Length - off);
-                        if (r <= 0)
+                        int read = fs.Read(data, off, data.Length - off);
+                        if (read <= 0)
                         {
                             // If the file shrinks while being read, the unread bytes stay zero and
                             // Strip removes them.
                             break;
                         }
-                        off += r;
+                        off += read;
                     }
                 }
                 return Strip(data);

@@ -66,30 +66,30 @@ namespace PrilaVia
         internal const int MinInclusive = 0x100;
         internal const int MaxInclusive = 0x200;
 
-        internal static UpgradeChoice Decide(UpgradeFacts f)
+        internal static UpgradeChoice Decide(UpgradeFacts facts)
         {
-            if (f == null || !f.PackageIsMsi)
+            if (facts == null || !facts.PackageIsMsi)
                 return UpgradeChoice.No("the package is not an MSI");
-            if (f.ResetRandomId)
+            if (facts.ResetRandomId)
                 return UpgradeChoice.No("an ID reset needs the full removal");
             // Code gives null for text that is not a GUID and for the empty GUID.
-            if (Code(f.UpgradeCode) == null || Code(f.ProductCode) == null ||
-                f.Version == null)
+            if (Code(facts.UpgradeCode) == null || Code(facts.ProductCode) == null ||
+                facts.Version == null)
                 return UpgradeChoice.No(
                     "UpgradeCode, ProductCode or version of the package unreadable");
             // With MajorUpgrade missing there is nothing to over-install into.
-            if (f.RemoveExistingProducts <= 0 || f.InstallInitialize <= 0)
+            if (facts.RemoveExistingProducts <= 0 || facts.InstallInitialize <= 0)
                 return UpgradeChoice.No(
                     "RemoveExistingProducts or InstallInitialize missing in the package");
             // Removal placed before InstallInitialize works on the old product
             // OUTSIDE the transaction: no rollback would restore it.
-            if (f.RemoveExistingProducts < f.InstallInitialize)
+            if (facts.RemoveExistingProducts < facts.InstallInitialize)
                 return UpgradeChoice.No(
                     "the package removes the old product before InstallInitialize " +
                     "(outside the transaction: no rollback)");
 
             // Only products Windows Installer has registered count as related or foreign.
-            var installed = f.Old.Where(o => o.MsiInstalled).ToList();
+            var installed = facts.Old.Where(o => o.MsiInstalled).ToList();
             var related = installed.Where(o => o.Related).ToList();
             if (related.Count == 0)
                 return UpgradeChoice.No(
@@ -101,29 +101,29 @@ namespace PrilaVia
                 return UpgradeChoice.No(
                     "installed Windows Installer product with another UpgradeCode: " +
                     foreign.Name);
-            foreach (var o in related)
+            foreach (var product in related)
             {
-                if (Code(o.ProductCode) == null)
-                    return UpgradeChoice.No("product code of " + o.Name + " unreadable");
+                if (Code(product.ProductCode) == null)
+                    return UpgradeChoice.No("product code of " + product.Name + " unreadable");
                 // A product with the same ProductCode would be a reinstall, not an upgrade.
-                if (Code(o.ProductCode) == Code(f.ProductCode))
+                if (Code(product.ProductCode) == Code(facts.ProductCode))
                     return UpgradeChoice.No(
-                        o.Name + " has the package's own ProductCode");
+                        product.Name + " has the package's own ProductCode");
                 // An equal version is refused, and so is an unknown one.
-                if (o.Version == null || o.Version.CompareTo(f.Version) >= 0)
-                    return UpgradeChoice.No(o.Name + " is not older than the package");
-                if (!Covered(f, o.Version))
+                if (product.Version == null || product.Version.CompareTo(facts.Version) >= 0)
+                    return UpgradeChoice.No(product.Name + " is not older than the package");
+                if (!Covered(facts, product.Version))
                     return UpgradeChoice.No(
-                        "the package's Upgrade table does not remove " + o.Name + " " +
-                        o.Version);
-                if (!o.FilesPresent)
+                        "the package's Upgrade table does not remove " + product.Name + " " +
+                        product.Version);
+                if (!product.FilesPresent)
                     return UpgradeChoice.No(
-                        "the program files of " + o.Name +
+                        "the program files of " + product.Name +
                         " are gone (half-removed: the removal path clears it)");
             }
             // A copy that Windows Installer does not know about would never be
             // touched by the MSI's own removal.
-            var stray = f.Old.FirstOrDefault(o =>
+            var stray = facts.Old.FirstOrDefault(o =>
                 !o.MsiInstalled && o.FilesPresent && !o.UnderTemp &&
                 !related.Any(r =>
                     SameFolder(r.Folder, o.Folder) ||
@@ -140,19 +140,19 @@ namespace PrilaVia
                 InPlace = true,
                 Reason = "installed over " + string.Join(", ",
                     related.Select(o => o.Name + " " + o.Version).ToArray()) +
-                    " (same UpgradeCode " + Code(f.UpgradeCode) +
-                    "; RemoveExistingProducts " + f.RemoveExistingProducts +
-                    " after InstallInitialize " + f.InstallInitialize +
+                    " (same UpgradeCode " + Code(facts.UpgradeCode) +
+                    "; RemoveExistingProducts " + facts.RemoveExistingProducts +
+                    " after InstallInitialize " + facts.InstallInitialize +
                     ": a failed install rolls the old product back)",
             };
         }
 
-        internal static bool Covered(UpgradeFacts f, Version installed)
+        internal static bool Covered(UpgradeFacts facts, Version installed)
         {
             var at = Three(installed);
-            foreach (var row in f.Rows)
+            foreach (var row in facts.Rows)
             {
-                if (Code(row.UpgradeCode) != Code(f.UpgradeCode)) continue;
+                if (Code(row.UpgradeCode) != Code(facts.UpgradeCode)) continue;
                 // A detect-only row finds the product but does not remove it.
                 if ((row.Attributes & OnlyDetect) != 0) continue;
                 var min = Three(Parse(row.VersionMin));

@@ -61,7 +61,7 @@ namespace PrilaVia {
                     }
                     // Runs before the stop and uninstall stages below, so it happens while the
                     // previous version is still in place.
-                    Optional(result, log, "نگه‌داشتن فایل نصب نسخهٔ قبلی", rescue.CapturePrevious);
+                    Optional(result, log, MilelixInstallRescue.StageKeepPrevious, rescue.CapturePrevious);
                 }
                 Optional(result, log, StageCache, steps.SaveCache);
 
