@@ -52,16 +52,16 @@ namespace PrilaVia
         /// exit, or one of the refusal sentences in its output. A run that printed nothing and
         /// exited 0 is not a refusal.
         /// </summary>
-        internal static bool Refused(CommandResult r)
+        internal static bool Refused(CommandResult result)
         {
             // No result at all counts as a refusal, the same as a timeout.
-            if (r == null || r.TimedOut)
+            if (result == null || result.TimedOut)
             {
                 return true;
             }
             // Lowercased so the phrases below match in any case; they must stay lowercase.
-            string output = (r.Output ?? "").ToLowerInvariant();
-            return r.ExitCode != 0
+            string output = (result.Output ?? "").ToLowerInvariant();
+            return result.ExitCode != 0
                 || output.Contains("privileges required")
                 || output.Contains("did not receive")
                 || output.Contains("settings are disabled");
@@ -71,10 +71,10 @@ namespace PrilaVia
         /// True when the run printed that privileges are required: the answer is the SYSTEM
         /// task, not a second ordinary retry.
         /// </summary>
-        internal static bool NeedsSystem(CommandResult r)
+        internal static bool NeedsSystem(CommandResult result)
         {
             // Null-safe, so a missing result never leads to the SYSTEM run.
-            return r != null && (r.Output ?? "").IndexOf(
+            return result != null && (result.Output ?? "").IndexOf(
                 "privileges required", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
@@ -177,15 +177,15 @@ namespace PrilaVia
         /// </summary>
         internal static ExtraOutcome Fix(IEchoOps ops)
         {
-            ExtraOutcome none = new ExtraOutcome();
+            ExtraOutcome outcome = new ExtraOutcome();
             string version = ops.AppVersion();
             if (!Applies(version))
             {
-                none.State = ExtraState.Info;
-                none.Message = string.IsNullOrEmpty(version)
+                outcome.State = ExtraState.Info;
+                outcome.Message = string.IsNullOrEmpty(version)
                     ? "نسخهٔ درسان‌دسک خوانده نشد؛ گزینهٔ کاهش پژواک بررسی نشد."
                     : "نسخهٔ نصب‌شده (" + version + ") گزینهٔ کاهش پژواک صدا را ندارد.";
-                return none;
+                return outcome;
             }
             byte[] key = null;
             try
@@ -201,24 +201,24 @@ namespace PrilaVia
             // Checked before anything runs, so a file the user set to Y is never rewritten.
             if (readable.Any(c => On(c.Value)))
             {
-                none.State = ExtraState.Info;
-                none.Message = "کاهش پژواک صدا به انتخاب کاربر روشن است و تغییر داده نشد.";
-                return none;
+                outcome.State = ExtraState.Info;
+                outcome.Message = "کاهش پژواک صدا به انتخاب کاربر روشن است و تغییر داده نشد.";
+                return outcome;
             }
             // The same test as Detect: at least one readable service file, and N in every readable
             // file.
             if (readable.Any(c => c.Location.Service) && readable.All(c => Off(c.Value)))
             {
-                none.State = ExtraState.Healthy;
-                none.Message = "کاهش پژواک صدا از قبل خاموش است.";
-                return none;
+                outcome.State = ExtraState.Healthy;
+                outcome.Message = "کاهش پژواک صدا از قبل خاموش است.";
+                return outcome;
             }
             // Without elevation, nothing is run or written.
             if (!ops.Administrator)
             {
-                none.State = ExtraState.Attention;
-                none.Message = "کاهش پژواک صدا روشن است؛ برای خاموش کردن خودکار ابزار را با دسترسی مدیر اجرا کنید یا در تماس، دکمهٔ «کیفیت صدا» ← «کاهش پژواک صدا در تماس» را خاموش کنید.";
-                return none;
+                outcome.State = ExtraState.Attention;
+                outcome.Message = "کاهش پژواک صدا روشن است؛ برای خاموش کردن خودکار ابزار را با دسترسی مدیر اجرا کنید یا در تماس، دکمهٔ «کیفیت صدا» ← «کاهش پژواک صدا در تماس» را خاموش کنید.";
+                return outcome;
             }
             // An empty path skips the run. The read-back and the direct write below still happen.
             string executable = ops.Executable();
@@ -227,18 +227,18 @@ namespace PrilaVia
             // printed that privileges are required.
             if (!string.IsNullOrEmpty(executable))
             {
-                CommandResult first = ops.RunOption(executable, WriteArguments);
-                ops.Log("Echo --option (elevated): exit=" + (first == null ? "-" : first.ExitCode.ToString(System.Globalization.CultureInfo.InvariantCulture))
-                    + "; output=" + (first == null ? "" : (first.Output ?? "").Trim()));
-                // first is replaced, so Refused judges only the SYSTEM run.
-                if (NeedsSystem(first))
+                CommandResult result = ops.RunOption(executable, WriteArguments);
+                ops.Log("Echo --option (elevated): exit=" + (result == null ? "-" : result.ExitCode.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                    + "; output=" + (result == null ? "" : (result.Output ?? "").Trim()));
+                // result is replaced, so Refused judges only the SYSTEM run.
+                if (NeedsSystem(result))
                 {
-                    first = ops.RunOptionAsSystem(executable, WriteArguments);
-                    ops.Log("Echo --option (SYSTEM): exit=" + (first == null ? "-" : first.ExitCode.ToString(System.Globalization.CultureInfo.InvariantCulture))
-                        + "; output=" + (first == null ? "" : (first.Output ?? "").Trim()));
+                    result = ops.RunOptionAsSystem(executable, WriteArguments);
+                    ops.Log("Echo --option (SYSTEM): exit=" + (result == null ? "-" : result.ExitCode.ToString(System.Globalization.CultureInfo.InvariantCulture))
+                        + "; output=" + (result == null ? "" : (result.Output ?? "").Trim()));
                 }
                 // A refusal is only recorded; the read-back still decides the outcome.
-                if (Refused(first))
+                if (Refused(result))
                 {
                     failures.Add("فرمان --option پذیرفته نشد");
                 }

@@ -44,11 +44,11 @@ namespace PrilaVia
                 foreach (var key in MilelixServers.ServerOptions)
                 {
                     var old = MilelixAppConfig.GetOption(raw ?? "", key) ?? "";
-                    foreach (var ep in MilelixServers.OldEndpoints(key, old))
+                    foreach (var endpoint in MilelixServers.OldEndpoints(key, old))
                     {
                         // Endpoints are deduplicated across copies, so each host and port pair is
                         // probed once however many copies repeat it.
-                        if (!endpoints.Contains(ep)) endpoints.Add(ep);
+                        if (!endpoints.Contains(endpoint)) endpoints.Add(endpoint);
                     }
                 }
             }

@@ -92,8 +92,8 @@ namespace PrilaVia {
             var exe = state.Executable;
             // Architecture follows the installed executable when there is one, otherwise the
             // bitness of Windows.
-            var package = UnifiedUpdate.PackageX64(UnifiedUpdate.ExecutableIs64(exe), Environment.Is64BitOperatingSystem);
-            UnifiedUpdate.TargetX64 = package;
+            var x64 = UnifiedUpdate.PackageX64(UnifiedUpdate.ExecutableIs64(exe), Environment.Is64BitOperatingSystem);
+            UnifiedUpdate.TargetX64 = x64;
             // multiUser is never true without an installed copy, and the registry value is read
             // only in that case.
             var multiUserRaw = state.Installed ? UnifiedSiteUpdate.ReadMultiUserValue() : null;
@@ -102,10 +102,10 @@ namespace PrilaVia {
             // take the server edition; an installed multi-user copy must take it.
             UnifiedUpdate.AllowServerEdition = !state.Installed && UnifiedUpdate.ServerOs() || multiUser;
             UnifiedUpdate.RequireServerEdition = multiUser;
-            Log("Update edition: " + (package ? "x86_64" : "x86") + (exe == null ? " (not installed, from Windows)" : " (from installed exe)")
+            Log("Update edition: " + (x64 ? "x86_64" : "x86") + (exe == null ? " (not installed, from Windows)" : " (from installed exe)")
                 + "; multiUser=" + multiUser + " (multi_user_ids=" + (multiUserRaw ?? "-") + "); serverOs=" + UnifiedUpdate.ServerOs()
                 + "; endpoint=" + UnifiedUpdate.Endpoint);
-            return CheckBothModes(UnifiedUpdate.Request(version, Environment.OSVersion.Version.ToString(), package));
+            return CheckBothModes(UnifiedUpdate.Request(version, Environment.OSVersion.Version.ToString(), x64));
         }
 
         public SiteRelease SiteLatest() {

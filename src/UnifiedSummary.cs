@@ -60,18 +60,18 @@ namespace PrilaVia
 
         // Classifies from the data the window already holds, instead of
         // re-parsing the text the user sees.
-        internal static void Count(UnifiedOutcome o, out int problems, out int notes)
+        internal static void Count(UnifiedOutcome outcome, out int problems, out int notes)
         {
             problems = 0; notes = 0;
-            if (o == null) return;
+            if (outcome == null) return;
             // Repair and run warnings count even when there is no scan result.
-            problems = o.RepairWarnings.Count + o.Warnings.Count;
-            if (o.Scan == null) return;
-            foreach (var r in o.Scan.Results)
+            problems = outcome.RepairWarnings.Count + outcome.Warnings.Count;
+            if (outcome.Scan == null) return;
+            foreach (var result in outcome.Scan.Results)
             {
                 // Only Error and Warning levels count; any other level adds to neither.
-                if (r.Level == DiagnosticLevel.Error) problems++;
-                else if (r.Level == DiagnosticLevel.Warning) notes++;
+                if (result.Level == DiagnosticLevel.Error) problems++;
+                else if (result.Level == DiagnosticLevel.Warning) notes++;
             }
         }
     }
@@ -193,7 +193,7 @@ namespace PrilaVia
                     // Shared for write and delete so a log still held open by a running installer
                     // can be read.
                     using (var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                    using (var out_ = File.Create(path)) src.CopyTo(out_);
+                    using (var target = File.Create(path)) src.CopyTo(target);
                     copied++;
                 }
                 catch (Exception) { }
